@@ -9,11 +9,11 @@ public sealed record ComponentMeasurement
 
     public DateTimeOffset RecordedAt { get; init; } = DateTimeOffset.UtcNow;
 
-    public ComponentKind Component { get; init; } = ComponentKind.Unknown;
+    public ComponentKind Component { get; init; } = ComponentKind.Rail;
 
-    public MeasurementKind Kind { get; init; } = MeasurementKind.Other;
+    public MeasurementKind Kind { get; init; } = MeasurementKind.Voltage;
 
-    public BoardState State { get; init; } = BoardState.Inserted;
+    public BoardState State { get; init; } = BoardState.PoweredOff;
 
     public string TestPoint { get; init; } = "";
 

@@ -47,8 +47,8 @@ public static class MeasurementEngine
         // one of them OL, plus current amps gives 2, so "Sınırlı ölçüm desteği".
         var valid = data.Measurements.Count(m => !m.IsOpen && m.Value is not null) + (current.HasNumbers ? 1 : 0);
 
-        // NoInput means no pattern was chosen, so no observation is recorded.
-        if (current.Pattern != CurrentPattern.NoInput)
+        // Unknown means no pattern was chosen, so no observation is recorded.
+        if (current.Pattern != CurrentPattern.Unknown)
         {
             observations.Add($"Teknisyenin seçtiği davranış: {Labels.Pattern(current.Pattern)}. Tek başına parça teşhisi sağlamaz.");
         }
@@ -194,8 +194,7 @@ public static class MeasurementEngine
             // The same text is added for every on-board reading; Distinct at the end keeps one
             // copy.
             if (measurement.State != BoardState.Removed &&
-                measurement.Kind is MeasurementKind.Resistance or MeasurementKind.Diode or
-                MeasurementKind.Continuity or MeasurementKind.Capacitance)
+                measurement.Kind is MeasurementKind.Resistance or MeasurementKind.Diode or MeasurementKind.Capacitance)
             {
                 warnings.Add("Kart üzerindeki ölçümler paralel devre yollarından etkilenebilir; bileşen kararı için uygun doğrulama gerekir.");
             }

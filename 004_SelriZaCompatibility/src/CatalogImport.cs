@@ -115,7 +115,7 @@ public static class CatalogImport
         var id = V("Id"); if (id.Length == 0) id = "AUTO-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(string.Join('\n', kind, CatalogCodec.Normalize(V("SourceName")), V("SourceUrl"), CatalogCodec.Normalize(V("PartCode").Length > 0 ? V("PartCode") : V("Title")), V("Technology"), V("Frame"))))).Substring(0, 20);
         // cam, kirilmazcam, glass and temperedglass become Cam. Every other accepted kind becomes
         // LCD. A blank Active counts as active.
-        var entry = new CompatibilityEntry { Id = id, Kind = kind is "cam" or "kirilmazcam" or "glass" or "temperedglass" ? PartKind.Cam : PartKind.LCD, Title = V("Title"), Brand = V("Brand"), Models = V("Models").Split('|', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).ToList(), ModelCodes = V("ModelCodes"), PartCode = V("PartCode"), Technology = V("Technology"), Frame = V("Frame"), Conditions = V("Conditions"), SourceName = V("SourceName"), SourceUrl = V("SourceUrl"), SourceDate = V("SourceDate"), Active = active is not ("false" or "0" or "hayir") };
+        var entry = new CompatibilityEntry { Id = id, Kind = kind is "cam" or "kirilmazcam" or "glass" or "temperedglass" ? PartKind.Glass : PartKind.Lcd, Title = V("Title"), Brand = V("Brand"), Models = V("Models").Split('|', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).ToList(), ModelCodes = V("ModelCodes"), PartCode = V("PartCode"), Technology = V("Technology"), Frame = V("Frame"), Conditions = V("Conditions"), SourceName = V("SourceName"), SourceUrl = V("SourceUrl"), SourceDate = V("SourceDate"), Active = active is not ("false" or "0" or "hayir") };
         CatalogCodec.Validate(entry);
         return entry;
     }
@@ -124,7 +124,7 @@ public static class CatalogImport
     /// </summary>
     public static Dictionary<string, string> Values(CompatibilityEntry e) => new()
     {
-        ["Id"] = e.Id, ["Kind"] = e.Kind == PartKind.Cam ? "Cam" : "LCD", ["Title"] = e.Title, ["Brand"] = e.Brand, ["Models"] = string.Join(" | ", e.Models), ["ModelCodes"] = e.ModelCodes,
+        ["Id"] = e.Id, ["Kind"] = e.Kind == PartKind.Glass ? "Cam" : "LCD", ["Title"] = e.Title, ["Brand"] = e.Brand, ["Models"] = string.Join(" | ", e.Models), ["ModelCodes"] = e.ModelCodes,
         ["PartCode"] = e.PartCode, ["Technology"] = e.Technology, ["Frame"] = e.Frame, ["Conditions"] = e.Conditions, ["SourceName"] = e.SourceName,
         ["SourceUrl"] = e.SourceUrl, ["SourceDate"] = e.SourceDate, ["Active"] = e.Active.ToString()
     };

@@ -223,11 +223,9 @@ internal sealed class SamsungEngineSelfTestService
             Run("PublicLock_LabArg_Blocked", () =>
             {
                 var opt = new EngineCommandLineOptions { EnableRealWriteLab = true };
-                // Holds whichever way EnableSamsungRealWrite is set: with the lab argument,
-                // CanWrite must follow that flag.
-                return EngineWriteLock.EnableSamsungRealWrite
-                    ? EngineWriteLock.CanWrite(opt)
-                    : !EngineWriteLock.CanWrite(opt);
+                // In a public build the lab argument alone never opens a write.
+                return !EngineWriteLock.CanWrite(opt)
+                    && EngineWriteLock.BuildLockCode(opt) == EngineWriteLock.PublicBuildLockCode;
             });
             Run("PublicBuild_Default_WriteRequiresLabArg", () =>
             {
@@ -245,10 +243,9 @@ internal sealed class SamsungEngineSelfTestService
             });
             Run("PublicBuild_LabArg_AllowsArmedWrite", () =>
             {
+                // The lab argument arms a write only where the build itself is an armed lab build.
                 var opt = new EngineCommandLineOptions { EnableRealWriteLab = true };
-                return EngineWriteLock.EnableSamsungRealWrite
-                    ? EngineWriteLock.RealWriteAllowed(opt)
-                    : !EngineWriteLock.RealWriteAllowed(opt);
+                return EngineWriteLock.RealWriteAllowed(opt) == (EngineWriteLock.IsInternalLabBuild && EngineWriteLock.EnableSamsungRealWrite);
             });
             // Fails on an internal lab build, so the whole suite passes only on a public build.
             Run("InternalLabBuild_FlagRecognition", () =>

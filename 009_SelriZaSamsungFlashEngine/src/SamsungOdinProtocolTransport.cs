@@ -190,7 +190,7 @@ internal sealed class SamsungOdinProtocolTransport : ISamsungOdinProtocolTranspo
         }
     }
 
-    private static SerialPort OpenSerial(string portName, TimeSpan timeout)
+    internal static SerialPort OpenSerial(string portName, TimeSpan timeout)
     {
         var serial = new SerialPort(portName, 115200)
         {
@@ -206,7 +206,7 @@ internal sealed class SamsungOdinProtocolTransport : ISamsungOdinProtocolTranspo
     /// <summary>
     /// Loops because SerialPort.Read may return fewer bytes than requested.
     /// </summary>
-    private static byte[] ReadExactly(SerialPort port, int count)
+    internal static byte[] ReadExactly(SerialPort port, int count)
     {
         var buffer = new byte[count];
         var offset = 0;
@@ -228,7 +228,7 @@ internal sealed class SamsungOdinProtocolTransport : ISamsungOdinProtocolTranspo
     /// Control packets are always 1024 bytes: type at offset 0, request at offset 4, zeros after
     /// that.
     /// </summary>
-    private static byte[] BuildControlPacket(uint controlType, uint request)
+    internal static byte[] BuildControlPacket(uint controlType, uint request)
     {
         var packet = new byte[1024];
         WriteUInt32(packet, 0, controlType);
@@ -239,7 +239,7 @@ internal sealed class SamsungOdinProtocolTransport : ISamsungOdinProtocolTranspo
     /// <summary>
     /// Little-endian: bytes 64 00 00 00 read as 100.
     /// </summary>
-    private static uint ReadUInt32(byte[] buffer, int offset)
+    internal static uint ReadUInt32(byte[] buffer, int offset)
     {
         return (uint)(buffer[offset] | (buffer[offset + 1] << 8) | (buffer[offset + 2] << 16) | (buffer[offset + 3] << 24));
     }
@@ -247,7 +247,7 @@ internal sealed class SamsungOdinProtocolTransport : ISamsungOdinProtocolTranspo
     /// <summary>
     /// Inverse of ReadUInt32: the lowest byte goes first.
     /// </summary>
-    private static void WriteUInt32(byte[] buffer, int offset, uint value)
+    internal static void WriteUInt32(byte[] buffer, int offset, uint value)
     {
         buffer[offset] = (byte)(value & 0xFF);
         buffer[offset + 1] = (byte)((value >> 8) & 0xFF);

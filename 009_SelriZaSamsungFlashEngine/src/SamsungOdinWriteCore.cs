@@ -39,7 +39,7 @@ internal sealed class SamsungOdinWriteCore
                 samsungRealWriteConstant = EngineWriteLock.EnableSamsungRealWrite,
                 internalLabBuild = EngineWriteLock.IsInternalLabBuild,
                 writeAllowed = EngineWriteLock.RealWriteAllowed(request.Options)
-            }, useLock: false);
+            });
 
             var comPort = request.Device.ComPort;
             if (string.IsNullOrWhiteSpace(comPort))
@@ -75,7 +75,7 @@ internal sealed class SamsungOdinWriteCore
                     deviceType = x.DeviceType,
                     identifier = x.Identifier
                 }).ToArray()
-            }, useLock: false);
+            });
 
             // Re-partition only produces a warning here. No PIT is sent to the device, so the
             // partition layout stays as it is.
@@ -90,7 +90,7 @@ internal sealed class SamsungOdinWriteCore
                 // The erase is sent after the PIT download and before the first slot, so it
                 // happens once per session and never between slots.
                 session.EnableNandEraseAll();
-                EngineJsonLineWriter.WriteObject(new { type = "nand-erase", sent = true, acknowledged = true, detail = "NAND Erase ACK alindi; partition transferleri baslayacak." }, useLock: false);
+                EngineJsonLineWriter.WriteObject(new { type = "nand-erase", sent = true, acknowledged = true, detail = "NAND Erase ACK alindi; partition transferleri baslayacak." });
             }
 
             // LINQ OrderBy is stable, so items with equal StageOrder keep the order they have in
@@ -124,7 +124,7 @@ internal sealed class SamsungOdinWriteCore
                     archiveEntryCount = item.ArchiveEntries.Count,
                     estimatedTransferBytes = item.EstimatedTransferBytes,
                     writable = item.IsWritableInCurrentBuild
-                }, useLock: false);
+                });
 
                 var slotResult = TransferSlot(request, session, pitData, item, cancellationToken);
                 if (!slotResult.Success)
@@ -234,7 +234,7 @@ internal sealed class SamsungOdinWriteCore
                 destination = partitionItem.Target.Destination.ToString(),
                 partitionType = partitionItem.Target.PartitionType,
                 identifier = partitionItem.Target.Identifier
-            }, useLock: false);
+            });
             session.SendArchiveEntry(
                 item.FilePath,
                 partitionItem.EntryName,
@@ -354,9 +354,9 @@ internal sealed class SamsungOdinWriteCore
 
     private static SamsungOdinPartitionTarget BuildTargetFromPit(SamsungPitEntry pitEntry)
     {
-        // Only BinaryType 1 goes to Cp. Every other value, including unknown ones, goes to Phone.
+        // Only BinaryType 1 goes to Modem. Every other value, including unknown ones, goes to Phone.
         var destination = pitEntry.BinaryType == 1
-            ? SamsungOdinPartitionDestination.Cp
+            ? SamsungOdinPartitionDestination.Modem
             : SamsungOdinPartitionDestination.Phone;
         return new SamsungOdinPartitionTarget(pitEntry.PartitionName, destination, pitEntry.DeviceType, pitEntry.Identifier);
     }

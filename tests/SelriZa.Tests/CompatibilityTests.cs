@@ -1,0 +1,33 @@
+using SelriZa.Compatibility;
+
+namespace SelriZa.Tests;
+
+public sealed class CompatibilityTests
+{
+    [Fact]
+    public void CsvImport_IsStoredAndReadBack()
+    {
+        var dir = Directory.CreateTempSubdirectory("selriza-catalog-").FullName;
+        var csv = Path.Combine(dir, "parts.csv");
+        File.WriteAllText(csv,
+            "Tür;Başlık;Marka;Uyumlu Modeller;Koşullar;Kaynak Adı;Kaynak Tarihi\n" +
+            "Cam;A52 kırılmaz cam;Samsung;Galaxy A52 | Galaxy A52s;Kamera deliği aynı;Tedarikçi;2026-01-05\n" +
+            "LCD;A52 ekran;Samsung;Galaxy A52;Çerçeveli;Tedarikçi;2026-01-05\n" +
+            "Kapak;Arka kapak;Samsung;Galaxy A52;-;Tedarikçi;2026-01-05\n");
+        var store = new CatalogStore(Path.Combine(dir, "catalog.db"));
+
+        var table = Assert.Single(CatalogImport.Read(csv));
+        var preview = CatalogImport.Preview(table, CatalogImport.AutoMap(table), new Dictionary<string, string>(), store.Read());
+        Assert.Equal(2, preview.Added);
+        Assert.Equal("Satır 4: Tür Cam veya LCD olmalı.", Assert.Single(preview.Errors));
+        store.Merge(preview.Entries, preview.BaseRevision);
+
+        var catalog = store.Read();
+        Assert.Equal(1, catalog.Revision);
+        Assert.Equal(new[] { PartKind.Lcd, PartKind.Glass }, catalog.Entries.OrderBy(e => e.Title).Select(e => e.Kind));
+        Assert.Equal(new[] { "Galaxy A52", "Galaxy A52s" }, catalog.Entries.Single(e => e.Kind == PartKind.Glass).Models);
+        Assert.Throws<InvalidOperationException>(() => store.Merge(preview.Entries, preview.BaseRevision));
+        Assert.Equal(2, CatalogImport.Preview(table, CatalogImport.AutoMap(table), new Dictionary<string, string>(), catalog).Unchanged);
+        Directory.Delete(dir, true);
+    }
+}
