@@ -49,9 +49,9 @@ namespace SelriZa.UI
         private readonly LicenseService _licenseService = new LicenseService();
         private readonly ApiAuthService _apiAuthService = new ApiAuthService();
         private readonly AdbManagerService _adbManager = new AdbManagerService();
-        private readonly AndroidStorageIdentityReader _storageIdentityReader = new AndroidStorageIdentityReader();
+        private readonly StorageIdentityService _storageIdentityReader = new StorageIdentityService();
         private readonly DeviceImageLookupService _deviceImageLookupService = new DeviceImageLookupService();
-        private readonly DeviceReportService _deviceReportService = new DeviceReportService();
+        private readonly Services.DeviceReportService _deviceReportService = new Services.DeviceReportService();
         private readonly List<DeviceInfo> _connectedDevices = new();
         private readonly List<ScanResultItem> _virusResultItems = new();
 

@@ -1,5 +1,8 @@
+using System.IO.Compression;
+
 namespace SelriZa.Tests;
 
+[Collection("adb")]
 public sealed class SamsungRootPatchEngineTests
 {
     private const string Engine = "SelriZa.SamsungRootPatchEngine";
@@ -15,5 +18,68 @@ public sealed class SamsungRootPatchEngineTests
         var missing = EngineProcess.Run(Engine, Path.Combine(workDir, "absent.img"), Path.Combine(workDir, "out.img"), workDir);
         Assert.Equal(2, missing.ExitCode);
         Assert.Contains("Input image not found", missing.Output);
+    }
+
+    [Fact]
+    public void BootImage_IsPatchedOnThePhone_AndPulledBack()
+    {
+        var (engine, workDir) = PrepareEngine(withMagiskLibrary: true);
+        AdbStub.Use(AdbStub.CopyPhone("normal"));
+
+        var run = EngineProcess.Run(engine, Path.Combine(workDir, "boot.img"), Path.Combine(workDir, "patched.img"), workDir);
+
+        Assert.True(run.ExitCode == 0, run.Output);
+        Assert.Equal("BOOT\npatched-by-stage\n", File.ReadAllText(Path.Combine(workDir, "patched.img")));
+    }
+
+    [Fact]
+    public void NoPhone_AndMissingApkEntry_StopTheRun()
+    {
+        var (engine, workDir) = PrepareEngine(withMagiskLibrary: false);
+        AdbStub.Use(null);
+        var noPhone = EngineProcess.Run(engine, Path.Combine(workDir, "boot.img"), Path.Combine(workDir, "patched.img"), workDir);
+        Assert.Equal(30, noPhone.ExitCode);
+        Assert.Contains("ADB device is not ready", noPhone.Output);
+
+        AdbStub.Use(AdbStub.CopyPhone("normal"));
+        var missingEntry = EngineProcess.Run(engine, Path.Combine(workDir, "boot.img"), Path.Combine(workDir, "patched.img"), workDir);
+        Assert.NotEqual(0, missingEntry.ExitCode);
+        Assert.Contains("lib/arm64-v8a/libmagisk.so", missingEntry.Output);
+        Assert.False(File.Exists(Path.Combine(workDir, "patched.img")));
+    }
+
+    /// <summary>
+    /// Copies the engine into its own folder beside a patch-tool APK made for the test, whose
+    /// boot_patch.sh appends a line to the image it is given and saves it as new-boot.img.
+    /// </summary>
+    private static (string Engine, string WorkDir) PrepareEngine(bool withMagiskLibrary)
+    {
+        var root = Path.Combine(Path.GetTempPath(), "selriza-rootpatch-" + Guid.NewGuid().ToString("N"));
+        var toolDir = Path.Combine(root, "tool");
+        var workDir = Path.Combine(root, "work");
+        Directory.CreateDirectory(toolDir);
+        Directory.CreateDirectory(workDir);
+        foreach (var suffix in new[] { ".dll", ".runtimeconfig.json", ".deps.json" })
+            File.Copy(Path.Combine(AppContext.BaseDirectory, Engine + suffix), Path.Combine(toolDir, Engine + suffix));
+
+        using (var apk = ZipFile.Open(Path.Combine(toolDir, "Magisk-test.apk"), ZipArchiveMode.Create))
+        {
+            void Add(string name, string text)
+            {
+                using var writer = new StreamWriter(apk.CreateEntry(name).Open());
+                writer.Write(text);
+            }
+
+            Add("assets/boot_patch.sh", "cat \"$1\" > new-boot.img\necho patched-by-stage >> new-boot.img\n");
+            Add("assets/util_functions.sh", "");
+            Add("assets/stub.apk", "");
+            foreach (var library in new[] { "libmagiskboot", "libmagiskinit", "libinit-ld" })
+                Add($"lib/arm64-v8a/{library}.so", "");
+            if (withMagiskLibrary)
+                Add("lib/arm64-v8a/libmagisk.so", "");
+        }
+
+        File.WriteAllText(Path.Combine(workDir, "boot.img"), "BOOT\n");
+        return (Path.Combine(toolDir, Engine), workDir);
     }
 }

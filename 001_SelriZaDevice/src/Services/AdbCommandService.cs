@@ -119,7 +119,7 @@ public class AdbCommandService : IAdbCommandService
         return result;
     }
 
-    private static string ResolveAdbPath()
+    internal static string ResolveAdbPath()
     {
         var baseDir = AppDomain.CurrentDomain.BaseDirectory;
         var candidatePaths = new[]

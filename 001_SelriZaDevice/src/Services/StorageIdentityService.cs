@@ -143,6 +143,7 @@ public partial class StorageIdentityService : IStorageIdentityReader
         // Summaries run after all probes so that they see the final field values.
         AddReadableIdentitySummaries(result);
         AddMissingEvidenceDiagnostics(result);
+        new StorageIdentityRiskAnalyzer().ApplyRisk(result);
         return result;
     }
 
@@ -541,6 +542,9 @@ public partial class StorageIdentityService : IStorageIdentityReader
                 TimedOut = true
             };
         }
+
+        // The parameterless wait blocks until the async output handlers have drained.
+        process.WaitForExit();
 
         return new StorageIdentityCommandResult
         {

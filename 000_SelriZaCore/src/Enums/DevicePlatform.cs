@@ -1,0 +1,9 @@
+namespace SelriZa.Core.Enums;
+
+public enum DevicePlatform
+{
+    Unknown,
+    Android,
+    Apple,
+    Ios
+}

@@ -1,0 +1,10 @@
+namespace SelriZa.Core.Enums;
+
+public enum StorageIdentityReadStatus
+{
+    Success,
+    PartialSuccess,
+    NotFound,
+    PermissionDenied,
+    Failed
+}

@@ -1,0 +1,9 @@
+namespace SelriZa.Core.Enums;
+
+public enum StorageIdentityType
+{
+    Unknown,
+    Emmc,
+    Ufs,
+    Nvme
+}

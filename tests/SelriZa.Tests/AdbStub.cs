@@ -1,0 +1,50 @@
+namespace SelriZa.Tests;
+
+/// <summary>
+/// Points adb at stubs/adb (on PATH, also as adb.exe) and at one phone folder through
+/// ADB_STUB_PHONE; null means no phone attached. Tests using it run in the "adb" collection,
+/// one at a time, because both settings are process-wide.
+/// </summary>
+internal static class AdbStub
+{
+    public static string RepoRoot { get; } = FindRepoRoot();
+
+    public static string PhoneData(string name) => Path.Combine(RepoRoot, "tests", "data", "phones", name);
+
+    public static void Use(string? phoneFolder)
+    {
+        var stubs = Path.Combine(RepoRoot, "stubs");
+        var path = Environment.GetEnvironmentVariable("PATH") ?? string.Empty;
+        if (!path.StartsWith(stubs + Path.PathSeparator, StringComparison.Ordinal))
+            Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + path);
+        Environment.SetEnvironmentVariable("ADB_STUB_PHONE", phoneFolder);
+    }
+
+    /// <summary>A fresh copy of a phone folder, so shell commands can write into it.</summary>
+    public static string CopyPhone(string name)
+    {
+        var target = Path.Combine(Path.GetTempPath(), "selriza-phone-" + Guid.NewGuid().ToString("N"));
+        var source = PhoneData(name);
+        foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
+        {
+            var copy = Path.Combine(target, Path.GetRelativePath(source, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+            File.Copy(file, copy);
+        }
+
+        return target;
+    }
+
+    private static string FindRepoRoot()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (dir is not null && !File.Exists(Path.Combine(dir.FullName, "SelriZa.sln")))
+            dir = dir.Parent;
+        return dir?.FullName ?? throw new InvalidOperationException("SelriZa.sln not found above " + AppContext.BaseDirectory);
+    }
+}
+
+[CollectionDefinition("adb", DisableParallelization = true)]
+public sealed class AdbCollection
+{
+}
