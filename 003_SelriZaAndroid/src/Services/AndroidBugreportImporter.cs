@@ -84,7 +84,7 @@ public static class AndroidBugreportImporter
                 if(s.Length+line.Length+1<=128*1024) s.AppendLine(line); else truncated.Add(current);
             }
         }
-        snap.Reads.Add(new AndroidAdbRead("Identity",identity.Length>0?AndroidReadStatus.Completed:AndroidReadStatus.Unavailable,identity.ToString(),"",false));
+        snap.Reads.Add(new AndroidAdbRead("Identity",identity.Length>0?AndroidReadStatus.Read:AndroidReadStatus.Unavailable,identity.ToString(),"",false));
         // Every command except Identity yields one read, Unavailable when its section is missing
         // or blank.
         foreach(var (section,_) in AndroidAdbEvidenceCollector.Commands.Where(c=>c.Name!="Identity")){var read=sections.TryGetValue(section,out var s)&&!string.IsNullOrWhiteSpace(s.ToString())?AndroidEvidenceProcessRunner.Classify(section,0,s.ToString(),"",truncated.Contains(section)): new AndroidAdbRead(section,AndroidReadStatus.Unavailable,"","Bu bölüm raporda bulunamadı.",false); snap.Reads.Add(read);}

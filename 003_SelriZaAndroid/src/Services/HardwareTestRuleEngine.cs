@@ -454,7 +454,7 @@ public class HardwareTestRuleEngine
         // Covers both explicit non-hardware statuses and message wording, so a Fail line whose
         // text mentions a permission, SIM or confirmation is excluded.
         return entry.Status is HardwareTestStatus.PermissionMissing or HardwareTestStatus.EnvironmentRequired or HardwareTestStatus.ManualRequired
-            or HardwareTestStatus.Timeout or HardwareTestStatus.Unavailable or HardwareTestStatus.Skipped or HardwareTestStatus.RestrictedByOs
+            or HardwareTestStatus.Timeout or HardwareTestStatus.NotSupported or HardwareTestStatus.Skipped or HardwareTestStatus.RestrictedByOs
             || IsEnvironmentBlocked(entry)
             || IsPermissionBlocked(entry)
             || IsManualConfirmationTest(entry);

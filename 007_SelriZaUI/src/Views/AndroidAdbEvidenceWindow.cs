@@ -99,7 +99,7 @@ public partial class AndroidAdbEvidenceWindow : Window
             if (readable.Length == 1)
                 cmbDevices.SelectedItem = readable[0];
 
-            txtStatus.Text = read.Status != AndroidReadStatus.Success
+            txtStatus.Text = read.Status != AndroidReadStatus.Read
                 ? "ADB cihaz listesi okunamadı: " + read.Error
                 : devices.Count == 0
                     ? "Cihaz bulunamadı. Kablo, sürücü ve USB hata ayıklamayı kontrol edin."
@@ -218,7 +218,7 @@ public partial class AndroidAdbEvidenceWindow : Window
         txtStatus.Text = !snapshot.HasIdentity
             ? "Cihaz modeli okunamadı. Rapor incelenebilir/kaydedilebilir; başka cihaza bağlanmaması için analize eklenemez."
             : string.IsNullOrWhiteSpace(_formModel) || AndroidAdbEvidenceAnalyzer.MatchesModel(snapshot, _formModel)
-                ? $"{snapshot.Findings.Count} bulgu · {snapshot.Reads.Count(r => r.Status == AndroidReadStatus.Success)}/{snapshot.Reads.Count} kaynak okundu. Ölçümlerle birlikte değerlendirin."
+                ? $"{snapshot.Findings.Count} bulgu · {snapshot.Reads.Count(r => r.Status == AndroidReadStatus.Read)}/{snapshot.Reads.Count} kaynak okundu. Ölçümlerle birlikte değerlendirin."
                 : "Form modeli (" + _formModel + ") ile kayıt modeli farklı. Bağlamak için form modelini değiştirme seçeneğini kullanın.";
         // During a read or import this stays off; SetBusy(false) enables it when the operation
         // ends.

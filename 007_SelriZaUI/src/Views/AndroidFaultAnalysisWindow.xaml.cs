@@ -94,7 +94,7 @@ namespace SelriZa.UI.Views
             checks.InsertRange(0, _adbSnapshot.Findings.Take(3).Select(f => "ADB doğrulaması: " + f.NextCheck));
             // Lists the id of every read that did not finish Ok, so the warning shows which
             // sources are missing.
-            var incompleteReads=_adbSnapshot.Reads.Where(r=>r.Status!=AndroidAdbReadStatus.Ok).Select(r=>r.Id).ToArray();
+            var incompleteReads=_adbSnapshot.Reads.Where(r=>r.Status!=AndroidReadStatus.Read).Select(r=>r.Id).ToArray();
             warnings.Insert(0, $"ADB: {_adbSnapshot.Findings.Count} bulgu; eşleşme sayısı arıza olasılığı değildir. "+(incompleteReads.Length>0?"Okunamayan: "+string.Join(", ",incompleteReads)+". ":"")+"Arıza dışlanmadı. Kaynak satırlarını ADB / Log Bulguları ekranında inceleyin.");
             txtAdbStatus.Text=$"{_adbSnapshot.Findings.Count} bulgu · analize katıldı";
         }
