@@ -18,6 +18,11 @@ internal static class AdbStub
         if (!path.StartsWith(stubs + Path.PathSeparator, StringComparison.Ordinal))
             Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + path);
         Environment.SetEnvironmentVariable("ADB_STUB_PHONE", phoneFolder);
+
+        // Some services take adb.exe only from the program's own folder.
+        var besideProgram = Path.Combine(AppContext.BaseDirectory, "adb.exe");
+        if (!File.Exists(besideProgram))
+            File.CreateSymbolicLink(besideProgram, Path.Combine(stubs, "adb"));
     }
 
     /// <summary>A fresh copy of a phone folder, so shell commands can write into it.</summary>
