@@ -11,7 +11,7 @@ namespace SelriZa.Apple.Models
         public bool Success { get; set; }
         public bool IsFallbackUsed { get; set; }
         public string SourceImagePath { get; set; } = string.Empty;
-        public string ExtractedPanicText { get; set; } = string.Empty;
+        public string ExtractedText { get; set; } = string.Empty;
         public string CategoryHint { get; set; } = string.Empty;
         public List<string> EvidenceLines { get; set; } = new List<string>();
         public string ErrorMessage { get; set; } = string.Empty;
