@@ -225,16 +225,7 @@ public partial class MainWindow
 
                 while (true)
                 {
-                    var result = selectedDevice.HasMediaAccess
-                        ? _restoreService.RestoreFiles(
-                            selectedFolder,
-                            cancellationToken,
-                            _backupPathService.GetBackupWritePath(_backupFolderPath, selectedDevice))
-                        : _releaseRestoreService.RestoreFiles(
-                            selectedDevice,
-                            selectedFolder,
-                            UpdateRestoreProgress,
-                            cancellationToken);
+                    var result = _restoreService!.RestoreFiles(selectedDevice, selectedFolder, UpdateRestoreProgress, cancellationToken);
 
                     if (cancellationToken.IsCancellationRequested || result.Cancelled)
                     {

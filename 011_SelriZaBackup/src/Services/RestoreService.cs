@@ -25,6 +25,29 @@ namespace SelriZa.Backup.Services
         }
 
         /// <summary>
+        /// Runs RestoreBackup and returns its last progress report; a cancellation comes back as
+        /// Cancelled instead of an exception.
+        /// </summary>
+        public RestoreProgressInfo RestoreFiles(
+            DeviceInfo device,
+            string sourceFolder,
+            Action<RestoreProgressInfo>? progress,
+            CancellationToken cancellationToken)
+        {
+            var last = new RestoreProgressInfo { Message = "Geri yukleme tamamlandi", IsCompleted = true };
+            try
+            {
+                RestoreBackup(device, sourceFolder, info => { last = info; progress?.Invoke(info); }, cancellationToken);
+            }
+            catch (OperationCanceledException)
+            {
+                last.Cancelled = true;
+            }
+
+            return last;
+        }
+
+        /// <summary>
         /// Throws if sourceFolder does not exist. Cancellation is checked before contacts, before
         /// the file scan, and before each file; an upload already started is not interrupted.
         /// </summary>

@@ -1,0 +1,7 @@
+namespace SelriZa.Core.Enums;
+
+public enum ScanType
+{
+    Photo,
+    Video
+}
