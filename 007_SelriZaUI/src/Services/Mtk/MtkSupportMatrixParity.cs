@@ -92,9 +92,9 @@ public sealed class MtkOperationEligibilityService : IMtkOperationEligibilitySer
 {
     public MtkOperationEligibilityResult Evaluate(MtkOperationType operationType, MtkDeviceInfo deviceInfo, MtkSupportMatchResult support, MtkEngineStatus engineStatus, MtkEngineProfile? engineProfile, MtkSafetyCheckResult safetyGate, MtkCertificationResult certificationResult, MtkDaLoaderMatchResult? loaderMatch = null)
     {
-        // Relock starts at HighRisk and every other operation at MediumRisk. Nothing below changes
+        // Relock starts at High and every other operation at Medium. Nothing below changes
         // this level.
-        var result = new MtkOperationEligibilityResult { RiskLevel = operationType == MtkOperationType.RelockBootloader ? MtkRiskLevel.HighRisk : MtkRiskLevel.MediumRisk };
+        var result = new MtkOperationEligibilityResult { RiskLevel = operationType == MtkOperationType.RelockBootloader ? MtkRiskLevel.High : MtkRiskLevel.Medium };
         if (!deviceInfo.DeviceFound) result.DisabledReasons.Add("Cihaz algilanmadi.");
         if (deviceInfo.MultipleDevicesFound) result.DisabledReasons.Add("Birden fazla cihaz algilandi.");
         if (support.Profile is null) result.DisabledReasons.Add("Destek profili bulunamadi.");

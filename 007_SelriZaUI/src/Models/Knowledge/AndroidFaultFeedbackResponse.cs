@@ -1,0 +1,6 @@
+namespace SelriZa.UI.Models.Knowledge;
+
+public class AndroidFaultFeedbackResponse
+{
+
+}

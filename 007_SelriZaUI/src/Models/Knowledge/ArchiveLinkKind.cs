@@ -1,0 +1,11 @@
+namespace SelriZa.UI.Models.Knowledge;
+
+public enum ArchiveLinkKind
+{
+    Dump,
+    EngRom,
+    GlobalRom,
+    NvDataNvram,
+    QcnEfs,
+    XiaomiEngPreloader
+}

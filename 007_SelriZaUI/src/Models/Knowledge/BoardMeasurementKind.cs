@@ -1,0 +1,7 @@
+namespace SelriZa.UI.Models.Knowledge;
+
+public enum BoardMeasurementKind
+{
+    Resistance,
+    Voltage
+}

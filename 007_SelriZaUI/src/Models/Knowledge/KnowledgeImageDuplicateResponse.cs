@@ -1,0 +1,6 @@
+namespace SelriZa.UI.Models.Knowledge;
+
+public class KnowledgeImageDuplicateResponse
+{
+    public string Message { get; set; } = string.Empty;
+}

@@ -1,0 +1,9 @@
+namespace SelriZa.UI.Models.Knowledge;
+
+public enum KnowledgeIssueRiskLevel
+{
+    Critical,
+    High,
+    Low,
+    Medium
+}

@@ -1,0 +1,6 @@
+namespace SelriZa.UI.Models.Knowledge;
+
+public class KnowledgeSolutionFeedbackRequest
+{
+    public string Result { get; set; } = string.Empty;
+}

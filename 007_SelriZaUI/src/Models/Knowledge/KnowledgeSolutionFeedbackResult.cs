@@ -1,0 +1,8 @@
+namespace SelriZa.UI.Models.Knowledge;
+
+public enum KnowledgeSolutionFeedbackResult
+{
+    NotSolved,
+    PartiallySolved,
+    Solved
+}

@@ -1,0 +1,9 @@
+namespace SelriZa.UI.Models.Knowledge;
+
+public enum KnowledgeSolutionResultStatus
+{
+    Belirsiz,
+    NotSolved,
+    PartiallySolved,
+    Solved
+}

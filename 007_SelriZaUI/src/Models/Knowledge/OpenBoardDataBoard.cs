@@ -1,0 +1,6 @@
+namespace SelriZa.UI.Models.Knowledge;
+
+public class OpenBoardDataBoard
+{
+    public string BoardPath { get; set; } = string.Empty;
+}

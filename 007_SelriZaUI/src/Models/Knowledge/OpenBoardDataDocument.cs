@@ -1,0 +1,10 @@
+namespace SelriZa.UI.Models.Knowledge;
+
+public class OpenBoardDataDocument
+{
+    public string BoardPath { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    public string RawText { get; set; } = string.Empty;
+    public List<string> Readings { get; set; } = new();
+    public bool SkippedLines { get; set; }
+}

@@ -1,0 +1,7 @@
+namespace SelriZa.UI.Models.Mtk;
+
+public enum MtkBootMode
+{
+    Fastboot,
+    Unsupported
+}

@@ -1,0 +1,6 @@
+namespace SelriZa.UI.Models.Mtk;
+
+public class MtkCertificationResult
+{
+    public bool CanPromoteToSupported { get; set; }
+}

@@ -1,0 +1,11 @@
+namespace SelriZa.UI.Models.Mtk;
+
+public enum MtkCertificationStatus
+{
+    Candidate,
+    CertifiedSupported,
+    LabVerifiedDryRun,
+    LabVerifiedExternalEngine,
+    LabVerifiedReadOnly,
+    NotCertified
+}

@@ -1,0 +1,12 @@
+namespace SelriZa.UI.Models.Mtk;
+
+public enum MtkDaLoaderStatus
+{
+    Blocked,
+    HashMismatch,
+    Invalid,
+    Missing,
+    Ready,
+    UnsupportedChipset,
+    UnsupportedModel
+}

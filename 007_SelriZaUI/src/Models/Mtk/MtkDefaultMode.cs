@@ -1,0 +1,6 @@
+namespace SelriZa.UI.Models.Mtk;
+
+public enum MtkDefaultMode
+{
+    DryRun
+}

@@ -1,0 +1,9 @@
+namespace SelriZa.UI.Models.Mtk;
+
+public enum MtkLabEvidenceType
+{
+    DryRunPlanResult,
+    ProfileTestResult,
+    ReadOnlyTestResult,
+    ReportFile
+}

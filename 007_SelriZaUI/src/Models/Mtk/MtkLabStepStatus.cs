@@ -1,0 +1,11 @@
+namespace SelriZa.UI.Models.Mtk;
+
+public enum MtkLabStepStatus
+{
+    Blocked,
+    Error,
+    Failed,
+    Passed,
+    Skipped,
+    Warning
+}

@@ -1,0 +1,12 @@
+namespace SelriZa.UI.Models.Mtk;
+
+public enum MtkLoaderSelectionStatus
+{
+    EngineMismatch,
+    FoundCandidateButNotTrusted,
+    HashMismatch,
+    Missing,
+    NoLoaderRequired,
+    OperationMismatch,
+    Ready
+}

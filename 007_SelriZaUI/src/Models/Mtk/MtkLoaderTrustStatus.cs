@@ -1,0 +1,11 @@
+namespace SelriZa.UI.Models.Mtk;
+
+public enum MtkLoaderTrustStatus
+{
+    Unknown,
+    Blocked,
+    ManualTrusted,
+    Revoked,
+    Trusted,
+    Untrusted
+}

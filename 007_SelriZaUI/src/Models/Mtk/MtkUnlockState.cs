@@ -1,0 +1,8 @@
+namespace SelriZa.UI.Models.Mtk;
+
+public enum MtkUnlockState
+{
+    Unknown,
+    Locked,
+    Unlocked
+}

@@ -1,0 +1,26 @@
+namespace SelriZa.UI.Models.Transfer;
+
+public class AndroidToIphonePreflightResult
+{
+    public string AndroidModel { get; set; } = string.Empty;
+    public string AndroidVersion { get; set; } = string.Empty;
+    public bool CanContinue { get; set; }
+    public List<string> Checks { get; set; } = new();
+    public int ContactCount { get; set; }
+    public int DocumentFileCount { get; set; }
+    public int DownloadFileCount { get; set; }
+    public string EstimatedBytes { get; set; } = string.Empty;
+    public bool IsAndroidTarget { get; set; }
+    public int MusicFileCount { get; set; }
+    public int PhotoCount { get; set; }
+    public string Selection { get; set; } = string.Empty;
+    public string SourceSerial { get; set; } = string.Empty;
+    public string Summary { get; set; } = string.Empty;
+    public string TargetAndroidModel { get; set; } = string.Empty;
+    public string TargetAndroidVersion { get; set; } = string.Empty;
+    public string TargetFreeBytes { get; set; } = string.Empty;
+    public string TargetSerial { get; set; } = string.Empty;
+    public int UserAppCount { get; set; }
+    public int VideoCount { get; set; }
+    public int WhatsAppMediaCount { get; set; }
+}

@@ -1,0 +1,8 @@
+namespace SelriZa.UI.Models.Transfer;
+
+public enum TransferCheckState
+{
+    Blocked,
+    Ready,
+    Warning
+}

@@ -1,0 +1,8 @@
+namespace SelriZa.UI.Models.Transfer;
+
+public class TransferPreflightCheck
+{
+    public string Detail { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    public string State { get; set; } = string.Empty;
+}
