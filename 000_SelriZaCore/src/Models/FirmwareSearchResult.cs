@@ -11,7 +11,7 @@ public class FirmwareSearchResult
     public string AndroidVersion { get; set; } = string.Empty;
     public string RomType { get; set; } = string.Empty;
     public string FileSize { get; set; } = string.Empty;
-    public string ReleaseDate { get; set; } = string.Empty;
+    public DateTimeOffset? ReleaseDate { get; set; }
     public string DownloadUrl { get; set; } = string.Empty;
     public string MetadataUrl { get; set; } = string.Empty;
     public string SourceName { get; set; } = string.Empty;

@@ -5,20 +5,20 @@ public class AndroidToIphonePreflightResult
     public string AndroidModel { get; set; } = string.Empty;
     public string AndroidVersion { get; set; } = string.Empty;
     public bool CanContinue { get; set; }
-    public List<string> Checks { get; set; } = new();
+    public List<TransferPreflightCheck> Checks { get; set; } = new();
     public int ContactCount { get; set; }
     public int DocumentFileCount { get; set; }
     public int DownloadFileCount { get; set; }
-    public string EstimatedBytes { get; set; } = string.Empty;
+    public long EstimatedBytes { get; set; }
     public bool IsAndroidTarget { get; set; }
     public int MusicFileCount { get; set; }
     public int PhotoCount { get; set; }
-    public string Selection { get; set; } = string.Empty;
+    public TransferSelectionOptions Selection { get; set; } = new();
     public string SourceSerial { get; set; } = string.Empty;
     public string Summary { get; set; } = string.Empty;
     public string TargetAndroidModel { get; set; } = string.Empty;
     public string TargetAndroidVersion { get; set; } = string.Empty;
-    public string TargetFreeBytes { get; set; } = string.Empty;
+    public long TargetFreeBytes { get; set; }
     public string TargetSerial { get; set; } = string.Empty;
     public int UserAppCount { get; set; }
     public int VideoCount { get; set; }

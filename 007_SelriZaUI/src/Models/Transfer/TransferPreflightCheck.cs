@@ -4,5 +4,5 @@ public class TransferPreflightCheck
 {
     public string Detail { get; set; } = string.Empty;
     public string Name { get; set; } = string.Empty;
-    public string State { get; set; } = string.Empty;
+    public TransferCheckState State { get; set; } = new();
 }

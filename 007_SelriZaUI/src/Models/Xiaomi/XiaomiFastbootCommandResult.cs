@@ -16,4 +16,5 @@ public class XiaomiFastbootCommandResult
     public string StdErr { get; set; } = string.Empty;
     public string StdOut { get; set; } = string.Empty;
     public bool WillRun { get; set; }
+    public bool Success { get; set; }
 }

@@ -2,11 +2,11 @@ namespace SelriZa.UI.Models.Xiaomi;
 
 public class XiaomiFastbootExecutionRequest
 {
-    public string Analysis { get; set; } = string.Empty;
-    public string DeviceInfo { get; set; } = string.Empty;
+    public XiaomiFastbootAnalysisResult Analysis { get; set; } = new();
+    public XiaomiFastbootDeviceInfo DeviceInfo { get; set; } = new();
     public bool FactoryServiceModeEnabled { get; set; }
     public string FastbootPath { get; set; } = string.Empty;
-    public string FastbootdReconnectTimeout { get; set; } = string.Empty;
+    public TimeSpan FastbootdReconnectTimeout { get; set; }
     public string FirmwareFolder { get; set; } = string.Empty;
     public string FlashAllBatPath { get; set; } = string.Empty;
     public string OperationId { get; set; } = string.Empty;

@@ -11,7 +11,7 @@ public class XiaomiFastbootProgressEvent
     public int FailedCount { get; set; }
     public string LastErrorCode { get; set; } = string.Empty;
     public string Message { get; set; } = string.Empty;
-    public bool SkippedCount { get; set; }
-    public bool SuccessCount { get; set; }
+    public int SkippedCount { get; set; }
+    public int SuccessCount { get; set; }
     public int TotalCount { get; set; }
 }
