@@ -39,8 +39,8 @@ public sealed class SharedArchiveService
             IssueTitle = issueTitle,
             IssueDescription = entry.Description.Trim(),
             SolutionDescription = entry.Url.Trim(),
-            ResultStatus = KnowledgeSolutionResultStatus.Belirsiz,
-            RiskLevel = KnowledgeSolutionRiskLevel.Dusuk,
+            ResultStatus = (int)KnowledgeSolutionResultStatus.Belirsiz,
+            RiskLevel = (int)KnowledgeSolutionRiskLevel.Dusuk,
             UsedTool = ArchiveSource,
             ExtraNote = ArchiveLinkKinds.HasFileMetadata(entry.Kind)
                 ? "Bellek: " + entry.MemoryType.Trim() + "\nDosya: " + entry.FileType.Trim()
@@ -193,7 +193,7 @@ public sealed class SharedArchiveService
             MemoryType = ReadNote(record.ExtraNote, "Bellek:"),
             FileType = ReadNote(record.ExtraNote, "Dosya:"),
             CreatedAt = record.CreatedAt,
-            ApprovalStatus = record.ApprovalStatus
+            ApprovalStatus = (ArchiveLinkApprovalStatus)record.ApprovalStatus
         };
     }
 

@@ -2,23 +2,23 @@ namespace SelriZa.UI.Models.Knowledge;
 
 public class ArchiveLinkEntry
 {
-    public string ApprovalStatus { get; set; } = string.Empty;
+    public ArchiveLinkApprovalStatus ApprovalStatus { get; set; }
     public string Brand { get; set; } = string.Empty;
     public string Codename { get; set; } = string.Empty;
-    public DateTime? CreatedAt { get; set; }
+    public DateTime CreatedAt { get; set; }
     public DateTime? CreatedAtUtc { get; set; }
     public string Description { get; set; } = string.Empty;
     public string EntryId { get; set; } = string.Empty;
     public string FileType { get; set; } = string.Empty;
-    public string Id { get; set; } = string.Empty;
-    public string Kind { get; set; } = string.Empty;
+    public Guid Id { get; set; }
+    public ArchiveLinkKind Kind { get; set; }
     public string MemoryType { get; set; } = string.Empty;
     public string Model { get; set; } = string.Empty;
     public string ModerationNote { get; set; } = string.Empty;
     public DateTime? ReviewedAtUtc { get; set; }
     public string ReviewedByAdminName { get; set; } = string.Empty;
     public string SharingStatus { get; set; } = string.Empty;
-    public string Status { get; set; } = string.Empty;
+    public ArchiveLinkStatus Status { get; set; }
     public string SubmittedByName { get; set; } = string.Empty;
     public string SubmittedByUserId { get; set; } = string.Empty;
     public DateTime? UpdatedAtUtc { get; set; }

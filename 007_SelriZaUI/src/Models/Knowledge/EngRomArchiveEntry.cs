@@ -7,11 +7,11 @@ public class EngRomArchiveEntry
     public string Codename { get; set; } = string.Empty;
     public string DriveUrl { get; set; } = string.Empty;
     public string FileName { get; set; } = string.Empty;
-    public List<string> Keywords { get; set; } = new();
+    public string Keywords { get; set; } = string.Empty;
     public string Model { get; set; } = string.Empty;
-    public string SharedId { get; set; } = string.Empty;
+    public Guid? SharedId { get; set; }
     public string SharingStatus { get; set; } = string.Empty;
     public string Source { get; set; } = string.Empty;
-    public DateTime? SourceDate { get; set; }
+    public string SourceDate { get; set; } = string.Empty;
     public string Title { get; set; } = string.Empty;
 }

@@ -2,7 +2,7 @@ namespace SelriZa.UI.Models.Knowledge;
 
 public class IspPinoutGuideEntry
 {
-    public List<string> ImageUrls { get; set; } = new();
+    public IReadOnlyList<string> ImageUrls { get; set; } = [];
     public string Model { get; set; } = string.Empty;
     public string SourceName { get; set; } = string.Empty;
     public string Title { get; set; } = string.Empty;

@@ -2,5 +2,5 @@ namespace SelriZa.UI.Models.Knowledge;
 
 public class KnowledgeSolutionFeedbackRequest
 {
-    public string Result { get; set; } = string.Empty;
+    public int Result { get; set; }
 }

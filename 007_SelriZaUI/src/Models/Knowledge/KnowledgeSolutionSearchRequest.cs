@@ -4,7 +4,7 @@ public class KnowledgeSolutionSearchRequest
 {
     public string Brand { get; set; } = string.Empty;
     public string Codename { get; set; } = string.Empty;
-    public bool IssueCategory { get; set; }
+    public string IssueCategory { get; set; } = string.Empty;
     public string Keyword { get; set; } = string.Empty;
     public string Model { get; set; } = string.Empty;
     public int Page { get; set; }

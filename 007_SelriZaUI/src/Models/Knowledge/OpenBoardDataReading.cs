@@ -3,6 +3,7 @@ namespace SelriZa.UI.Models.Knowledge;
 public class OpenBoardDataReading
 {
     public bool HasConflict { get; set; }
-    public string Kind { get; set; } = string.Empty;
+    public BoardMeasurementKind Kind { get; set; }
     public string ValueText { get; set; } = string.Empty;
+    public string Condition { get; set; } = string.Empty;
 }
