@@ -486,7 +486,7 @@ public class ExternalSamsungFlashEngineAdapter : ISamsungFlashEngineAdapter
         }
     }
 
-    private void Publish(int percent, string stage, string message, bool isError)
+    private void Publish(int percent, string stage, string message, bool isError = false)
     {
         ProgressChanged?.Invoke(this, new SamsungFlashProgressEvent
         {

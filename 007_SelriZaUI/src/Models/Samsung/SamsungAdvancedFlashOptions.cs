@@ -1,0 +1,10 @@
+namespace SelriZa.UI.Models.Samsung;
+
+public class SamsungAdvancedFlashOptions
+{
+    public string ExpertModelCode { get; set; } = string.Empty;
+    public bool ExpertServiceMode { get; set; }
+    public bool RePartition { get; set; }
+    public bool NandErase { get; set; }
+    public bool AutoReboot { get; set; }
+}

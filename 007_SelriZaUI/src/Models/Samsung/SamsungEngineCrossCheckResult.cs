@@ -1,0 +1,6 @@
+namespace SelriZa.UI.Models.Samsung;
+
+public class SamsungEngineCrossCheckResult
+{
+    public bool IsConsistent { get; set; }
+}

@@ -1,0 +1,15 @@
+namespace SelriZa.UI.Models.Samsung;
+
+public class SamsungExternalEngineProfile
+{
+    public string BlArgumentName { get; set; } = string.Empty;
+    public string ApArgumentName { get; set; } = string.Empty;
+    public string CpArgumentName { get; set; } = string.Empty;
+    public string HomeCscArgumentName { get; set; } = string.Empty;
+    public bool SupportsArgumentList { get; set; }
+    public bool UsesSeparateSlotArguments { get; set; }
+    public string SlotArgumentPrefix { get; set; } = string.Empty;
+    public string DisplayName { get; set; } = string.Empty;
+    public SamsungExternalEngineProfileType ProfileType { get; set; }
+    public string SmokeTestArgument { get; set; } = string.Empty;
+}

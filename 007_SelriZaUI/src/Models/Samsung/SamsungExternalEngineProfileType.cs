@@ -1,0 +1,9 @@
+namespace SelriZa.UI.Models.Samsung;
+
+public enum SamsungExternalEngineProfileType
+{
+    Unknown,
+    OdinCli,
+    OdinGuiManual,
+    Heimdall
+}

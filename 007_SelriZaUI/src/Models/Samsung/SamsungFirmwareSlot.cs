@@ -1,0 +1,10 @@
+namespace SelriZa.UI.Models.Samsung;
+
+public enum SamsungFirmwareSlot
+{
+    BL,
+    AP,
+    CP,
+    CSC,
+    USERDATA
+}

@@ -1,0 +1,10 @@
+namespace SelriZa.UI.Models.Samsung;
+
+public enum SamsungFlashAbortReason
+{
+    UserCancelled,
+    ProcessTimeout,
+    ProcessError,
+    BlockedByPlan,
+    EngineNotConfigured
+}

@@ -1,0 +1,5 @@
+namespace SelriZa.UI.Models.Samsung;
+
+public enum SamsungFlashEngineType
+{
+}

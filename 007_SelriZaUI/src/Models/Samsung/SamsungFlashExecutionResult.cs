@@ -1,0 +1,23 @@
+namespace SelriZa.UI.Models.Samsung;
+
+public class SamsungFlashExecutionResult
+{
+    public bool IsDryRun { get; set; }
+    public DateTime StartedAt { get; set; }
+    public bool Success { get; set; }
+    public List<string> Errors { get; set; } = new();
+    public string Message { get; set; } = string.Empty;
+    public DateTime FinishedAt { get; set; }
+    public List<string> Warnings { get; set; } = new();
+    public List<SamsungFlashCommand> ExecutedCommands { get; set; } = new();
+    public int ExitCode { get; set; }
+    public SamsungFlashAbortReason AbortReason { get; set; } = new();
+    public DateTime? CancelRequestedAt { get; set; }
+    public string TimeoutStage { get; set; } = string.Empty;
+    public string LastSuccessfulStage { get; set; } = string.Empty;
+    public string LastEngineCode { get; set; } = string.Empty;
+    public string LastEngineMessage { get; set; } = string.Empty;
+    public SamsungRealFlashMode RealFlashMode { get; set; }
+    public string StdoutRaw { get; set; } = string.Empty;
+    public string StderrRaw { get; set; } = string.Empty;
+}

@@ -1,0 +1,9 @@
+namespace SelriZa.UI.Models.Samsung;
+
+public enum SamsungFlashRiskLevel
+{
+    Low,
+    Medium,
+    High,
+    Critical
+}

@@ -1,0 +1,7 @@
+namespace SelriZa.UI.Models.Samsung;
+
+public enum SamsungRealFlashMode
+{
+    DryRun,
+    ExecuteFlash
+}

@@ -1,0 +1,6 @@
+namespace SelriZa.UI.Services.Samsung;
+
+public interface ISamsungExternalArgumentEscaper
+{
+    string Escape(string value);
+}
