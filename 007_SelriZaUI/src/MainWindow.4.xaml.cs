@@ -26,8 +26,6 @@ using WpfMessageBoxButton = System.Windows.MessageBoxButton;
 using WpfMessageBoxImage = System.Windows.MessageBoxImage;
 using WpfMessageBoxResult = System.Windows.MessageBoxResult;
 using SelriZa.UI.Services;
-using SelriZa.Backup.Models;
-using SelriZa.Security.Models;
 using SelriZa.UI.Updates;
 using SelriZa.UI.ViewModels;
 using WinFormsFolderDialog = System.Windows.Forms.FolderBrowserDialog;

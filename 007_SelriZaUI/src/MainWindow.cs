@@ -11,12 +11,10 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Web.WebView2.Core;
 using SelriZa.Android.Services;
-using SelriZa.Android.Helpers;
 using SelriZa.Android.Models;
 using SelriZa.Apple.Models;
 using SelriZa.Apple.Services;
 using SelriZa.Backup.Services;
-using SelriZa.Core.Helpers;
 using SelriZa.Core.Models;
 using SelriZa.Compatibility;
 using SelriZa.Security.Services;
@@ -24,12 +22,9 @@ using SelriZa.UI.Models;
 using SelriZa.UI.Services;
 using SelriZa.Diagnostics;
 using DiagnosticsLogger = SelriZa.Diagnostics.Logger;
-using SelriZa.PanicArchive.Services;
-using SelriZa.UI.Views.Diagnostics;
 using SelriZa.UI.Views.License;
 using SelriZa.UI.Views.Samsung;
 using SelriZa.UI.Views.Xiaomi;
-using WpfAppTheme = SelriZa.UI.Services.AppThemeManager.Theme;
 
 namespace SelriZa.UI
 {

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using SelriZa.UI.Services;
-using MessageBox = SelriZa.UI.Dialogs.EVVARAMessageBox;
 
 namespace SelriZa.UI.Views
 {

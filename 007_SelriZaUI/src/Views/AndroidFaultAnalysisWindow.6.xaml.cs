@@ -7,8 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Microsoft.Win32;
-using SelriZa.UI.Branding;
-using SelriZaTheme = SelriZa.UI.Branding.ThemeColors;
 
 namespace SelriZa.UI.Views;
 

@@ -6,7 +6,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.Web.WebView2.Core;
-using SelriZa.Client;
 using SelriZa.UI.Models.Knowledge;
 using SelriZa.UI.Services;
 

@@ -392,48 +392,6 @@ public partial class KnowledgeSearchWindow : Window
         return bitmap;
     }
 
-    /// <summary>
-    /// Mevcut görseli sunucudan siler ve başarı durumunda listeden çıkarır.
-    /// </summary>
-    private async void BtnDeleteExistingImage_Click(object sender, RoutedEventArgs e)
-    {
-        // Each delete button carries its image in Tag. Clicks from any other sender are ignored.
-        if (sender is not Button { Tag: KnowledgeSolutionImageResponse image })
-        {
-            return;
-        }
-
-        var result = MessageBox.Show(
-            this,
-            $"'{image.FileName}' görseli silinsin mi? Bu işlem geri alınamaz.",
-            "Görseli Sil",
-            MessageBoxButton.YesNo,
-            MessageBoxImage.Warning);
-
-        if (result != MessageBoxResult.Yes)
-        {
-            return;
-        }
-
-        try
-        {
-            await _apiClient.DeleteSolutionImageAsync(
-                _editingSolution?.Id ?? 0, image.Id, _licenseToken);
-
-            // After a delete, the image list is reloaded from the server rather than edited
-            // locally. The section is collapsed when no images remain.
-            var updatedImages = await _apiClient.GetSolutionImagesAsync(
-                _editingSolution?.Id ?? 0, _licenseToken);
-
-            LoadExistingFormImages(updatedImages);
-            SetExistingImagesVisibility(_existingFormImages.Count > 0);
-        }
-        catch (KnowledgeApiException ex)
-        {
-            KnowledgeErrorHandler.Show(this, "Gorseli Sil", ex, "Gorsel silinemedi.");
-        }
-    }
-
     private void LoadExistingFormImages(IEnumerable<KnowledgeSolutionImageResponse> images)
     {
         _existingFormImages.Clear();

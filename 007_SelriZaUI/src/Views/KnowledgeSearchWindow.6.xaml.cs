@@ -12,9 +12,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using SelriZa.Compatibility.Integration;
-using SelriZa.Models;
-using SelriZa.UI.Controls;
 using SelriZa.UI.Models.Knowledge;
 using SelriZa.UI.Services;
 

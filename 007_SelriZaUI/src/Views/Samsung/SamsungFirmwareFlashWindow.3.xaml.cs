@@ -12,7 +12,6 @@ using Microsoft.Win32;
 using SelriZa.Compatibility;
 using SelriZa.Core;
 using SelriZa.Diagnostics;
-using SelriZa.Device.Transport;
 using SelriZa.UI.Models.Samsung;
 using SelriZa.UI.Services;
 

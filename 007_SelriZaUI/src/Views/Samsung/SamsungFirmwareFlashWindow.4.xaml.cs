@@ -257,11 +257,8 @@ namespace SelriZa.UI.Views.Samsung
         /// </summary>
         private async Task<SamsungLabTestPackage> BuildLabTestPackageAsync(string operationId, SamsungFlashPlan plan, CancellationToken cancellationToken)
         {
-            var package = new SamsungLabTestPackage
-            {
-                OperationId = operationId,
-                PackageFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SelriZa", "SamsungFlashLogs", "LabTestPackages")
-            };
+            var package = await BuildLabTestPackageSnapshotAsync(operationId, plan, cancellationToken);
+            package.PackageFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SelriZa", "SamsungFlashLogs", "LabTestPackages");
             var plainRedactor = new SamsungSensitiveDataRedactor();
 
             package.FilePaths.Add(Path.Combine(package.PackageFolder, operationId + "-manifest.json"));

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using SelriZa.Backup.Integration;
 using SelriZa.UI.Models.Samsung;
 
 namespace SelriZa.UI.Views.Samsung
@@ -19,7 +18,7 @@ namespace SelriZa.UI.Views.Samsung
         /// defaults are the blocked or not-passed state: risk High, transport "NO-GO", write mode
         /// "disabled-public", and false for passed and ready flags.
         /// </summary>
-        private async Task<SamsungLabTestPackage> BuildLabTestPackageAsync(string operationId, SamsungFlashPlan? plan, CancellationToken cancellationToken)
+        private async Task<SamsungLabTestPackage> BuildLabTestPackageSnapshotAsync(string operationId, SamsungFlashPlan? plan, CancellationToken cancellationToken)
         {
             // Vid, Pid and DevicePath take the dry-run value first, then the handshake value, then
             // the detected device. The ?? operator only skips null, so an empty but non-null
