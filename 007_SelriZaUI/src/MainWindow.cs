@@ -21,7 +21,6 @@ using SelriZa.Security.Services;
 using SelriZa.UI.Models;
 using SelriZa.UI.Services;
 using SelriZa.Diagnostics;
-using DiagnosticsLogger = SelriZa.Diagnostics.Logger;
 using SelriZa.UI.Views.License;
 using SelriZa.UI.Views.Samsung;
 using SelriZa.UI.Views.Xiaomi;

@@ -15,7 +15,6 @@ public partial class AndroidFaultAnalysisWindow : Window
 {
     private static readonly string[] SupportedImageExtensions = [".jpg", ".jpeg", ".png", ".bmp", ".webp"];
     private static readonly string[] SupportedVideoExtensions = [".mp4", ".mov", ".avi", ".mkv", ".3gp", ".webm"];
-    private static readonly IReadOnlyList<AndroidKnownFaultCase> BuiltInFaultCases = BuildBuiltInFaultCases();
 
     private int ApplyHeatHint(string normalized)
     {

@@ -6,41 +6,21 @@ namespace SelriZa.UI.Views;
 
 public partial class AndroidFaultAnalysisWindow : Window
 {
-    private sealed record AndroidDiagnosticContext(
-        string NormalizedEvidence,
-        List<AndroidIssueArea> Issues,
-        List<string> EliminatedParts,
-        bool HasReplacementEvidence,
-        string Heat,
-        AndroidModelProfile ModelProfile,
-        bool IsRunningDevice);
-
-    private sealed record AndroidFaultFeedbackSnapshot(
-        string DeviceModel,
-        string Chipset,
-        string Symptom,
-        string MeasurementType,
-        string CurrentBehavior,
-        string PcMode,
-        string HeatArea,
-        string ModelProfile,
-        IReadOnlyList<string> PossibleAreas,
-        IReadOnlyList<string> CheckOrder,
-        IReadOnlyList<string> SoftwareHardwareSeparation,
-        IReadOnlyList<string> Warnings,
-        IReadOnlyList<string> BoardviewKeywords,
-        string ServiceNote,
-        string MediaEvidence,
-        string MediaPath);
-
     private sealed record AndroidModelProfile(
-        bool IsKnown,
-        string DisplayName,
-        string PlatformNote,
-        string GeneralCheck,
-        string RiskNote,
-        Dictionary<AndroidIssueArea, string> IssueNotes)
+        bool IsRecognized,
+        string Family,
+        string SocFamily,
+        string Architecture,
+        string Confidence,
+        Dictionary<AndroidIssueArea, string> PreferredChecks)
     {
+        public bool IsKnown => IsRecognized;
+        public string DisplayName => Family;
+        public string PlatformNote => SocFamily;
+        public string GeneralCheck => Architecture;
+        public string RiskNote => Confidence;
+        public Dictionary<AndroidIssueArea, string> IssueNotes => PreferredChecks;
+
         /// <summary>
         /// The unknown check runs first, so Unknown's empty DisplayName never reaches the substring
         /// tests. A known profile with a null DisplayName would throw here.
@@ -79,7 +59,7 @@ public partial class AndroidFaultAnalysisWindow : Window
             new Dictionary<AndroidIssueArea, string>());
     }
 
-    private sealed record AndroidKnownFaultCase(
+    private sealed partial record AndroidKnownFaultCase(
         string Title,
         AndroidIssueArea? Issue,
         string[] BrandKeywords,

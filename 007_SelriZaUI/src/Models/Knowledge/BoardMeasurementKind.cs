@@ -2,6 +2,7 @@ namespace SelriZa.UI.Models.Knowledge;
 
 public enum BoardMeasurementKind
 {
-    Resistance,
-    Voltage
+    Diode,
+    Voltage,
+    Resistance
 }

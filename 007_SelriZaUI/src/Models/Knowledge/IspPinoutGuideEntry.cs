@@ -6,4 +6,5 @@ public class IspPinoutGuideEntry
     public string Model { get; set; } = string.Empty;
     public string SourceName { get; set; } = string.Empty;
     public string Title { get; set; } = string.Empty;
+    public string Brand { get; set; } = string.Empty;
 }

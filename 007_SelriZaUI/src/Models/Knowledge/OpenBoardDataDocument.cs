@@ -5,6 +5,6 @@ public class OpenBoardDataDocument
     public string BoardPath { get; set; } = string.Empty;
     public string Name { get; set; } = string.Empty;
     public string RawText { get; set; } = string.Empty;
-    public List<string> Readings { get; set; } = new();
-    public bool SkippedLines { get; set; }
+    public List<OpenBoardDataReading> Readings { get; set; } = new();
+    public int SkippedLines { get; set; }
 }

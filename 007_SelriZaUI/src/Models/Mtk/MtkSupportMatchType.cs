@@ -2,5 +2,10 @@ namespace SelriZa.UI.Models.Mtk;
 
 public enum MtkSupportMatchType
 {
-    None
+    None,
+    Chipset,
+    VidPid,
+    Codename,
+    Model,
+    Product
 }

@@ -12,4 +12,15 @@ public class SamsungExternalEngineProfile
     public string DisplayName { get; set; } = string.Empty;
     public SamsungExternalEngineProfileType ProfileType { get; set; }
     public string SmokeTestArgument { get; set; } = string.Empty;
+    public string EngineExecutablePath { get; set; } = string.Empty;
+    public string VersionArgument { get; set; } = string.Empty;
+    public string CscArgumentName { get; set; } = string.Empty;
+    public string UserDataArgumentName { get; set; } = string.Empty;
+    public string RequiresSingleCommandLine { get; set; } = string.Empty;
+    public string SupportsStdoutProgress { get; set; } = string.Empty;
+    public string SupportsStderrProgress { get; set; } = string.Empty;
+    public string SupportsHomeCsc { get; set; } = string.Empty;
+    public string SupportsUserDataPreview { get; set; } = string.Empty;
+    public string SupportsPitPreview { get; set; } = string.Empty;
+    public string Notes { get; set; } = string.Empty;
 }

@@ -5,5 +5,8 @@ public enum SamsungExternalEngineProfileType
     Unknown,
     OdinCli,
     OdinGuiManual,
-    Heimdall
+    Heimdall,
+    GenericExternal,
+    CustomTemplate,
+    OdinCompatiblePreview
 }

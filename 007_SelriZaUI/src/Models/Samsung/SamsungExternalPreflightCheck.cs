@@ -7,4 +7,5 @@ public class SamsungExternalPreflightCheck
     public bool Passed { get; set; }
     public bool Blocking { get; set; }
     public string Message { get; set; } = string.Empty;
+    public string Status { get; set; } = string.Empty;
 }

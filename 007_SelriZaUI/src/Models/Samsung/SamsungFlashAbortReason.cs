@@ -6,5 +6,6 @@ public enum SamsungFlashAbortReason
     ProcessTimeout,
     ProcessError,
     BlockedByPlan,
-    EngineNotConfigured
+    EngineNotConfigured,
+    None
 }

@@ -2,4 +2,6 @@ namespace SelriZa.UI.Models.Samsung;
 
 public enum SamsungFlashEngineType
 {
+    DryRun,
+    ExternalEngine
 }

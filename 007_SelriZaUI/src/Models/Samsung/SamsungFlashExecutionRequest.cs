@@ -8,4 +8,8 @@ public class SamsungFlashExecutionRequest
     public SamsungExternalCommandPreview? ExternalCommandPreview { get; set; }
     public SamsungRealFlashMode RealFlashMode { get; set; }
     public SamsungExternalEngineOptions? ExternalEngineOptions { get; set; }
+    public string SelectedDevice { get; set; } = string.Empty;
+    public string EngineType { get; set; } = string.Empty;
+    public string ConfirmationSnapshot { get; set; } = string.Empty;
+    public string CreatedAt { get; set; } = string.Empty;
 }

@@ -20,4 +20,21 @@ public class SamsungFlashExecutionResult
     public SamsungRealFlashMode RealFlashMode { get; set; }
     public string StdoutRaw { get; set; } = string.Empty;
     public string StderrRaw { get; set; } = string.Empty;
+    public bool NoDataWritten { get; set; }
+    public bool NoConfirmedPartitionWrite { get; set; }
+    public string DeviceDisconnected { get; set; } = string.Empty;
+    public string DriverSuggestion { get; set; } = string.Empty;
+    public string AutoRetry { get; set; } = string.Empty;
+    public string Model { get; set; } = string.Empty;
+    public string Csc { get; set; } = string.Empty;
+    public string TimeoutSeconds { get; set; } = string.Empty;
+    public string CancelReason { get; set; } = string.Empty;
+    public string TraceId { get; set; } = string.Empty;
+    public string OperationId { get; set; } = string.Empty;
+    public string EnginePath { get; set; } = string.Empty;
+    public string EnginePathMasked { get; set; } = string.Empty;
+    public string FirmwarePath { get; set; } = string.Empty;
+    public string ArtifactState { get; set; } = string.Empty;
+    public string EngineArgumentsMasked { get; set; } = string.Empty;
+    public string LogFilePath { get; set; } = string.Empty;
 }

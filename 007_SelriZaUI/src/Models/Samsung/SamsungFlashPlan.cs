@@ -15,4 +15,14 @@ public class SamsungFlashPlan
     /// </summary>
     public bool IsDryRunSuccessful => BlockingErrors.Count == 0;
     public string DryRunResult { get; set; } = string.Empty;
+    public string VerificationFolder { get; set; } = string.Empty;
+    public string SelectedSlots { get; set; } = string.Empty;
+    public string Folder { get; set; } = string.Empty;
+    public string SelectedCsc { get; set; } = string.Empty;
+    public string SlotSummary { get; set; } = string.Empty;
+    public string SelectedFiles { get; set; } = string.Empty;
+    public string Model { get; set; } = string.Empty;
+    public string Csc { get; set; } = string.Empty;
+    public string CscMode { get; set; } = string.Empty;
+    public string RegionCode { get; set; } = string.Empty;
 }

@@ -163,4 +163,19 @@ public class SamsungLabTestPackage
     public List<HeimdallStagedFile> HeimdallStagedFiles { get; } = [];
 
     public List<string> FinalHeimdallCommandArguments { get; } = [];
+    public string PackageFolder { get; set; } = string.Empty;
+    public List<string> FilePaths { get; set; } = new();
+    public string ExecutiveSummary { get; set; } = string.Empty;
+    public string ZipPath { get; set; } = string.Empty;
+    public string TotalSizeBytes { get; set; } = string.Empty;
+    public string PackageCreated { get; set; } = string.Empty;
+    public string CreatedUtc { get; set; } = string.Empty;
+    public string FirmwarePath { get; set; } = string.Empty;
+    public string DetectedModel { get; set; } = string.Empty;
+    public string DetectedModelCode { get; set; } = string.Empty;
+    public string DetectedSerial { get; set; } = string.Empty;
+    public string SelectedCsc { get; set; } = string.Empty;
+    public string NativeTransferStatus { get; set; } = string.Empty;
+    public string DryRunSummary { get; set; } = string.Empty;
+    public string Files { get; set; } = string.Empty;
 }

@@ -15,4 +15,10 @@ public class SamsungLabTestPackageFile
     public bool IsHomeCsc { get; set; }
     public bool ArchiveReadable { get; set; }
     public string ArchiveMessage { get; set; } = string.Empty;
+    public string SourcePath { get; set; } = string.Empty;
+    public string Selected { get; set; } = string.Empty;
+    public bool NativeTransferStarted { get; set; }
+    public bool NativeTransferFinished { get; set; }
+    public string TestCopyPath { get; set; } = string.Empty;
+    public string NativeTransferStatus { get; set; } = string.Empty;
 }

@@ -3,5 +3,6 @@ namespace SelriZa.UI.Models.Samsung;
 public enum SamsungRealFlashMode
 {
     DryRun,
-    ExecuteFlash
+    ExecuteFlash,
+    SmokeTest
 }

@@ -23,4 +23,5 @@ public class AndroidToIphonePreflightResult
     public int UserAppCount { get; set; }
     public int VideoCount { get; set; }
     public int WhatsAppMediaCount { get; set; }
+    public string IphoneModel { get; set; } = string.Empty;
 }

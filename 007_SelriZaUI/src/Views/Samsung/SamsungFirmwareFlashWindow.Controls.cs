@@ -9,6 +9,12 @@ namespace SelriZa.UI.Views.Samsung
     public partial class SamsungFirmwareFlashWindow
     {
         private bool _contentLoaded;
+
+        /// <summary>No markup is loaded, so there is nothing to connect.</summary>
+        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
+        {
+        }
+
         internal TextBlock txtConnectionState = null!;
         internal TextBlock txtLastScanTime = null!;
         internal ComboBox cmbExternalEngineProfile = null!;

@@ -1,0 +1,15 @@
+using K4os.Compression.LZ4.Streams;
+using SelriZa.UI.Models.Samsung;
+using System.Diagnostics;
+using System.Formats.Tar;
+using System.Security.Cryptography;
+using System.Text.RegularExpressions;
+
+namespace SelriZa.UI.Services.Samsung;
+
+/// <summary>Contract of HeimdallCliEngineAdapter, the program's implementation.</summary>
+public interface IHeimdallCliEngineAdapter
+{
+    Task<HeimdallCliPlanResult> BuildPlanPreviewAsync(SamsungExternalEngineOptions options, SamsungFlashPlan plan, CancellationToken cancellationToken);
+    Task<HeimdallStagingResult> StageMappedImagesAsync(SamsungExternalEngineOptions options, SamsungFlashPlan plan, HeimdallCliPlanResult planResult, CancellationToken cancellationToken, Action<string>? progress = null);
+}
