@@ -187,7 +187,7 @@ namespace SelriZa.UI
             // Once the last item is removed, the panel is hidden and reset rather than left empty.
             if (!_virusResultItems.Any())
             {
-                HideInlineVirusResults(reset: true);
+                HideInlineVirusResults(clearItems: true);
             }
         }
 
@@ -365,7 +365,7 @@ namespace SelriZa.UI
 
         private async void BtnEnableWifiAdbOverUsb_Click(object sender, RoutedEventArgs e)
         {
-            var device = RequireSelectedDevice("Wi-Fi ADB hazirlama", requireAdb: false, allowGenericAdapter: true);
+            var device = RequireSelectedDevice("Wi-Fi ADB hazirlama", requireAdb: false);
             if (device == null)
                 return;
 

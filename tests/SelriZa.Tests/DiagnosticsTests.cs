@@ -63,4 +63,20 @@ public sealed class DiagnosticsTests
         Assert.Throws<InvalidOperationException>(() => store.Save(saved with { Revision = 0 }));
         Directory.Delete(Path.GetDirectoryName(path)!, true);
     }
+
+    [Fact]
+    public void Reference_DecodesMarkings_ColourBands_AndOhmsLaw()
+    {
+        Assert.Equal("4700 Ω", ElectronicsReference.DecodeText(ComponentKind.Resistor, "472"));
+        Assert.Equal("4.7 µH", ElectronicsReference.DecodeText(ComponentKind.Inductor, "4R7"));
+        Assert.Equal("2200 pF ±%5", ElectronicsReference.DecodeText(ComponentKind.Capacitor, "222 J"));
+        Assert.Throws<InvalidDataException>(() => ElectronicsReference.DecodeText(ComponentKind.Resistor, "?"));
+
+        // Yellow, violet, red, gold: 4.7 kΩ ±5 %; a digit colour in the tolerance band is refused.
+        Assert.Equal((4700m, 5m), ElectronicsReference.ColorResistance(4, 7, 2, 10));
+        Assert.Throws<InvalidDataException>(() => ElectronicsReference.ColorResistance(4, 7, 2, 0));
+
+        Assert.Equal((5m, 0.5m, 10m, 2.5m), ElectronicsReference.OhmsLaw(5m, null, 10m));
+        Assert.Throws<InvalidDataException>(() => ElectronicsReference.OhmsLaw(5m, null, null));
+    }
 }

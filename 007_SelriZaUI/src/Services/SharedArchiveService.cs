@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Threading;
@@ -88,6 +89,46 @@ public sealed class SharedArchiveService
         }, licenseToken, cancellationToken);
         return ReadEntry(response, entry.Kind, false)
             ?? throw new KnowledgeApiException("Güncellenen kayıt doğrulanamadı. Yenile ile kontrol edin.");
+    }
+
+    /// <summary>
+    /// Approved archive records of this kind, with the user's own (or, for a manager, every) record
+    /// waiting for approval. When the waiting records can't be read, the approved ones still come
+    /// back with a warning.
+    /// </summary>
+    public async Task<(List<ArchiveLinkEntry> Entries, string? Warning)> LoadAsync(ArchiveLinkKind kind, string licenseToken,
+        CancellationToken cancellationToken = default, bool canManageAll = false)
+    {
+        var search = new KnowledgeSolutionSearchRequest { IssueCategory = Category(kind), Page = 1, PageSize = 200 };
+        var approved = await _apiClient.SearchSolutionsAsync(search, licenseToken, cancellationToken);
+        var entries = approved.Select(record => ReadEntry(record, kind)).OfType<ArchiveLinkEntry>().ToList();
+        try
+        {
+            var waiting = canManageAll
+                ? await _apiClient.GetArchiveLinksForManagementAsync(search, licenseToken, cancellationToken)
+                : await _apiClient.GetMySolutionsAsync(licenseToken, cancellationToken);
+            entries.AddRange(waiting.Select(record => ReadEntry(record, kind)).OfType<ArchiveLinkEntry>()
+                .Where(entry => entries.All(known => known.Id != entry.Id)));
+            return (entries, null);
+        }
+        catch (KnowledgeApiException)
+        {
+            return (entries, "Onay bekleyen kayıtlar alınamadı.");
+        }
+    }
+
+    public Task<ArchiveLinkEntry> CreateArchiveLinkAsync(ArchiveLinkKind kind, ArchiveLinkEntry entry, string licenseToken,
+        CancellationToken cancellationToken = default)
+    {
+        entry.Kind = kind;
+        return SaveAsync(entry, licenseToken, cancellationToken);
+    }
+
+    public Task<ArchiveLinkEntry> UpdateArchiveLinkAsync(ArchiveLinkKind kind, ArchiveLinkEntry entry, string licenseToken,
+        CancellationToken cancellationToken = default)
+    {
+        entry.Kind = kind;
+        return UpdateAsync(entry, licenseToken, cancellationToken);
     }
 
     public Task DeleteAsync(Guid id, string licenseToken, CancellationToken cancellationToken = default)

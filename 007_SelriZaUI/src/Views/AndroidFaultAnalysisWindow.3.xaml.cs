@@ -3,6 +3,7 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using SelriZa.UI.Services;
+using SelriZa.UI.Models.Knowledge;
 
 namespace SelriZa.UI.Views;
 
@@ -50,7 +51,7 @@ public partial class AndroidFaultAnalysisWindow : Window
         }
         else
         {
-            await PrepareMediaEvidenceAsync(provideOcrReplacementHint: true);
+            await PrepareMediaEvidenceAsync(applyFormHints: true);
         }
 
         if (inputRevision != _diagnosticInputRevision)
@@ -535,6 +536,9 @@ public partial class AndroidFaultAnalysisWindow : Window
             : Path.GetFileNameWithoutExtension(_selectedMediaPath));
         return string.Join(Environment.NewLine, parts.Where(x => !string.IsNullOrWhiteSpace(x)));
     }
+
+    private static void AddEvidencePart(List<string> parts, string label, string? value) =>
+        parts.Add(string.IsNullOrWhiteSpace(value) ? string.Empty : $"{label}: {value.Trim()}");
 
     private static AndroidDiagnosticContext BuildAndroidDiagnosticContext(
         string evidenceText,

@@ -252,7 +252,7 @@ namespace SelriZa.UI.Views
             if (!state.Running || _measurementCase is null||!SameModel(_measurementCase.Model,txtModel.Text)) return state;
             if (!string.IsNullOrWhiteSpace(_measurementCase.Symptom)&&NormalizeEvidence(_measurementCase.Symptom)!=NormalizeEvidence(SelectedText(cmbSymptom))) return state;
             var pattern=_measurementCase.Current.Pattern;
-            return pattern is CurrentPattern.NoCurrent or CurrentPattern.Unstable or CurrentPattern.ImpossiblyHigh
+            return pattern is CurrentPattern.NoResponse or CurrentPattern.NormalNoImage or CurrentPattern.HighBeforePower
                 ? new DeviceOperatingState(false,true,"Çalışan cihaz seçimiyle bağlı ölçüm defterindeki açılış/görüntü davranışı çelişiyor. Aynı vaka ve ölçüm anını doğrulayın; eski ölçüm sessizce geçersiz sayılmadı.")
                 : state;
         }

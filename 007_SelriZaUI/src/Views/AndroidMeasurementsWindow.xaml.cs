@@ -116,7 +116,7 @@ public partial class AndroidMeasurementsWindow : Window
         InitialAmps = MeasurementCodec.Number(txtInitial.Text) * _currentScale,
         PeakAmps = MeasurementCodec.Number(txtPeak.Text) * _currentScale,
         StableAmps = MeasurementCodec.Number(txtStable.Text) * _currentScale,
-        Pattern = (listPatterns.SelectedItem as PatternChoice)?.Value ?? CurrentPattern.Flat
+        Pattern = (listPatterns.SelectedItem as PatternChoice)?.Value ?? CurrentPattern.Unknown
     };
 
     /// <summary>
@@ -153,9 +153,7 @@ public partial class AndroidMeasurementsWindow : Window
         bool diode = kind.Value == MeasurementKind.Diode;
         txtReverse.IsEnabled = chkReverseOpen.IsEnabled = diode;
         txtReverse.Clear(); chkReverseOpen.IsChecked = false; chkOpen.IsChecked = false;
-        if (kind.Value == MeasurementKind.VoltageDrop) Select(cmbComponent, ComponentKind.Fuse);
-        else if (kind.Value == MeasurementKind.CurrentLoad) Select(cmbComponent, ComponentKind.PowerNetwork);
-        else if (diode && cmbComponent.SelectedItem is Choice<ComponentKind> c && c.Value != ComponentKind.ShortToGround) Select(cmbComponent, ComponentKind.Diode);
+        if (diode && cmbComponent.SelectedItem is Choice<ComponentKind> c && c.Value != ComponentKind.Rail) Select(cmbComponent, ComponentKind.Diode);
     }
 
     private void Add_Click(object sender, RoutedEventArgs e) => Guard(() =>
@@ -362,12 +360,12 @@ public partial class AndroidMeasurementsWindow : Window
         // higher.
         string points = pattern switch
         {
-            CurrentPattern.SteadyDraw => "0,42 18,42 22,30 110,30",
-            CurrentPattern.SpikeThenDrop => "0,42 18,42 30,25 50,8 68,28 80,42 110,42",
-            CurrentPattern.BootLoop => "0,42 15,42 25,10 32,42 47,42 57,10 64,42 79,42 89,10 96,42 110,42",
-            CurrentPattern.TwoStage => "0,42 20,42 24,28 45,28 50,12 110,12",
-            CurrentPattern.ImmediateShort => "0,10 110,10",
-            CurrentPattern.Unstable => "0,42 15,42 20,28 38,26 50,12 65,20 80,9 90,25 110,25",
+            CurrentPattern.LowStable => "0,42 18,42 22,30 110,30",
+            CurrentPattern.RiseAndDrop => "0,42 18,42 30,25 50,8 68,28 80,42 110,42",
+            CurrentPattern.Repeating => "0,42 15,42 25,10 32,42 47,42 57,10 64,42 79,42 89,10 96,42 110,42",
+            CurrentPattern.LogoStall => "0,42 20,42 24,28 45,28 50,12 110,12",
+            CurrentPattern.HighBeforePower => "0,10 110,10",
+            CurrentPattern.NormalNoImage => "0,42 15,42 20,28 38,26 50,12 65,20 80,9 90,25 110,25",
             _ => "0,42 110,42"
         };
         return new PointCollection(points.Split(' ')

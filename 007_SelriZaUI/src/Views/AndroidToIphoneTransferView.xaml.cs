@@ -461,11 +461,11 @@ public partial class AndroidToIphoneTransferView : UserControl
             var preflight = await _preflightService.RunAsync(
                 rbSetupIphone.IsChecked == true,
                 true,
-                targetAndroid: true,
-                sourceDevice: sourceDevice,
-                targetDevice: targetDevice,
+                isAndroidTarget: true,
+                sourceSerial: sourceDevice,
+                targetSerial: targetDevice,
                 selection: BuildSelectionOptions(),
-                token: _operationCancellation.Token).ConfigureAwait(true);
+                cancellationToken: _operationCancellation.Token).ConfigureAwait(true);
             // The fresh result replaces _lastPreflight, so a later backup uses the devices and
             // counts from this run.
             _lastPreflight = preflight;

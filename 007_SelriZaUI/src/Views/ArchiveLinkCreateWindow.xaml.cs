@@ -59,6 +59,7 @@ public partial class ArchiveLinkCreateWindow : Window
         // "N"), Pending status and the current creation time.
         var entry = new ArchiveLinkEntry
         {
+            Id = _editingEntry?.Id ?? Guid.Empty,
             EntryId = _editingEntry?.EntryId ?? Guid.NewGuid().ToString("N"),
             SubmittedByUserId = _editingEntry?.SubmittedByUserId,
             SubmittedByName = _editingEntry?.SubmittedByName,

@@ -817,6 +817,10 @@ public partial class DiagnosticThermalMonitorWindow : Window
     /// ValueC is in Celsius; Type is -1 when the source gives none.
     /// </summary>
     private sealed record ThermalReading(float ValueC, string Name, int Type, string Source);
+
+    // mType values of Android's thermal service (Temperature.TYPE_*).
+    private enum ReadingType { Cpu = 0, Gpu = 1, Battery = 2, Skin = 3 }
+
     /// <summary>
     /// Also used for the GPU, RAM and storage estimates; ValueC 0 means no estimate.
     /// </summary>

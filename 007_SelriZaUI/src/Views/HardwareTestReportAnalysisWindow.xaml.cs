@@ -456,16 +456,15 @@ public partial class HardwareTestReportAnalysisWindow : Window
             : report.SourceFilePath;
 
         txtHealthScore.Text = report.HealthScore + "/100";
-        // This tile counts both Critical and Error findings. The other tiles read the precomputed
+        // This tile counts the Critical findings. The other tiles read the precomputed
         // counts, where a missing key gives 0.
         txtCriticalCount.Text = report.Findings.Count(x =>
-            x.RiskLevel == HardwareTestRiskLevel.Critical ||
-            x.RiskLevel == HardwareTestRiskLevel.Error).ToString();
+            x.RiskLevel == HardwareTestRiskLevel.Critical).ToString();
         txtOsRestrictedCount.Text = report.RiskCounts
-            .GetValueOrDefault(HardwareTestRiskLevel.SystemRestricted)
+            .GetValueOrDefault(HardwareTestRiskLevel.OsRestricted)
             .ToString();
         txtRetestCount.Text = report.RiskCounts
-            .GetValueOrDefault(HardwareTestRiskLevel.Retest)
+            .GetValueOrDefault(HardwareTestRiskLevel.TestEnvironment)
             .ToString();
         txtPassCount.Text = report.StatusCounts
             .GetValueOrDefault(HardwareTestStatus.Pass)

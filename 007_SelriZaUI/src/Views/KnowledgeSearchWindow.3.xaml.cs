@@ -381,7 +381,7 @@ public partial class KnowledgeSearchWindow : Window
         }
     }
 
-    private async Task SubmitDetailFeedbackAsync(int result)
+    private async Task SubmitDetailFeedbackAsync(KnowledgeFeedbackResult result)
     {
         if (_detailSolution == null)
         {
@@ -398,7 +398,7 @@ public partial class KnowledgeSearchWindow : Window
             // choice match what was stored.
             var updated = await _apiClient.SubmitSolutionFeedbackAsync(
                 _detailSolution.Id,
-                new KnowledgeSolutionFeedbackRequest { Result = result },
+                new KnowledgeSolutionFeedbackRequest { Result = (int)result },
                 _licenseToken,
                 cancellationToken);
             LoadDetailOverlay(updated);

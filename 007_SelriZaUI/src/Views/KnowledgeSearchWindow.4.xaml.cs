@@ -485,7 +485,7 @@ public partial class KnowledgeSearchWindow : Window
                 cancellationToken);
 
             // If the detail lookup returns null, the form opens with the row's own solution data.
-            OpenEditForm(detailed ?? selected.Solution, isDetailLookup: false);
+            OpenEditForm(detailed ?? selected.Solution, fromSearchResults: false);
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {

@@ -54,8 +54,8 @@ public partial class KnowledgeSearchWindow : Window
             this,
             preferredWidth: 1240,
             preferredHeight: 760,
-            minWidth: 760,
-            minHeight: 520,
+            minimumWidth: 760,
+            minimumHeight: 520,
             0.96);
         // Columns are set up with AutoGenerateColumns off before any ItemsSource is assigned, so
         // generated columns never appear.

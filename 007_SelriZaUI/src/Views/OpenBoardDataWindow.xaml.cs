@@ -11,6 +11,7 @@ using System.Windows.Navigation;
 using Microsoft.Win32;
 using SelriZa.UI.Models.Knowledge;
 using SelriZa.UI.Services;
+using SelriZa.UI.Tools;
 
 namespace SelriZa.UI.Views;
 

@@ -40,7 +40,7 @@ public partial class PartCompatibilityWindow : Window
         var rows = CatalogCodec.Search(_package.Entries, _kind, txtSearch.Text, _canManage && chkIncludeInactive.IsChecked == true);
         gridEntries.ItemsSource = rows; gridEntries.SelectedItem = rows.FirstOrDefault(e => e.Id == selected) ?? rows.FirstOrDefault();
         btnGlass.Background = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(_kind==PartKind.Glass ? "#155E75" : "#1E293B"));
-        btnLcd.Background = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(_kind==PartKind.Screen ? "#155E75" : "#1E293B"));
+        btnLcd.Background = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(_kind==PartKind.Lcd ? "#155E75" : "#1E293B"));
         txtCategoryNote.Text = _kind==PartKind.Glass
             ? "Cam uyumu ürün ve kesim türüne bağlıdır. Düz, çerçeveli, privacy ve UV camların koşullarını ayrı kontrol edin."
             : "LCD / ekran listesi LCD, OLED ve AMOLED ürünleri kapsar. Tam model, parça kodu, flat revizyonu ve çerçeve koşullarını kontrol edin.";
@@ -48,10 +48,10 @@ public partial class PartCompatibilityWindow : Window
         // "a1" give 1 model name.
         txtCount.Text = rows.Count==0 ? "Sonuç bulunamadı. Model adını veya parça kodunu kontrol edin." : $"{rows.Count} grup / ürün · {rows.SelectMany(e=>e.Models).Distinct(StringComparer.OrdinalIgnoreCase).Count()} model adı";
         // These counts cover every active entry in the package, not just the filtered rows.
-        txtStatus.Text = $"Katalog r{_package.Revision} · {_package.Entries.Count(e=>e.Active && e.Kind==PartKind.Glass)} cam / {_package.Entries.Count(e=>e.Active && e.Kind==PartKind.Screen)} ekran kaydı"; ShowSelected();
+        txtStatus.Text = $"Katalog r{_package.Revision} · {_package.Entries.Count(e=>e.Active && e.Kind==PartKind.Glass)} cam / {_package.Entries.Count(e=>e.Active && e.Kind==PartKind.Lcd)} ekran kaydı"; ShowSelected();
     }
     private void Glass_Click(object sender, RoutedEventArgs e) { _kind = PartKind.Glass; Filter(); }
-    private void Lcd_Click(object sender, RoutedEventArgs e) { _kind = PartKind.Screen; Filter(); }
+    private void Lcd_Click(object sender, RoutedEventArgs e) { _kind = PartKind.Lcd; Filter(); }
     private void Search_Changed(object sender, TextChangedEventArgs e) => Filter();
     private void Inactive_Changed(object sender, RoutedEventArgs e) => Filter();
     private void Selection_Changed(object sender, SelectionChangedEventArgs e) => ShowSelected();
