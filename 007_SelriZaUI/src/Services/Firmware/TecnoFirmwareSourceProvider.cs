@@ -19,12 +19,24 @@ public class TecnoFirmwareSourceProvider : IFirmwareSourceProvider
         "url:\"(?<url>https?://[^\\\"]+)\",full_title:\"(?<title>(?:\\\\.|[^\\\"])*)\",description:\"(?<description>(?:\\\\.|[^\\\"])*)\"(?:,page_age:\"(?<pageAge>[^\"]+)\")?",
         RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline);
 
-    public string Name => "Tecno Firmware Source";
+    private readonly string _brand;
+    private readonly string[] _hosts;
 
-    public IReadOnlyList<string> SupportedBrands { get; } =
-    [
-        "Tecno"
-    ];
+    public TecnoFirmwareSourceProvider() : this("Tecno", "tecnofirmware.com", "firmware.repairtofix.com")
+    {
+    }
+
+    /// <summary>The same search for another brand, on the firmware hosts given.</summary>
+    protected TecnoFirmwareSourceProvider(string brand, params string[] hosts)
+    {
+        _brand = brand;
+        _hosts = hosts;
+        SupportedBrands = [brand];
+    }
+
+    public string Name => _brand + " Firmware Source";
+
+    public IReadOnlyList<string> SupportedBrands { get; }
 
     public async Task<IReadOnlyList<FirmwareSearchResult>> SearchAsync(
         string brand,
@@ -41,7 +53,7 @@ public class TecnoFirmwareSourceProvider : IFirmwareSourceProvider
         {
             var normalizedQuery = NormalizeQuery(query);
             var braveQuery =
-                "site:tecnofirmware.com OR site:firmware.repairtofix.com Tecno " + normalizedQuery + " firmware";
+                string.Join(" OR ", _hosts.Select(host => "site:" + host)) + " " + _brand + " " + normalizedQuery + " firmware";
             var url = BraveSearchBaseUrl + "?source=web&q=" + Uri.EscapeDataString(braveQuery);
 
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
@@ -70,7 +82,7 @@ public class TecnoFirmwareSourceProvider : IFirmwareSourceProvider
         }
     }
 
-    private static List<FirmwareSearchResult> ParseResults(string html, string query)
+    private List<FirmwareSearchResult> ParseResults(string html, string query)
     {
         var results = new List<FirmwareSearchResult>();
 
@@ -83,7 +95,7 @@ public class TecnoFirmwareSourceProvider : IFirmwareSourceProvider
                 continue;
 
             var hostName = uri.Host.ToLowerInvariant();
-            if (!hostName.Contains("tecnofirmware.com") && !hostName.Contains("firmware.repairtofix.com"))
+            if (!_hosts.Any(host => hostName.Contains(host)))
                 continue;
 
             var title = UnescapeJs(match.Groups["title"].Value);
@@ -99,7 +111,7 @@ public class TecnoFirmwareSourceProvider : IFirmwareSourceProvider
 
             results.Add(new FirmwareSearchResult
             {
-                Brand = "Tecno",
+                Brand = _brand,
                 Model = model,
                 Codename = codename,
                 Region = "Unknown",
