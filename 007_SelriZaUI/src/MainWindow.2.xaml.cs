@@ -414,7 +414,7 @@ namespace SelriZa.UI
                 // The Samsung window is created once and reused, so its state survives closing and
                 // reopening the panel. This works only because CloseEmbeddedModule hands the
                 // content back to the window.
-                _samsungFirmwareFlashWindow ??= new SamsungFirmwareFlashWindow(embeddedMode: true);
+                _samsungFirmwareFlashWindow ??= new SamsungFirmwareFlashWindow(licensedAccessGranted: true);
                 ShowEmbeddedModule(_samsungFirmwareFlashWindow, "Samsung Yazılım Yükleme");
             }
             catch (Exception ex)

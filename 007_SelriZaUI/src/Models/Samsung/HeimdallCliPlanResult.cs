@@ -8,20 +8,20 @@ public class HeimdallCliPlanResult
     public HeimdallPartitionMappingResult Mapping { get; set; } = new();
     public List<string> FlashPlanArguments { get; set; } = new();
     public HeimdallStagingResult? StagingResult { get; set; }
-    public string VersionOk { get; set; } = string.Empty;
+    public bool VersionOk { get; set; }
     public string HeimdallPath { get; set; } = string.Empty;
     public string VersionOutput { get; set; } = string.Empty;
-    public string VersionExitCode { get; set; } = string.Empty;
+    public int VersionExitCode { get; set; }
     public string DetectOutput { get; set; } = string.Empty;
-    public string DetectExitCode { get; set; } = string.Empty;
-    public string PitSizeBytes { get; set; } = string.Empty;
-    public string PrintPitExitCode { get; set; } = string.Empty;
-    public string PrintPitOk { get; set; } = string.Empty;
+    public int DetectExitCode { get; set; }
+    public long PitSizeBytes { get; set; }
+    public int PrintPitExitCode { get; set; }
+    public bool PrintPitOk { get; set; }
     public string PitPath { get; set; } = string.Empty;
-    public string RequiresResumeAfterPitDownload { get; set; } = string.Empty;
-    public string SupportsResumeArgument { get; set; } = string.Empty;
-    public string PitDownloadedFromDevice { get; set; } = string.Empty;
-    public string FlashPlanCreated { get; set; } = string.Empty;
-    public string IsBlocked { get; set; } = string.Empty;
+    public bool RequiresResumeAfterPitDownload { get; set; }
+    public bool SupportsResumeArgument { get; set; }
+    public bool PitDownloadedFromDevice { get; set; }
+    public bool FlashPlanCreated { get; set; }
+    public bool IsBlocked { get; set; }
     public string BlockedReason { get; set; } = string.Empty;
 }

@@ -5,7 +5,7 @@ public class HeimdallStagingResult
     public List<HeimdallStagedFile> Files { get; set; } = new();
     public List<string> FinalHeimdallCommandArguments { get; set; } = new();
     public string StagingPath { get; set; } = string.Empty;
-    public string DecompressOk { get; set; } = string.Empty;
-    public string FinalSafetyGateOk { get; set; } = string.Empty;
-    public string StagingOk { get; set; } = string.Empty;
+    public bool DecompressOk { get; set; }
+    public bool FinalSafetyGateOk { get; set; }
+    public bool StagingOk { get; set; }
 }

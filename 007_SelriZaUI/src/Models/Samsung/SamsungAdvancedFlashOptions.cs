@@ -7,8 +7,8 @@ public class SamsungAdvancedFlashOptions
     public bool RePartition { get; set; }
     public bool NandErase { get; set; }
     public bool AutoReboot { get; set; }
-    public string FResetTime { get; set; } = string.Empty;
-    public string DeviceInfo { get; set; } = string.Empty;
-    public string FlashLock { get; set; } = string.Empty;
-    public string DecompressData { get; set; } = string.Empty;
+    public bool FResetTime { get; set; }
+    public bool DeviceInfo { get; set; }
+    public bool FlashLock { get; set; }
+    public bool DecompressData { get; set; }
 }

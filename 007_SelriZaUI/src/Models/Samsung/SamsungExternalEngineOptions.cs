@@ -15,7 +15,7 @@ public class SamsungExternalEngineOptions
     public int? LastSmokeTestExitCode { get; set; }
     public bool LastSmokeTestTimedOut { get; set; }
     public string ArgumentsTemplate { get; set; } = string.Empty;
-    public string WriteRawLogToFile { get; set; } = string.Empty;
+    public bool WriteRawLogToFile { get; set; }
     public string LastValidationMessage { get; set; } = string.Empty;
     public string ResolvedEngineSource { get; set; } = string.Empty;
     public string EngineVersion { get; set; } = string.Empty;
@@ -42,18 +42,21 @@ public class SamsungExternalEngineOptions
     public string EngineValidateMessage { get; set; } = string.Empty;
     public string EngineValidateStdout { get; set; } = string.Empty;
     public string EngineValidateStderr { get; set; } = string.Empty;
-    public string EngineValidateExitCode { get; set; } = string.Empty;
-    public string FlashDisabledInPreview { get; set; } = string.Empty;
+    public int? EngineValidateExitCode { get; set; }
+    public bool FlashDisabledInPreview { get; set; } = true;
     public string EngineProviderType { get; set; } = string.Empty;
     public string TransportMode { get; set; } = string.Empty;
     public string NativeTransportDecision { get; set; } = string.Empty;
     public string LowLevelWriteProvider { get; set; } = string.Empty;
     public string SelectedWriteProvider { get; set; } = string.Empty;
     public string HybridCliContractStatus { get; set; } = string.Empty;
-    public string HybridCliJsonLinesOk { get; set; } = string.Empty;
+    public bool HybridCliJsonLinesOk { get; set; }
     public string HybridCliLastResultCode { get; set; } = string.Empty;
-    public string HybridCliLastExitCode { get; set; } = string.Empty;
+    public int? HybridCliLastExitCode { get; set; }
     public string HybridCliSmokeTestResult { get; set; } = string.Empty;
     public string EngineManifestJson { get; set; } = string.Empty;
     public string VerifyReport { get; set; } = string.Empty;
+
+    /// <summary>The engine file exists where the path points.</summary>
+    public bool IsConfigured => File.Exists(ExecutablePath);
 }

@@ -16,11 +16,11 @@ public class SamsungExternalEngineProfile
     public string VersionArgument { get; set; } = string.Empty;
     public string CscArgumentName { get; set; } = string.Empty;
     public string UserDataArgumentName { get; set; } = string.Empty;
-    public string RequiresSingleCommandLine { get; set; } = string.Empty;
-    public string SupportsStdoutProgress { get; set; } = string.Empty;
-    public string SupportsStderrProgress { get; set; } = string.Empty;
-    public string SupportsHomeCsc { get; set; } = string.Empty;
-    public string SupportsUserDataPreview { get; set; } = string.Empty;
-    public string SupportsPitPreview { get; set; } = string.Empty;
+    public bool RequiresSingleCommandLine { get; set; }
+    public bool SupportsStdoutProgress { get; set; }
+    public bool SupportsStderrProgress { get; set; }
+    public bool SupportsHomeCsc { get; set; }
+    public bool SupportsUserDataPreview { get; set; }
+    public bool SupportsPitPreview { get; set; }
     public string Notes { get; set; } = string.Empty;
 }

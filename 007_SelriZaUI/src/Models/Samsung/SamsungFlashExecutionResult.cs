@@ -7,11 +7,11 @@ public class SamsungFlashExecutionResult
     public bool Success { get; set; }
     public List<string> Errors { get; set; } = new();
     public string Message { get; set; } = string.Empty;
-    public DateTime FinishedAt { get; set; }
+    public DateTime? FinishedAt { get; set; }
     public List<string> Warnings { get; set; } = new();
     public List<SamsungFlashCommand> ExecutedCommands { get; set; } = new();
-    public int ExitCode { get; set; }
-    public SamsungFlashAbortReason AbortReason { get; set; } = new();
+    public int? ExitCode { get; set; }
+    public SamsungFlashAbortReason AbortReason { get; set; }
     public DateTime? CancelRequestedAt { get; set; }
     public string TimeoutStage { get; set; } = string.Empty;
     public string LastSuccessfulStage { get; set; } = string.Empty;
@@ -22,9 +22,9 @@ public class SamsungFlashExecutionResult
     public string StderrRaw { get; set; } = string.Empty;
     public bool NoDataWritten { get; set; }
     public bool NoConfirmedPartitionWrite { get; set; }
-    public string DeviceDisconnected { get; set; } = string.Empty;
+    public bool DeviceDisconnected { get; set; }
     public string DriverSuggestion { get; set; } = string.Empty;
-    public string AutoRetry { get; set; } = string.Empty;
+    public bool AutoRetry { get; set; }
     public string Model { get; set; } = string.Empty;
     public string Csc { get; set; } = string.Empty;
     public string TimeoutSeconds { get; set; } = string.Empty;

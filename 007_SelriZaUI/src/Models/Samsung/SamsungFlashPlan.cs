@@ -16,11 +16,20 @@ public class SamsungFlashPlan
     public bool IsDryRunSuccessful => BlockingErrors.Count == 0;
     public string DryRunResult { get; set; } = string.Empty;
     public string VerificationFolder { get; set; } = string.Empty;
-    public string SelectedSlots { get; set; } = string.Empty;
+    /// <summary>One entry per firmware file in the package, with its archive analysis when there is one.</summary>
+    public List<SamsungFlashPlanSlot> SelectedSlots => Package.Files.Values.Select(file => new SamsungFlashPlanSlot
+    {
+        Slot = file.Slot,
+        FileName = file.FileName,
+        FullPath = file.FilePath,
+        SizeBytes = file.SizeBytes,
+        Package = new SamsungLabTestPackageFile { Slot = file.Slot, FileName = file.FileName, FilePath = file.FilePath, SizeBytes = file.SizeBytes, IsHomeCsc = file.IsHomeCsc },
+        ReadinessResult = new SamsungFlashPlanSlotReadiness { Analysis = ArchiveAnalyses.FirstOrDefault(analysis => analysis.Slot == file.Slot) }
+    }).ToList();
     public string Folder { get; set; } = string.Empty;
     public string SelectedCsc { get; set; } = string.Empty;
     public string SlotSummary { get; set; } = string.Empty;
-    public string SelectedFiles { get; set; } = string.Empty;
+    public List<SamsungFlashPlanSlot> SelectedFiles => SelectedSlots;
     public string Model { get; set; } = string.Empty;
     public string Csc { get; set; } = string.Empty;
     public string CscMode { get; set; } = string.Empty;

@@ -167,9 +167,9 @@ public class SamsungLabTestPackage
     public List<string> FilePaths { get; set; } = new();
     public string ExecutiveSummary { get; set; } = string.Empty;
     public string ZipPath { get; set; } = string.Empty;
-    public string TotalSizeBytes { get; set; } = string.Empty;
-    public string PackageCreated { get; set; } = string.Empty;
-    public string CreatedUtc { get; set; } = string.Empty;
+    public long TotalSizeBytes { get; set; }
+    public bool PackageCreated { get; set; }
+    public DateTime CreatedUtc { get; set; }
     public string FirmwarePath { get; set; } = string.Empty;
     public string DetectedModel { get; set; } = string.Empty;
     public string DetectedModelCode { get; set; } = string.Empty;
@@ -177,5 +177,4 @@ public class SamsungLabTestPackage
     public string SelectedCsc { get; set; } = string.Empty;
     public string NativeTransferStatus { get; set; } = string.Empty;
     public string DryRunSummary { get; set; } = string.Empty;
-    public string Files { get; set; } = string.Empty;
 }

@@ -16,7 +16,7 @@ public class SamsungLabTestPackageFile
     public bool ArchiveReadable { get; set; }
     public string ArchiveMessage { get; set; } = string.Empty;
     public string SourcePath { get; set; } = string.Empty;
-    public string Selected { get; set; } = string.Empty;
+    public bool Selected { get; set; }
     public bool NativeTransferStarted { get; set; }
     public bool NativeTransferFinished { get; set; }
     public string TestCopyPath { get; set; } = string.Empty;

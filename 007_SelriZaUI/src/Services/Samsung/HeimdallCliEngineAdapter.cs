@@ -24,13 +24,29 @@ public class HeimdallCliEngineAdapter : IHeimdallCliEngineAdapter
         return File.Exists(local) ? local : "heimdall";
     }
 
-    public async Task<HeimdallCliPlanResult> BuildPlanPreviewAsync(SamsungExternalEngineOptions options, SamsungFlashPlan plan, CancellationToken cancellationToken)
+    public async Task<HeimdallCliPlanResult> BuildPlanPreviewAsync(HeimdallCliEngineOptions options, SamsungFlashPlan plan, CancellationToken cancellationToken)
     {
-        var result = new HeimdallCliPlanResult();
-        var detect = await RunAsync("detect", cancellationToken);
-        result.DetectOk = detect.ExitCode == 0;
-        var pit = result.DetectOk ? await RunAsync("print-pit --no-reboot", cancellationToken) : (ExitCode: -1, Output: string.Empty);
-        result.RawOutput = detect.Output + Environment.NewLine + pit.Output;
+        var result = new HeimdallCliPlanResult { HeimdallPath = options.ExecutablePath };
+        var version = await RunAsync(options, "version", cancellationToken);
+        (result.VersionOk, result.VersionExitCode, result.VersionOutput) = (version.ExitCode == 0, version.ExitCode, version.Output.Trim());
+        var detect = await RunAsync(options, "detect", cancellationToken);
+        (result.DetectOk, result.DetectExitCode, result.DetectOutput) = (detect.ExitCode == 0, detect.ExitCode, detect.Output.Trim());
+        // With a phone attached its PIT is downloaded to the PIT path (replacing the last one);
+        // without one, a PIT already at that path is read.
+        if (result.DetectOk && !string.IsNullOrWhiteSpace(options.PitPath))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(options.PitPath)!);
+            result.PitDownloadedFromDevice = (await RunAsync(options, $"download-pit --output \"{options.PitPath}\" --no-reboot", cancellationToken)).ExitCode == 0;
+        }
+
+        var pit = File.Exists(options.PitPath)
+            ? await RunAsync(options, $"print-pit --file \"{options.PitPath}\"", cancellationToken)
+            : (ExitCode: -1, Output: string.Empty);
+        (result.PrintPitOk, result.PrintPitExitCode) = (pit.ExitCode == 0, pit.ExitCode);
+        (result.PitPath, result.PitSizeBytes) = File.Exists(options.PitPath) ? (options.PitPath, new FileInfo(options.PitPath).Length) : (string.Empty, 0L);
+        // print-pit from the phone leaves it waiting, so a flash after it needs --resume.
+        result.RequiresResumeAfterPitDownload = result.SupportsResumeArgument = result.PitDownloadedFromDevice;
+        result.RawOutput = version.Output + Environment.NewLine + detect.Output + Environment.NewLine + pit.Output;
         var mapping = result.Mapping;
         foreach (Match match in PitBlockRegex.Matches(pit.Output))
             mapping.PitEntries.Add(new HeimdallPitEntry { Identifier = int.Parse(match.Groups["id"].Value), PartitionName = match.Groups["name"].Value, FlashFileName = match.Groups["file"].Value.Trim() });
@@ -76,10 +92,15 @@ public class HeimdallCliEngineAdapter : IHeimdallCliEngineAdapter
         foreach (var item in mapping.Items.Where(x => x.IsMapped && !x.IsBlocked))
             result.FlashPlanArguments.AddRange([item.HeimdallArgumentName, item.FlashFileName]);
         result.FlashPlanArguments.Add("--no-reboot");
+        if (result.RequiresResumeAfterPitDownload)
+            result.FlashPlanArguments.Add("--resume");
+        result.FlashPlanCreated = mapping.Success;
+        result.IsBlocked = mapping.IsBlocked;
+        result.BlockedReason = string.Join(" ", mapping.BlockedReasons);
         return result;
     }
 
-    public async Task<HeimdallStagingResult> StageMappedImagesAsync(SamsungExternalEngineOptions options, SamsungFlashPlan plan, HeimdallCliPlanResult planResult, CancellationToken cancellationToken, Action<string>? progress = null)
+    public async Task<HeimdallStagingResult> StageMappedImagesAsync(HeimdallCliEngineOptions options, SamsungFlashPlan plan, HeimdallCliPlanResult planResult, CancellationToken cancellationToken, Action<string>? progress = null)
     {
         var result = new HeimdallStagingResult();
         var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SelriZa", "HeimdallStaging", DateTime.Now.ToString("yyyyMMdd-HHmmss"));
@@ -107,17 +128,21 @@ public class HeimdallCliEngineAdapter : IHeimdallCliEngineAdapter
         }
 
         result.FinalHeimdallCommandArguments.Add("--no-reboot");
+        result.StagingPath = folder;
+        result.DecompressOk = result.Files.Count > 0;
+        result.StagingOk = result.DecompressOk && result.Files.Count == planResult.Mapping.Items.Count(x => x.IsMapped && !x.IsBlocked);
+        result.FinalSafetyGateOk = result.StagingOk && !planResult.IsBlocked;
         progress?.Invoke($"{result.Files.Count} imaj hazirlandi.");
         return result;
     }
 
-    private static async Task<(int ExitCode, string Output)> RunAsync(string arguments, CancellationToken cancellationToken)
+    private static async Task<(int ExitCode, string Output)> RunAsync(HeimdallCliEngineOptions options, string arguments, CancellationToken cancellationToken)
     {
         try
         {
-            using var process = Process.Start(new ProcessStartInfo(ResolveHeimdallPath(), arguments) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true })!;
+            using var process = Process.Start(new ProcessStartInfo(string.IsNullOrWhiteSpace(options.ExecutablePath) ? ResolveHeimdallPath() : options.ExecutablePath, arguments) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true })!;
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-            timeout.CancelAfter(TimeSpan.FromSeconds(30));
+            timeout.CancelAfter(TimeSpan.FromSeconds(options.TimeoutSeconds));
             var output = process.StandardOutput.ReadToEndAsync(timeout.Token);
             var error = process.StandardError.ReadToEndAsync(timeout.Token);
             await process.WaitForExitAsync(timeout.Token);

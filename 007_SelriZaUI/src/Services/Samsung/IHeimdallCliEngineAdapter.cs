@@ -10,6 +10,6 @@ namespace SelriZa.UI.Services.Samsung;
 /// <summary>Contract of HeimdallCliEngineAdapter, the program's implementation.</summary>
 public interface IHeimdallCliEngineAdapter
 {
-    Task<HeimdallCliPlanResult> BuildPlanPreviewAsync(SamsungExternalEngineOptions options, SamsungFlashPlan plan, CancellationToken cancellationToken);
-    Task<HeimdallStagingResult> StageMappedImagesAsync(SamsungExternalEngineOptions options, SamsungFlashPlan plan, HeimdallCliPlanResult planResult, CancellationToken cancellationToken, Action<string>? progress = null);
+    Task<HeimdallCliPlanResult> BuildPlanPreviewAsync(HeimdallCliEngineOptions options, SamsungFlashPlan plan, CancellationToken cancellationToken);
+    Task<HeimdallStagingResult> StageMappedImagesAsync(HeimdallCliEngineOptions options, SamsungFlashPlan plan, HeimdallCliPlanResult planResult, CancellationToken cancellationToken, Action<string>? progress = null);
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -133,7 +134,7 @@ namespace SelriZa.UI.Views.Samsung
 
             // The preview-disabled code brings up recovery advice even when Success is true.
             if (!result.Success ||
-                result.AbortReason != SamsungTransferAbortReason.None ||
+                result.AbortReason is not (null or SamsungFlashAbortReason.None) ||
                 string.Equals(result.Code, "FLASH_DISABLED_IN_PREVIEW", StringComparison.OrdinalIgnoreCase))
             {
                 // A non-empty LastEngineCode takes precedence over the top-level Code, so the

@@ -266,9 +266,9 @@ namespace SelriZa.UI.Views.Samsung
             {
                 CreatedUtc = DateTime.UtcNow,
                 FirmwarePath = plan.Folder,
-                DetectedModel = _selectedSamsungDevice?.Model ?? "",
-                DetectedModelCode = _selectedSamsungDevice?.ModelCode ?? "",
-                DetectedSerial = _selectedSamsungDevice?.Serial ?? "",
+                DetectedModel = _selectedDetectedDevice?.DisplayName ?? "",
+                DetectedModelCode = _selectedDetectedDevice?.ProductId ?? "",
+                DetectedSerial = _selectedDetectedDevice?.PnpDeviceId ?? "",
                 SelectedCsc = plan.SelectedCsc,
                 OperationId = operationId,
                 NativeTransferStatus = "mock-download plan hazır; gerçek yazım yok",
@@ -282,11 +282,11 @@ namespace SelriZa.UI.Views.Samsung
                 cancellationToken.ThrowIfCancellationRequested();
                 // Null when no archive analysis exists for the slot. With several analyses for a
                 // slot, only the first is used.
-                var analysis = _archiveAnalyses.FirstOrDefault(x => x.Slot == file.Slot);
+                var analysis = _lastArchiveAnalyses.FirstOrDefault(x => x.Slot == file.Slot);
 
                 var lpFile = new SamsungLabTestPackageFile
                 {
-                    Slot = file.Slot.ToString(),
+                    Slot = file.Slot,
                     FileName = file.FileName,
                     SourcePath = file.FullPath,
                     SizeBytes = file.SizeBytes,
@@ -303,7 +303,7 @@ namespace SelriZa.UI.Views.Samsung
                         // finally "UNKNOWN", so neither argument is null.
                         var testCopyPath = await CopyFirmwareFileToTestTempAsync(
                             operationId,
-                            plan.Model ?? _selectedSamsungDevice?.Model ?? "UNKNOWN",
+                            plan.Model ?? _selectedDetectedDevice?.DisplayName ?? "UNKNOWN",
                             plan.Csc ?? plan.CscMode ?? plan.RegionCode ?? "UNKNOWN",
                             file.FullPath,
                             cancellationToken);
@@ -325,12 +325,12 @@ namespace SelriZa.UI.Views.Samsung
                     }
                 }
 
-                package.Files.Add(lpFile);
+                package.SelectedFiles.Add(lpFile);
             }
 
             // Runs only when no file was attempted. It replaces both the status and the summary,
             // including whatever the last file wrote.
-            if (!package.Files.Any(x => x.NativeTransferStarted || x.NativeTransferFinished))
+            if (!package.SelectedFiles.Any(x => x.NativeTransferStarted || x.NativeTransferFinished))
             {
                 package.NativeTransferStatus = "Native transfer desteklenmedi; ICondor ownership korunuyor";
                 package.DryRunSummary = "Gerçek flashlama başlatılmadı. Firmware dosyası motor/Condor kapsamına aktarılmadı. Platform motoru hazır değilse motor tamamen hazır kabul edilmez.";

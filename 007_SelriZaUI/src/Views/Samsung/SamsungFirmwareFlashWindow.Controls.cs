@@ -44,5 +44,30 @@ namespace SelriZa.UI.Views.Samsung
         internal TextBox txtUserDataPath = null!;
         internal TextBox txtRootPackagePath = null!;
         internal TextBlock txtRiskLevel = null!;
+        internal ComboBox cmbDetectedSamsungDevices = null!;
+        internal ListView lstFlashCommands = null!;
+        internal ProgressBar progressDryRun = null!;
+        internal ProgressBar progressNativeTransfer = null!;
+        internal RichTextBox txtSamsungLog = null!;
+        internal RichTextBox txtArchiveAnalysis = null!;
+        internal TextBlock txtArchiveAnalysisStatus = null!;
+        internal TextBlock txtDetectedDeviceDetails = null!;
+        internal TextBlock txtDriverMessage = null!;
+        internal TextBlock txtEngineCrossCheck = null!;
+        internal TextBlock txtEngineDeviceReadiness = null!;
+        internal TextBlock txtEngineSelfTest = null!;
+        internal TextBlock txtExternalEngineStatus = null!;
+        internal TextBlock txtHeimdallPlan = null!;
+        internal TextBlock txtLabReadiness = null!;
+        internal TextBlock txtLabTestPackage = null!;
+        internal TextBlock txtNativeTransferStatus = null!;
+        internal TextBlock txtOperationLogPath = null!;
+        internal TextBlock txtPlanSummary = null!;
+        internal TextBlock txtRealFlashGateStatus = null!;
+        internal TextBlock txtRecoveryReadiness = null!;
+        internal TextBlock txtTransferPlan = null!;
+
+        /// <summary>The whole operation log as text (the log box keeps only its last lines); not shown.</summary>
+        internal TextBox txtOperationLog = new();
     }
 }

@@ -59,6 +59,7 @@ public partial class SamsungFirmwareFlashWindow
     private SamsungFlashExecutionResult? _lastExecutionResult;
     private SamsungRecoveryReadinessResult? _lastRecoveryReadiness;
     private HeimdallCliPlanResult? _lastHeimdallPlanResult;
+    private SamsungIdloRawResult? _lastIdloRaw;
     private IReadOnlyList<SamsungFirmwareArchiveAnalysis> _lastArchiveAnalyses = Array.Empty<SamsungFirmwareArchiveAnalysis>();
     private IReadOnlyList<SamsungFlashCommand> _lastCommands = Array.Empty<SamsungFlashCommand>();
     private DateTime? _lastCancelRequestedAt;
@@ -132,6 +133,7 @@ public partial class SamsungFirmwareFlashWindow
             // driver or USB problem.
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(8));
             _detectedDevices = await _downloadModeDetectionService.DetectAsync(cts.Token);
+            _lastIdloRaw = new SamsungIdloRawResult { DetectedPaths = _detectedDevices.Select(device => device.PnpDeviceId).ToList() };
             // Setting ItemsSource to null first makes the ComboBox rebind even when the service
             // returns the same list instance, because assigning an unchanged reference is a no-op
             // for a dependency property.
@@ -333,7 +335,7 @@ public partial class SamsungFirmwareFlashWindow
     {
         // The plan is built before BeginCancellableOperation, so a missing plan returns without
         // starting a new cancellable operation.
-        var plan = await BuildAndRenderPlanAsync(persistSnapshot: false);
+        var plan = await BuildAndRenderPlanAsync(isStartDryRun: false);
         if (plan is null)
         {
             return;
@@ -364,7 +366,7 @@ public partial class SamsungFirmwareFlashWindow
         try
         {
             BeginCancellableOperation();
-            var plan = await BuildAndRenderPlanAsync(persistSnapshot: false);
+            var plan = await BuildAndRenderPlanAsync(isStartDryRun: false);
             if (plan is null)
             {
                 return;
@@ -395,7 +397,7 @@ public partial class SamsungFirmwareFlashWindow
         try
         {
             BeginCancellableOperation();
-            var plan = await BuildAndRenderPlanAsync(persistSnapshot: false);
+            var plan = await BuildAndRenderPlanAsync(isStartDryRun: false);
             if (plan is null)
             {
                 return;
@@ -441,7 +443,7 @@ public partial class SamsungFirmwareFlashWindow
         {
             // The cached plan is used when present. Unlike the other handlers, a null result from
             // building a plan does not return early here; it is passed on.
-            var plan = _lastPlan ?? await BuildAndRenderPlanAsync(persistSnapshot: false);
+            var plan = _lastPlan ?? await BuildAndRenderPlanAsync(isStartDryRun: false);
 
             // The snapshot's OperationId is reused so that the package and the snapshot share one
             // id. Without a snapshot, a fresh GUID in "N" form is used: 32 hex digits, no hyphens.
@@ -478,9 +480,9 @@ public partial class SamsungFirmwareFlashWindow
 
     private async void BtnBuildSafetySnapshot_Click(object sender, RoutedEventArgs e)
     {
-        // persistSnapshot is false, so building the plan does not itself store a snapshot. The
-        // snapshot is kept only in _lastSnapshot below.
-        var plan = await BuildAndRenderPlanAsync(persistSnapshot: false);
+        // Building the plan does not itself store a snapshot. The snapshot is kept only in
+        // _lastSnapshot below.
+        var plan = await BuildAndRenderPlanAsync(isStartDryRun: false);
         if (plan is null)
         {
             return;
