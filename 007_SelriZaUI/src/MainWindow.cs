@@ -700,9 +700,10 @@ namespace SelriZa.UI
             try
             {
                 // This blocks the calling thread (usually the UI thread) until the availability
-                // probe finishes. Any exception from the probe counts as "API unavailable", which
-                // lets the local licence apply.
-                apiAvailable = _apiAuthService.IsApiAvailableAsync()
+                // probe finishes. The probe runs on the thread pool, so its continuations never wait
+                // for the blocked UI thread. Any exception from the probe counts as "API
+                // unavailable", which lets the local licence apply.
+                apiAvailable = Task.Run(() => _apiAuthService.IsApiAvailableAsync())
                     .GetAwaiter()
                     .GetResult();
             }

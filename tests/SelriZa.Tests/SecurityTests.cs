@@ -1,8 +1,11 @@
+using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using SelriZa.Core.Models;
 using SelriZa.Security.Services;
+using SelriZa.UI.Models;
+using SelriZa.UI.Services;
 
 namespace SelriZa.Tests;
 
@@ -91,5 +94,44 @@ public sealed class LicenceTests
         }
 
         Assert.False(licence.IsLicenseValid());
+    }
+}
+
+public sealed class SignInTests
+{
+    [Fact]
+    public async Task PanelRefusesLoginAndSession_AndAnUnreachablePanelIsOffline()
+    {
+        using var panel = Process.Start(new ProcessStartInfo("python3") { ArgumentList = { Path.Combine(AdbStub.RepoRoot, "stubs", "licence-panel"), "0" }, RedirectStandardOutput = true })!;
+        try
+        {
+            var port = (await panel.StandardOutput.ReadLineAsync())!.Split(' ')[1];
+            var auth = new ApiAuthService(new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") });
+
+            var login = await auth.LoginAsync("teknisyen", "yanlis", "HW-1");
+            Assert.False(login.Success);
+            Assert.Equal("Kullanici adi veya sifre hatali.", login.ErrorMessage);
+
+            var stored = new LoginResponse { Success = true, CustomerId = 1, UserId = 2, LicenseId = 3, ProgramName = "SelriZa" };
+            var session = await auth.ValidatePersistedSessionAsync(stored, "teknisyen", "HW-1");
+            Assert.False(session.IsValid);
+            Assert.Equal("VALIDATE_SESSION_TAMPER", session.Code);
+            Assert.True(session.ShouldClearSession);
+            Assert.True(await auth.IsApiAvailableAsync());
+        }
+        finally
+        {
+            panel.Kill();
+        }
+
+        using var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var closedPort = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var offline = new ApiAuthService(new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{closedPort}") });
+        var result = await offline.ValidatePersistedSessionAsync("teknisyen", "sifre", "HW-1");
+        Assert.True(result.IsOffline);
+        Assert.False(result.ShouldClearSession);
+        Assert.False(await offline.IsApiAvailableAsync());
     }
 }
