@@ -15,9 +15,10 @@ public sealed class SamsungEngineWriteLock
 
     public static bool IsPublicBuild => !IsInternalLabBuild;
 
-    public static bool EngineWriteEnabled => true;
+    /// <summary>The engine's write phase is open only in an internal lab build.</summary>
+    public static bool EngineWriteEnabled => IsInternalLabBuild;
 
-    public static bool RealWriteAllowed => IsInternalLabBuild && EngineWriteEnabled;
+    public static bool RealWriteAllowed => EngineWriteEnabled;
 
     /// <summary>The lock as recorded in an operation log.</summary>
     public string BuildKind => IsPublicBuild ? "Public" : "InternalLab";

@@ -344,11 +344,19 @@ public class ExternalSamsungFlashEngineAdapter : ISamsungFlashEngineAdapter
     /// </summary>
     private static IEnumerable<string> BuildRawArgumentList(SamsungExternalCommandPreview preview)
     {
+        // The engine's flash command takes lower-case slot names, HOME_CSC through --csc with
+        // --mode home-csc, and an explicit PIT and re-partition choice.
+        yield return "flash";
         foreach (var argument in preview.Arguments.OrderBy(x => x.Order))
         {
-            yield return preview.Profile.SlotArgumentPrefix + argument.Name;
+            yield return preview.Profile.SlotArgumentPrefix + (argument.Name == "HOME_CSC" ? "csc" : argument.Name.ToLowerInvariant());
             yield return argument.Value;
         }
+
+        yield return "--mode";
+        yield return preview.Arguments.Any(x => x.Name == "HOME_CSC" && Path.GetFileName(x.Value).StartsWith("HOME_CSC", StringComparison.OrdinalIgnoreCase)) ? "home-csc" : "csc";
+        yield return "--no-pit";
+        yield return "--no-repartition";
     }
 
     private static void EvaluateProcessResult(SamsungFlashExecutionResult result)

@@ -59,7 +59,7 @@ namespace SelriZa.UI.Views.Samsung
                         displayLine = $"PIT okundu: {ReadJsonInt(root, "entryCount")} partition.";
                         return true;
                     case "odin-partition-transfer":
-                        displayLine = $"{ReadJsonString(root, "slot")} -> {ReadJsonString(root, "partitionName")}: {ReadJsonString(root, "entryName")}";
+                        displayLine = $"{ReadJsonString(root, "slot")} -> {ReadJsonString(root, "partition")}: {ReadJsonString(root, "entry")}";
                         return true;
                     case "lz4-decompressed":
                         displayLine = $"LZ4 acildi: {ReadJsonString(root, "entryName")} ({FormatBytes(ReadJsonLong(root, "decompressedSize"))})";
@@ -72,7 +72,7 @@ namespace SelriZa.UI.Views.Samsung
                         displayLine = code + ": " + ReadJsonString(root, "message");
                         return true;
                     case "write-session":
-                        displayLine = "Yazma oturumu acildi: " + FirstVisible(ReadJsonString(root, "displayName"), ReadJsonString(root, "comPort"));
+                        displayLine = "Yazma oturumu acildi: " + FirstVisible(ReadJsonString(root, "deviceName"), ReadJsonString(root, "devicePath"));
                         return true;
                     // Plan and per-item events are not shown as text.
                     case "transfer-plan":

@@ -237,21 +237,11 @@ public partial class SamsungFirmwareFlashWindow
             return result;
         }
 
-        var arguments = new List<string> { command, "--json" };
-        if (plan is not null)
-        {
-            foreach (var (slot, file) in plan.Package.Files)
-            {
-                var name = slot == SamsungFirmwareSlot.USERDATA ? "--userdata" : "--" + slot.ToString().ToLowerInvariant();
-                arguments.AddRange([name, file.FilePath]);
-            }
-
-            var homeCsc = plan.Package.Files.TryGetValue(SamsungFirmwareSlot.CSC, out var csc) && Path.GetFileName(csc.FilePath).StartsWith("HOME_CSC", StringComparison.OrdinalIgnoreCase);
-            arguments.AddRange(["--mode", homeCsc ? "home-csc" : "csc", "--no-pit", "--no-repartition"]);
-        }
-
         var startInfo = new ProcessStartInfo(options.ExecutablePath) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
-        arguments.ForEach(startInfo.ArgumentList.Add);
+        startInfo.ArgumentList.Add(command);
+        startInfo.ArgumentList.Add("--json");
+        if (plan is not null)
+            AddPlanWriteArguments(startInfo.ArgumentList, plan);
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         timeout.CancelAfter(TimeSpan.FromSeconds(120));
         try
@@ -285,6 +275,9 @@ public partial class SamsungFirmwareFlashWindow
             {
                 result.Checks.Add(line);
             }
+
+            if (TryFormatNativeEngineUiLine(line, false, out var displayLine))
+                AppendLog(displayLine);
         }
 
         result.TransferPlan.TransferPlanCreated = command == "plan-write" && result.Success;
@@ -293,20 +286,57 @@ public partial class SamsungFirmwareFlashWindow
         return result;
     }
 
+    /// <summary>
+    /// Reads one engine line by its type; plan-write's plan lines carry only a stage name, which
+    /// then stands for the type (device, check, driver, timeout, transfer-plan-item, transfer-plan).
+    /// </summary>
     private static void ReadEngineLine(JsonElement line, SamsungEngineDeviceCheckResult result)
     {
         string Text(string name) => line.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() ?? string.Empty : string.Empty;
-        switch (Text("type"))
+        long Number(string name) => line.TryGetProperty(name, out var value) && value.TryGetInt64(out var number) ? number : 0;
+        bool Flag(string name) => line.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.True;
+        var type = Text("type");
+        switch (type.Length > 0 ? type : Text("stage"))
         {
             case "stage":
                 result.LastSuccessfulStage = Text("stage");
+                result.TransferPlan.StageList.Add(Text("stage"));
                 result.Checks.Add($"{Text("stage")}: {Text("message")}");
                 break;
             case "device":
-                (result.Vid, result.Pid, result.DevicePath) = (Text("vid"), Text("pid"), Text("devicePath"));
+                (result.Vid, result.Pid, result.DevicePath) = (Text("vid"), Text("pid"), FirstVisible(Text("devicePath"), Text("path")));
+                break;
+            case "check":
+                result.Checks.Add($"[{Text("status")}] {Text("name")}: {Text("message")}");
+                break;
+            case "driver":
+                result.DriverReadiness = FirstVisible(Text("status"), Text("message"));
+                break;
+            case "timeout":
+                result.TimeoutProfile = Text("profile");
+                break;
+            case "transfer-plan-item":
+                var item = new SamsungTransferPlanItem
+                {
+                    Slot = Text("slot"),
+                    FilePath = Text("filePath"),
+                    FileSize = Number("fileSize"),
+                    ArchiveEntryCount = (int)Number("archiveEntryCount"),
+                    EstimatedTransferBytes = Number("estimatedTransferBytes"),
+                    StageOrder = (int)Number("stageOrder"),
+                    IsRisky = Flag("isRisky"),
+                    IsWritableInCurrentBuild = Flag("isWritableInCurrentBuild")
+                };
+                result.TransferPlan.Items.Add(item);
+                result.TransferPlan.TotalArchiveEntryCount += item.ArchiveEntryCount;
+                break;
+            case "transfer-plan":
+                result.TransferPlan.TotalEstimatedTransferBytes = Number("estimatedTransferBytes");
+                result.TransferPlan.IsWritableInCurrentBuild = Flag("writableInCurrentBuild");
+                result.TransferPlan.EngineWriteEnabled = Flag("engineWriteEnabled");
                 break;
             case "result":
-                result.Success = line.TryGetProperty("success", out var success) && success.ValueKind == JsonValueKind.True;
+                result.Success = Flag("success");
                 result.Code = result.LastEngineCode = Text("code");
                 result.LastEngineMessage = Text("message");
                 break;
@@ -470,13 +500,26 @@ public partial class SamsungFirmwareFlashWindow
     }
 
     /// <summary>
-    /// The real flash: the gate decides (licence, enabled switch, one detected device, plan,
-    /// preview, snapshot, engine checks, model code and the typed confirmation), and only a passed
-    /// gate hands the plan to the external engine.
+    /// The real flash: the fast native plan (no MD5 wait), at least one of BL/AP/CP/CSC, firmware
+    /// model codes that agree (unless expert service mode names the model), then the real-flash
+    /// gate (licence, enabled switch, one detected device, preview, snapshot, engine checks, model
+    /// code and the typed confirmation). Only a passed gate starts the engine's flash command; its
+    /// JSON lines drive the log, the transfer progress and the result.
     /// </summary>
     private async void BtnStartControlledFlash_Click(object sender, RoutedEventArgs e)
     {
-        var plan = await BuildAndRenderPlanAsync(isStartDryRun: false);
+        var plan = BuildAndRenderFastNativePlan();
+        var refusal = !HasAtLeastOneSupportedFlashSlot(plan)
+            ? "BL, AP, CP veya HOME_CSC slotlarindan en az biri secilmeli."
+            : IsServiceRecoveryMode(plan) ? string.Empty : ValidateFirmwareModelConsistency(plan);
+        if (refusal.Length > 0)
+        {
+            txtRealFlashGateStatus.Text = refusal;
+            AppendLog(refusal);
+            return;
+        }
+
+        AppendFirmwareModelValidationLog(plan);
         var options = ReadAndRememberExternalEngineOptions();
         _lastExternalCommandPreview ??= _externalCommandBuilder.BuildPreview(options, plan, _lastCommands, _lastSnapshot);
         _lastRealFlashGate = _realFlashGateService.Validate(
@@ -501,22 +544,63 @@ public partial class SamsungFirmwareFlashWindow
         }
 
         txtRealFlashGateStatus.Text = "Gercek flash kapisi gecildi; engine calisiyor.";
+        AppendLog("Paket butunlugu: " + ReadPublicPackageIntegrityStatus());
         BeginCancellableOperation();
-        var request = new SamsungFlashExecutionRequest
+        var result = new SamsungFlashExecutionResult
         {
-            EngineType = SamsungFlashEngineType.ExternalEngine,
+            StartedAt = DateTime.Now,
             RealFlashMode = SamsungRealFlashMode.ExecuteFlash,
-            ExternalEngineOptions = options,
-            FlashPlan = plan,
-            Commands = _lastCommands,
-            SelectedDevice = _selectedDetectedDevice,
-            ConfirmationSnapshot = _lastSnapshot,
-            ExternalCommandPreview = _lastExternalCommandPreview,
-            CreatedAt = DateTime.Now
+            Model = ResolveFirmwareModelCode(plan),
+            FirmwarePath = string.Join(";", plan.Package.Files.Values.Select(file => file.FilePath)),
+            EnginePath = options.ExecutablePath,
+            EnginePathMasked = SamsungEngineRedactionHelper.RedactPath(options.ExecutablePath, "engine")
         };
-        _lastExecutionResult = await _externalEngineAdapter.ExecuteAsync(request, _executionCancellation!.Token);
-        AppendLog(_lastExecutionResult.Message);
-        await WriteFlashExecutionLogAsync(_lastExecutionResult, SamsungFlashEngineType.ExternalEngine);
-        await SaveOperationLogAsync(_lastExecutionResult, SamsungFlashEngineType.ExternalEngine);
+        var startInfo = new ProcessStartInfo(options.ExecutablePath) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
+        startInfo.ArgumentList.Add("flash");
+        startInfo.ArgumentList.Add("--json");
+        AddPlanWriteArguments(startInfo.ArgumentList, plan);
+        result.EngineArgumentsMasked = new SamsungSensitiveDataRedactor().Redact(string.Join(" ", startInfo.ArgumentList));
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(_executionCancellation!.Token);
+        timeout.CancelAfter(ResolveNativeFlashTimeout(plan));
+        try
+        {
+            using var process = Process.Start(startInfo)!;
+            async Task ReadAsync(StreamReader reader, bool isStdErr)
+            {
+                while (await reader.ReadLineAsync(timeout.Token) is { } line)
+                {
+                    AppendNativeRawLine(result, line, isStdErr);
+                    if (TryHandleNativeTransferProgress(line, isStdErr))
+                        continue;
+                    if (!isStdErr)
+                        ApplyNativeJsonLine(result, line);
+                    if (TryFormatNativeEngineUiLine(line, isStdErr, out var displayLine))
+                        AppendLog(displayLine);
+                }
+            }
+
+            await Task.WhenAll(ReadAsync(process.StandardOutput, false), ReadAsync(process.StandardError, true), process.WaitForExitAsync(timeout.Token));
+            result.ExitCode = process.ExitCode;
+        }
+        catch (OperationCanceledException)
+        {
+            result.AbortReason = _executionCancellation.IsCancellationRequested ? SamsungFlashAbortReason.UserCancelled : SamsungFlashAbortReason.ProcessTimeout;
+            result.CancelRequestedAt = _lastCancelRequestedAt ?? DateTime.Now;
+            result.TimeoutStage = result.LastSuccessfulStage;
+        }
+        catch (System.ComponentModel.Win32Exception ex)
+        {
+            result.AbortReason = SamsungFlashAbortReason.ProcessError;
+            result.LastEngineMessage = ex.Message;
+        }
+
+        result.FinishedAt = DateTime.Now;
+        ApplyNativeEngineResult(result);
+        _lastExecutionResult = result;
+        txtRealFlashGateStatus.Text = result.Success ? "Flash tamamlandi." : "Flash tamamlanamadi: " + FirstVisible(result.LastEngineCode, result.LastEngineMessage);
+        if (!result.Success)
+            RenderRecoveryReadiness(result.AbortReason == SamsungFlashAbortReason.ProcessTimeout ? "PROCESS_TIMEOUT" : FirstVisible(result.LastEngineCode, "PROCESS_EXITED_UNEXPECTEDLY"));
+        await WriteFlashExecutionLogAsync(result, SamsungFlashEngineType.ExternalEngine);
+        await SaveOperationLogAsync(result, SamsungFlashEngineType.ExternalEngine);
     }
 }
