@@ -1,63 +1,114 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
+using System.Diagnostics;
+using SelriZa.PanicArchive;
 using SelriZa.UI.Models.Knowledge;
 using SelriZa.UI.Services;
 
 namespace SelriZa.Tests;
 
+/// <summary>Starts a python stand-in from stubs/ on a free local port and stops it when disposed.</summary>
+internal sealed class StubServer : IDisposable
+{
+    private readonly Process _process;
+
+    public StubServer(string name, params string[] args)
+    {
+        var start = new ProcessStartInfo("python3") { RedirectStandardOutput = true };
+        start.ArgumentList.Add(Path.Combine(AdbStub.RepoRoot, "stubs", name));
+        start.ArgumentList.Add("0");
+        foreach (var arg in args) start.ArgumentList.Add(arg);
+        _process = Process.Start(start)!;
+        BaseUrl = $"http://127.0.0.1:{_process.StandardOutput.ReadLine()!.Split(' ')[1]}";
+    }
+
+    public string BaseUrl { get; }
+
+    public void Dispose()
+    {
+        _process.Kill();
+        _process.Dispose();
+    }
+}
+
 public sealed class KnowledgeTests
 {
-    /// <summary>Answers each request path with the given status and body, on 127.0.0.1.</summary>
-    private static (HttpListener Listener, string BaseUrl) Serve(Func<string, (int Status, string Body)> answer)
+    private const string Token = "test-licence-token";
+
+    private static KnowledgeApiClient Client(string baseUrl) => new(() => new KnowledgeApiSettings { KnowledgeApiBaseUrl = baseUrl });
+
+    [Fact]
+    public async Task Solutions_SearchCreateEditImagesFeedback_AndAnUntitledOneIsRefused()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var baseUrl = $"http://127.0.0.1:{port}/";
-        var listener = new HttpListener();
-        listener.Prefixes.Add(baseUrl);
-        listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (listener.IsListening)
-            {
-                var context = await listener.GetContextAsync();
-                var (status, body) = answer(context.Request.Url!.AbsolutePath);
-                context.Response.StatusCode = status;
-                var bytes = Encoding.UTF8.GetBytes(body);
-                await context.Response.OutputStream.WriteAsync(bytes);
-                context.Response.Close();
-            }
-        });
-        return (listener, baseUrl);
+        var seed = Path.GetTempFileName();
+        File.WriteAllText(seed, """[{"brand":"Xiaomi","model":"Redmi Note 8","issueCategory":"Şarj","issueTitle":"Şarj almıyor","solutionDescription":"Soket değişti"}]""");
+        using var server = new StubServer("knowledge-server", seed);
+        var client = Client(server.BaseUrl);
+
+        Assert.True((await client.CheckHealthAsync(Token)).Success);
+        var found = Assert.Single(await client.SearchSolutionsAsync(new KnowledgeSolutionSearchRequest { Brand = "xiaomi", Keyword = "soket" }, Token));
+        var rated = await client.SubmitSolutionFeedbackAsync(found.Id, new KnowledgeSolutionFeedbackRequest { Result = (int)KnowledgeFeedbackResult.Solved }, Token);
+        Assert.Equal(1, rated.SolvedFeedbackCount);
+
+        var created = await client.CreateSolutionAsync(new CreateKnowledgeSolutionRequest { Brand = "Samsung", Model = "A52", IssueTitle = "Görüntü yok", SolutionDescription = "Flex" }, Token);
+        Assert.Equal(0, created.ApprovalStatus);
+        var image = Path.Combine(Path.GetTempPath(), "selriza-board.jpg");
+        File.WriteAllBytes(image, [0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3]);
+        var withImage = await client.UploadSolutionImagesAsync(created.Id, [image], Token);
+        Assert.Single(withImage.Images);
+        var edited = await client.UpdateSolutionAsync(created.Id, new UpdateKnowledgeSolutionRequest { Brand = "Samsung", Model = "A52", IssueTitle = "Görüntü yok", SolutionDescription = "LCD flex soketi" }, Token);
+        Assert.Equal("LCD flex soketi", edited.SolutionDescription);
+        Assert.Contains(await client.GetMySolutionsAsync(Token), s => s.Id == created.Id);
+
+        await Assert.ThrowsAsync<KnowledgeApiException>(() => client.CreateSolutionAsync(new CreateKnowledgeSolutionRequest { Brand = "Samsung", Model = "A52" }, Token));
+        var unauthorized = await Assert.ThrowsAsync<KnowledgeApiException>(() => client.GetMySolutionsAsync(""));
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, unauthorized.StatusCode);
     }
 
     [Fact]
-    public async Task ArchiveLoad_KeepsApprovedLinksOfItsKind_AndWarnsWhenWaitingOnesFail()
+    public async Task ArchiveLinks_RoundTrip_ConfigsTravel_AndThePanicOutboxIsDelivered()
     {
-        static string Record(string category, string tool) =>
-            $$"""{"id":"{{Guid.NewGuid()}}","usedTool":"{{tool}}","issueCategory":"{{category}}","model":"Redmi 9","issueDescription":"eng","solutionDescription":"https://files.example/{{category.Length}}.zip"}""";
-        const string ArchiveTool = "SELRIZA ARŞİV BAĞLANTISI";
-        var (listener, baseUrl) = Serve(path => path.EndsWith("/search")
-            ? (200, $"[{Record("ENG ROM Arşivi", ArchiveTool)},{Record("Dump Arşivi", ArchiveTool)},{Record("ENG ROM Arşivi", "")}]")
-            : (500, ""));
-        try
-        {
-            var service = new SharedArchiveService(new KnowledgeApiClient(() => new KnowledgeApiSettings { KnowledgeApiBaseUrl = baseUrl }));
+        using var server = new StubServer("knowledge-server");
+        var client = Client(server.BaseUrl);
+        var archive = new SharedArchiveService(client);
 
-            var (entries, warning) = await service.LoadAsync(ArchiveLinkKind.EngRom, "token");
+        Assert.Equal("Model alanını doldurun.", ArchiveLinkEntryValidator.Validate(new ArchiveLinkEntry { Description = "x", Url = "https://files.example/a" }));
+        var saved = await archive.CreateArchiveLinkAsync(ArchiveLinkKind.EngRom, new ArchiveLinkEntry { Brand = "Xiaomi", Model = "Redmi 9", Description = "eng", Url = "https://files.example/eng.zip" }, Token);
+        Assert.Equal(ArchiveLinkApprovalStatus.Pending, saved.ApprovalStatus);
+        var (entries, warning) = await archive.LoadAsync(ArchiveLinkKind.EngRom, Token);
+        Assert.Null(warning);
+        Assert.Equal(saved.Id, Assert.Single(entries).Id);
+        Assert.Empty((await archive.LoadAsync(ArchiveLinkKind.Dump, Token)).Entries);
+        saved.Url = "https://files.example/eng-v2.zip";
+        Assert.Equal(saved.Url, (await archive.UpdateArchiveLinkAsync(ArchiveLinkKind.EngRom, saved, Token)).Url);
+        await archive.DeleteAsync(saved.Id, Token);
+        Assert.Empty((await archive.LoadAsync(ArchiveLinkKind.EngRom, Token)).Entries);
 
-            var entry = Assert.Single(entries);
-            Assert.Equal("https://files.example/14.zip", entry.Url);
-            Assert.Equal(ArchiveLinkKind.EngRom, entry.Kind);
-            Assert.NotNull(warning);
-            Assert.Equal("Model alanını doldurun.", ArchiveLinkEntryValidator.Validate(new ArchiveLinkEntry { Description = "x", Url = "https://files.example/a" }));
-        }
-        finally
-        {
-            listener.Stop();
-        }
+        var folder = Directory.CreateTempSubdirectory("selriza-knowledge-").FullName;
+        var config = Path.Combine(folder, "ufs.cfg");
+        File.WriteAllText(config, "UFS 3.1 KM8V");
+        var uploaded = await client.UploadConfigAsync("UFS", "Samsung", "A52", null, "3.1", "UFS Tool", null, config, Token);
+        Assert.Single(await client.SearchConfigsAsync("UFS", "samsung", null, null, null, null, Token));
+        await client.DownloadConfigAsync(uploaded.Id, Path.Combine(folder, "back.cfg"), Token);
+        Assert.Equal("UFS 3.1 KM8V", File.ReadAllText(Path.Combine(folder, "back.cfg")));
+
+        var outbox = new PanicArchiveOutbox(Path.Combine(folder, "queue"));
+        await outbox.EnqueueAsync(new PanicArchivePayload { ReportText = "panic report", Category = "Sensor" }, Token);
+        Assert.Equal(1, await outbox.FlushAsync(Token, (item, ct) => client.SubmitPanicArchiveAsync(item, Token, ct)));
+        Assert.Equal(0, await outbox.FlushAsync(Token, (item, ct) => client.SubmitPanicArchiveAsync(item, Token, ct)));
+        Directory.Delete(folder, true);
+    }
+
+    [Fact]
+    public async Task ServerDown_IsReportedAndNothingLeavesTheOutbox()
+    {
+        using var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var client = Client($"http://127.0.0.1:{((System.Net.IPEndPoint)probe.LocalEndpoint).Port}");
+        probe.Stop();
+
+        var down = await Assert.ThrowsAsync<KnowledgeApiException>(() => client.SearchSolutionsAsync(new KnowledgeSolutionSearchRequest(), Token));
+        Assert.Equal("Akıllı Çözüm Merkezi sunucusuna ulaşılamadı.", down.Message);
+        var outbox = new PanicArchiveOutbox(Directory.CreateTempSubdirectory("selriza-outbox-").FullName);
+        await outbox.EnqueueAsync(new PanicArchivePayload { ReportText = "panic report" }, Token);
+        await Assert.ThrowsAsync<HttpRequestException>(() => outbox.FlushAsync(Token, (item, ct) => client.SubmitPanicArchiveAsync(item, Token, ct)));
     }
 }

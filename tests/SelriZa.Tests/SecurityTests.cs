@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -102,11 +101,9 @@ public sealed class SignInTests
     [Fact]
     public async Task PanelRefusesLoginAndSession_AndAnUnreachablePanelIsOffline()
     {
-        using var panel = Process.Start(new ProcessStartInfo("python3") { ArgumentList = { Path.Combine(AdbStub.RepoRoot, "stubs", "licence-panel"), "0" }, RedirectStandardOutput = true })!;
-        try
+        using (var panel = new StubServer("licence-panel"))
         {
-            var port = (await panel.StandardOutput.ReadLineAsync())!.Split(' ')[1];
-            var auth = new ApiAuthService(new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") });
+            var auth = new ApiAuthService(new HttpClient { BaseAddress = new Uri(panel.BaseUrl) });
 
             var login = await auth.LoginAsync("teknisyen", "yanlis", "HW-1");
             Assert.False(login.Success);
@@ -118,10 +115,6 @@ public sealed class SignInTests
             Assert.Equal("VALIDATE_SESSION_TAMPER", session.Code);
             Assert.True(session.ShouldClearSession);
             Assert.True(await auth.IsApiAvailableAsync());
-        }
-        finally
-        {
-            panel.Kill();
         }
 
         using var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);

@@ -3,12 +3,14 @@ using System.Windows.Controls;
 using Microsoft.Win32;
 using SelriZa.Apple.Models;
 using SelriZa.Apple.Services;
+using SelriZa.UI.Services;
 
 namespace SelriZa.UI.Views;
 
 /// <summary>
 /// The panic analysis page of the Apple service center, built in code: pick a panic log (.ips,
-/// .panic, .txt) or a screenshot, read the report, and save it as text or JSON.
+/// .panic, .txt) or a screenshot, read the report, and save it as text or JSON. Each report also
+/// goes to the panel's panic archive queue, which delivers it when a licence session exists.
 /// </summary>
 public class ApplePanicAnalyzerView : UserControl
 {
@@ -32,6 +34,7 @@ public class ApplePanicAnalyzerView : UserControl
         layout.Children.Add(_status);
         layout.Children.Add(_report);
         Content = layout;
+        PanicArchiveDeliveryService.Instance.StatusChanged += message => Dispatcher.InvokeAsync(() => _status.Text += Environment.NewLine + message);
     }
 
     private async Task OpenAsync()
@@ -42,13 +45,15 @@ public class ApplePanicAnalyzerView : UserControl
 
         _status.Text = "Analiz ediliyor...";
         var extension = Path.GetExtension(dialog.FileName).ToLowerInvariant();
-        _result = extension is ".png" or ".jpg" or ".jpeg" or ".bmp"
+        var isImage = extension is ".png" or ".jpg" or ".jpeg" or ".bmp";
+        _result = isImage
             ? await _analyzer.AnalyzeImageAsync(dialog.FileName)
             : await _analyzer.AnalyzeFileAsync(dialog.FileName);
         var analysis = _result.Analysis;
         _status.Text = $"{_result.FileName}: {analysis?.Category} · güven {analysis?.ConfidenceLevel} ({analysis?.ConfidenceScore})";
         _report.Text = _reportService.BuildTextExport(_result);
         _save.IsEnabled = true;
+        await PanicArchiveDeliveryService.Instance.QueueSafelyAsync(_result, isImage ? "image" : "file");
     }
 
     private void Save()
