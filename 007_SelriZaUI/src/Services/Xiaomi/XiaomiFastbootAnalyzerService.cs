@@ -175,7 +175,10 @@ public sealed class XiaomiFastbootAnalyzerService
     /// </summary>
     private static void ApplyMissingImageGate(XiaomiFastbootAnalysisResult result)
     {
-        if (result.DryRunPlan.Any(x => x.Type.Equals("MissingImage", StringComparison.OrdinalIgnoreCase) && x.Risk.Equals("High", StringComparison.OrdinalIgnoreCase)))
+        var missing = result.DryRunPlan.Where(x => x.Type.Equals("MissingImage", StringComparison.OrdinalIgnoreCase)).ToList();
+        result.MissingImageCount = missing.Count;
+        result.MissingCriticalImageCount = missing.Count(x => x.Risk.Equals("High", StringComparison.OrdinalIgnoreCase));
+        if (result.MissingCriticalImageCount > 0)
         {
             Block(result, "ROM dosyalari eksik. Kritik image bulunamadi.");
         }

@@ -16,7 +16,7 @@ public class XiaomiFastbootCommandExecutor
 
     public async Task<XiaomiFastbootCommandResult> ExecuteAsync(XiaomiFastbootPlanItem item, XiaomiFastbootExecutionRequest request, CancellationToken cancellationToken)
     {
-        var arguments = BuildArguments(item);
+        var arguments = BuildArguments(item, request.FirmwareFolder);
         var result = new XiaomiFastbootCommandResult
         {
             Order = item.Order,
@@ -88,14 +88,17 @@ public class XiaomiFastbootCommandExecutor
         return result;
     }
 
-    /// <summary>flash PART IMAGE, erase PART, set_active SLOT, and a bare action such as reboot-fastboot.</summary>
-    private static List<string> BuildArguments(XiaomiFastbootPlanItem item)
+    /// <summary>
+    /// flash PART IMAGE, erase PART, set_active SLOT, and a bare action such as reboot-fastboot. The
+    /// image is found as the analyzer found it, from the script's path within the firmware folder.
+    /// </summary>
+    private static List<string> BuildArguments(XiaomiFastbootPlanItem item, string firmwareFolder)
     {
         var arguments = new List<string> { item.Action };
         if (!string.IsNullOrWhiteSpace(item.Partition) && item.Partition != "-")
             arguments.Add(item.Partition);
         if (item.Action.Equals("flash", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(item.Image) && item.Image != "-")
-            arguments.Add(item.Image);
+            arguments.Add(XiaomiFastbootAnalyzerService.ResolveRomFilePath(firmwareFolder, item.Image) is { Length: > 0 } path ? path : item.Image);
         return arguments;
     }
 
