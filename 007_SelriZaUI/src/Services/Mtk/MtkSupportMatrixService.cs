@@ -17,15 +17,16 @@ public static class MtkSupportMatrixService
         "SelriZa",
         "MtkConfig");
 
+    /// <summary>
+    /// The config file's place in the shared config folder (created if missing, so an import can
+    /// write there); a copy packaged beside the program is put there on first use.
+    /// </summary>
     public static string ResolveConfigPath(string fileName)
     {
-        var path = Path.Combine(ConfigFolder, fileName);
+        var path = Path.Combine(Directory.CreateDirectory(ConfigFolder).FullName, fileName);
         var packaged = Path.Combine(AppContext.BaseDirectory, "Config", "Mtk", fileName);
         if (!File.Exists(path) && File.Exists(packaged))
-        {
-            Directory.CreateDirectory(ConfigFolder);
             File.Copy(packaged, path);
-        }
 
         return path;
     }
