@@ -28,6 +28,11 @@ public sealed class CompatibilityTests
         Assert.Equal(new[] { "Galaxy A52", "Galaxy A52s" }, catalog.Entries.Single(e => e.Kind == PartKind.Glass).Models);
         Assert.Throws<InvalidOperationException>(() => store.Merge(preview.Entries, preview.BaseRevision));
         Assert.Equal(2, CatalogImport.Preview(table, CatalogImport.AutoMap(table), new Dictionary<string, string>(), catalog).Unchanged);
+
+        // The window's lookup: the shipped catalog holds nothing yet, the imported one answers by model.
+        Assert.Empty(CatalogCodec.Search(CatalogCodec.Bundled().Entries, PartKind.Glass, "a52"));
+        Assert.Equal("A52 kırılmaz cam", Assert.Single(CatalogCodec.Search(catalog.Entries, PartKind.Glass, "galaxy a52s")).Title);
+        Assert.Null(CatalogUpdate.UpdateUrl(Path.Combine(AdbStub.RepoRoot, "007_SelriZaUI", "Config", "CompatibilitySettings.json")));
         Directory.Delete(dir, true);
     }
 }
