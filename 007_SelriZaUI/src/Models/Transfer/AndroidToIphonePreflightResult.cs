@@ -4,7 +4,8 @@ public class AndroidToIphonePreflightResult
 {
     public string AndroidModel { get; set; } = string.Empty;
     public string AndroidVersion { get; set; } = string.Empty;
-    public bool CanContinue { get; set; }
+    /// <summary>Every check passed or only warns; one blocked check stops the transfer.</summary>
+    public bool CanContinue => Checks.All(check => check.State != TransferCheckState.Blocked);
     public List<TransferPreflightCheck> Checks { get; set; } = new();
     public int ContactCount { get; set; }
     public int DocumentFileCount { get; set; }
