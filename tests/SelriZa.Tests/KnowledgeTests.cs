@@ -100,10 +100,8 @@ public sealed class KnowledgeTests
     [Fact]
     public async Task ServerDown_IsReportedAndNothingLeavesTheOutbox()
     {
-        using var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        probe.Start();
-        var client = Client($"http://127.0.0.1:{((System.Net.IPEndPoint)probe.LocalEndpoint).Port}");
-        probe.Stop();
+        // Port 1 on this machine has no listener, so every call is refused at once.
+        var client = Client("http://127.0.0.1:1");
 
         var down = await Assert.ThrowsAsync<KnowledgeApiException>(() => client.SearchSolutionsAsync(new KnowledgeSolutionSearchRequest(), Token));
         Assert.Equal("Akıllı Çözüm Merkezi sunucusuna ulaşılamadı.", down.Message);

@@ -117,11 +117,8 @@ public sealed class SignInTests
             Assert.True(await auth.IsApiAvailableAsync());
         }
 
-        using var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        probe.Start();
-        var closedPort = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var offline = new ApiAuthService(new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{closedPort}") });
+        // Port 1 on this machine has no listener, so the panel counts as unreachable.
+        var offline = new ApiAuthService(new HttpClient { BaseAddress = new Uri("http://127.0.0.1:1") });
         var result = await offline.ValidatePersistedSessionAsync("teknisyen", "sifre", "HW-1");
         Assert.True(result.IsOffline);
         Assert.False(result.ShouldClearSession);
