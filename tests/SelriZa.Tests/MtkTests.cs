@@ -28,6 +28,12 @@ public sealed class MtkTests
         Assert.False(byChipset.CanStartRealOperation);
         var unknown = MtkSupportMatrixService.Match(new MtkDeviceInfo { DeviceFound = true, Product = "nowhere" }, matrix);
         Assert.Equal(MtkSupportMatchType.None, unknown.MatchType);
+        // The chipset-only profile has no brand or model, and the supported one is neither certified
+        // nor tied to an engine profile: the matrix validation counts each as an error.
+        var validation = new MtkSupportMatrixValidationService().ValidateProfiles(matrix);
+        Assert.False(validation.IsValid);
+        Assert.Equal(4, validation.ErrorCount);
+        Assert.Contains(validation.Messages, m => m.Code == "BRAND_REQUIRED");
 
         // A loader file whose hash is recorded is chosen; with automatic choice off, none is.
         var folder = Directory.CreateTempSubdirectory("selriza-mtk-").FullName;

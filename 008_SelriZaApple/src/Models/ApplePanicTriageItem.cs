@@ -11,9 +11,9 @@ public class ApplePanicTriageItem
     public string LocalPath { get; set; } = string.Empty;
     public DateTime? LogDate { get; set; }
     public ApplePanicParseResult? ParseResult { get; set; }
-    public string ShortFileName { get; set; } = string.Empty;
+    public string ShortFileName => Path.GetFileName(FileName);
     public string Summary { get; set; } = string.Empty;
-    public string TimestampText { get; set; } = string.Empty;
+    public string TimestampText => LogDate?.ToString("yyyy-MM-dd HH:mm:ss") ?? "-";
 
     public string SummaryPreview => Summary.Length > 80 ? Summary[..77] + "..." : Summary;
 }

@@ -2,8 +2,8 @@ namespace SelriZa.UI.Models.Mtk;
 
 public class MtkValidationResult
 {
-    public int ErrorCount { get; set; }
-    public bool IsValid { get; set; }
+    public int ErrorCount => Messages.Count(x => x.Level == "Error");
+    public bool IsValid => ErrorCount == 0;
     public List<MtkValidationMessage> Messages { get; set; } = new();
-    public int WarningCount { get; set; }
+    public int WarningCount => Messages.Count(x => x.Level == "Warning");
 }
