@@ -18,9 +18,12 @@ public sealed class FirmwareTests
             new { url = "https://tecnofirmware.com/tecno-spark-10-ki5q", title = "Tecno Spark 10 KI5q Firmware Download", description = "Stock ROM Android 13", pageAge = "" },
             new { url = "https://firmware.repairtofix.com/infinix-hot-10-x682b", title = "Infinix Hot 10 X682B Stock Rom", description = "Android 10", pageAge = "" }
         }));
+        File.WriteAllText(Path.Combine(folder, "xiaomi.json"), """
+            [{"codename": "ginkgo", "name": "Redmi Note 8", "roms": [{"type": "fastboot", "channel": "Stable", "region": "Global", "version": "V12.5.2.0.RCOMIXM", "android": "11.0", "size": "2.6 GB", "date": "2021-09-01", "id": 1234}]}]
+            """);
         var settings = Path.Combine(AppContext.BaseDirectory, FirmwareSourceSettings.FileName);
         using var server = new StubServer("firmware-search", folder);
-        File.WriteAllText(settings, $$"""{"SearchBaseUrl": "{{server.BaseUrl}}/search"}""");
+        File.WriteAllText(settings, $$"""{"SearchBaseUrl": "{{server.BaseUrl}}/search", "MiFirmBaseUrl": "{{server.BaseUrl}}", "MiuiRomBaseUrl": "{{server.BaseUrl}}"}""");
         try
         {
             var samsung = Assert.Single(await new SamsungFirmwareSourceProvider().SearchAsync("Samsung", "SM-A525F", CancellationToken.None));
@@ -29,6 +32,8 @@ public sealed class FirmwareTests
             Assert.Equal("KI5Q", tecno.Codename);
             Assert.Equal("Infinix", Assert.Single(await new InfinixFirmwareSourceProvider().SearchAsync("Infinix", "Hot 10", CancellationToken.None)).Brand);
             Assert.Empty(await new OppoFirmwareSourceProvider().SearchAsync("Oppo", "Find X9", CancellationToken.None));
+            var xiaomi = Assert.Single(await new XiaomiFirmwareSourceProvider().SearchAsync("Xiaomi", "Redmi Note 8", CancellationToken.None));
+            Assert.Equal(("ginkgo", "Global", "Fastboot ROM", "https://mifirm.net/download/1234"), (xiaomi.Codename, xiaomi.Region, xiaomi.RomType, xiaomi.MetadataUrl));
         }
         finally
         {

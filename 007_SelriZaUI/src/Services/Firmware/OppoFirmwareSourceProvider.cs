@@ -17,7 +17,7 @@ public class OppoFirmwareSourceProvider : IFirmwareSourceProvider
     private static readonly Regex ResultRegex = new(
         @"url:""(?<url>https?://[^""]+)"",full_title:""(?<title>(?:\\.|[^""])*)"",description:""(?<description>(?:\\.|[^""])*)""(?:,page_age:""(?<pageAge>[^""]+)"")?",
         RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.Singleline);
-    private static string BraveSearchBaseUrl => FirmwareSourceSettings.Resolve("https://search.brave.com/search");
+    private static string BraveSearchBaseUrl => FirmwareSourceSettings.Resolve("SearchBaseUrl", "https://search.brave.com/search");
 
     public string Name => "Oppo Firmware Source";
     public IReadOnlyList<string> SupportedBrands { get; } = ["Oppo"];

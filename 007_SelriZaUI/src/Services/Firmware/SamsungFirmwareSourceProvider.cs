@@ -8,7 +8,7 @@ namespace SelriZa.UI.Services.Firmware;
 
 public class SamsungFirmwareSourceProvider : IFirmwareSourceProvider
 {
-    private static string BraveSearchBaseUrl => FirmwareSourceSettings.Resolve("https://search.brave.com/search");
+    private static string BraveSearchBaseUrl => FirmwareSourceSettings.Resolve("SearchBaseUrl", "https://search.brave.com/search");
 
     private static readonly HttpClient HttpClient = new();
 

@@ -9,8 +9,8 @@ namespace SelriZa.UI.Services.Firmware;
 
 public class XiaomiFirmwareSourceProvider : IFirmwareSourceProvider
 {
-    private const string MiFirmBaseUrl = "https://mifirm.net";
-    private const string MiuiRomBaseUrl = "https://miuirom.org";
+    private static string MiFirmBaseUrl => FirmwareSourceSettings.Resolve("MiFirmBaseUrl", "https://mifirm.net");
+    private static string MiuiRomBaseUrl => FirmwareSourceSettings.Resolve("MiuiRomBaseUrl", "https://miuirom.org");
     private const int MaxArchivePages = 12;
     private const int MaxDeviceCandidates = 8;
 
