@@ -48,6 +48,9 @@ public sealed class DeviceTests
         var device = new DeviceInfo { DeviceName = "Moto E", ConnectionType = DeviceConnectionType.Adb };
         var log = DeviceReportFormatter.BuildDeviceReportLogText(device, info, new StorageIdentityResult(), "report.txt");
         Assert.Contains("Moto E", log);
+        // The storage health line shows the chip's wear report when it gave one.
+        var worn = DeviceReportFormatter.BuildDeviceReportLogText(device, info, new StorageIdentityResult { LifeTimeA = "0x0B", PreEolInfo = "03" }, "report.txt");
+        Assert.Contains("Life A 0x0B / B - · Pre-EOL 03", worn);
     }
 
     [Fact]

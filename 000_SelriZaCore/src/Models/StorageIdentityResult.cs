@@ -41,7 +41,12 @@ public class StorageIdentityResult
     public bool MmcTextEvidenceCaptured { get; set; }
 
     public string FirmwareVersion { get; set; } = string.Empty;
-    public string HealthStatus { get; set; } = string.Empty;
+    /// <summary>The chip's own wear report (life-time estimates A/B and pre-EOL), empty when it gave none.</summary>
+    public string HealthStatus => string.IsNullOrWhiteSpace(LifeTimeA + LifeTimeB + PreEolInfo)
+        ? string.Empty
+        : $"Life A {Or(LifeTimeA)} / B {Or(LifeTimeB)} · Pre-EOL {Or(PreEolInfo)}";
+
+    private static string Or(string value) => string.IsNullOrWhiteSpace(value) ? "-" : value;
     public string Source { get; set; } = string.Empty;
 
     public string ErrorMessage => Error;
