@@ -71,6 +71,17 @@ public sealed class MtkTests
 
         var lab = new MtkLabVerificationService();
         var session = lab.CreateSession("teknisyen", device, support, engine, engineStatus, checks);
+        var eligibility = new MtkOperationEligibilityService().Evaluate(MtkOperationType.UnlockBootloader, device, support, engineStatus, engine, checks, new MtkCertificationResult());
+        session.Steps.AddRange(lab.RunReadOnlyTests(session, device, support, engine, engineStatus, checks, validation, eligibility).Steps);
+        var simulation = lab.RunDryRunSimulation(session, plan, plan, eligibility, eligibility, dryRun);
+        session.Steps.AddRange(simulation.Steps);
+        session.FinalStatus = simulation.Status;
+        // A passed dry run with a named engine profile, but no certification, is recommended for the profile-ready tier.
+        Assert.Equal(MtkLabRecommendation.PromoteToTier4_ProfileReady, new MtkLabRecommendationService().BuildRecommendation(session, out _));
+        var noDevice = lab.CreateSession("teknisyen", new MtkDeviceInfo(), unknown, engine, engineStatus, checks);
+        noDevice.Steps.AddRange(lab.RunReadOnlyTests(noDevice, new MtkDeviceInfo(), unknown, engine, engineStatus, checks, validation, eligibility).Steps);
+        // Without a device the read-only run is blocked, and every operation stays closed.
+        Assert.Equal(MtkLabRecommendation.BlockAllOperations, new MtkLabRecommendationService().BuildRecommendation(noDevice, out _));
         var reports = new MtkLabReportService();
         var report = await reports.SaveAsync(session, CancellationToken.None);
         Assert.True(File.Exists(report));

@@ -9,7 +9,8 @@ namespace SelriZa.UI.Views.Mtk;
 /// <summary>
 /// MTK bootloader unlock/relock, built in code: read the phone in fastboot mode, match it against
 /// the support matrix, confirm the safety checks, review the plan and run it through the engine
-/// adapter (a dry run in this build). Each run is saved as a report.
+/// adapter (a dry run in this build). Each run is saved as a report and recorded as a lab
+/// verification with its recommendation.
 /// </summary>
 public class MtkUnlockRelockWindow : Window
 {
@@ -102,15 +103,36 @@ public class MtkUnlockRelockWindow : Window
         var plan = _planBuilder.Build(Operation, _device, _support, status);
         foreach (var command in plan.Commands)
             Log($"{command.Order}. {command.Step}: {command.Action} [{command.Status}]");
+        // The gate decides a real start; a dry-run plan (the only engine this build has) still runs
+        // as a dry run, which writes nothing.
         if (!_safetyGate.CanStart(Operation, _device, _support, status, _safety, out var reason))
         {
-            Log("Baslatilamadi: " + reason);
-            return;
+            Log("Gercek islem baslatilamaz: " + reason);
+            if (!plan.IsDryRun)
+                return;
         }
 
         var result = await _engine.ExecuteAsync(plan, _device, profile, CancellationToken.None);
         Log(result.Message);
         var path = await _reports.SaveAsync(new MtkReport { Device = _device, SupportMatch = _support, Plan = plan, Result = result }, CancellationToken.None);
         Log("Rapor: " + path);
+        await RecordLabVerificationAsync(profile, status, plan, result);
+    }
+
+    /// <summary>Read-only tests and the dry-run simulation of this run, with a recommendation, saved to the lab history.</summary>
+    private async Task RecordLabVerificationAsync(MtkEngineProfile profile, MtkEngineStatus status, MtkUnlockPlan plan, MtkOperationResult dryRun)
+    {
+        var lab = new MtkLabVerificationService();
+        var session = lab.CreateSession(Environment.UserName, _device, _support, profile, status, _safety!);
+        var eligibility = new MtkOperationEligibilityService().Evaluate(Operation, _device, _support, status, profile, _safety!, new MtkCertificationResult());
+        session.Steps.AddRange(lab.RunReadOnlyTests(session, _device, _support, profile, status, _safety!, new MtkSupportMatrixValidationService().ValidateProfiles(MtkSupportMatrixService.LoadProfiles()), eligibility).Steps);
+        var simulation = lab.RunDryRunSimulation(session, plan, plan, eligibility, eligibility, dryRun);
+        session.Steps.AddRange(simulation.Steps);
+        session.Evidence.AddRange(simulation.Evidence);
+        session.FinalStatus = simulation.Status;
+        session.FinalRecommendation = new MtkLabRecommendationService().BuildRecommendation(session, out var message);
+        session.FinalRecommendationMessage = message;
+        Log($"Lab: {session.FinalRecommendation} · {message}");
+        Log("Lab raporu: " + await new MtkLabReportService().SaveAsync(session, CancellationToken.None));
     }
 }
