@@ -551,6 +551,7 @@ public partial class SamsungFirmwareFlashWindow
             StartedAt = DateTime.Now,
             RealFlashMode = SamsungRealFlashMode.ExecuteFlash,
             Model = ResolveFirmwareModelCode(plan),
+            Csc = plan.Package.GetFile(SamsungFirmwareSlot.CSC)?.FileName ?? string.Empty,
             FirmwarePath = string.Join(";", plan.Package.Files.Values.Select(file => file.FilePath)),
             EnginePath = options.ExecutablePath,
             EnginePathMasked = SamsungEngineRedactionHelper.RedactPath(options.ExecutablePath, "engine")
@@ -585,6 +586,7 @@ public partial class SamsungFirmwareFlashWindow
         catch (OperationCanceledException)
         {
             result.AbortReason = _executionCancellation.IsCancellationRequested ? SamsungFlashAbortReason.UserCancelled : SamsungFlashAbortReason.ProcessTimeout;
+            result.CancelReason = result.AbortReason == SamsungFlashAbortReason.UserCancelled ? "Kullanici iptali" : "Engine zaman asimi";
             result.CancelRequestedAt = _lastCancelRequestedAt ?? DateTime.Now;
             result.TimeoutStage = result.LastSuccessfulStage;
         }
