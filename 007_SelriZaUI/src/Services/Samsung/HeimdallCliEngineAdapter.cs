@@ -8,7 +8,7 @@ using SelriZa.UI.Models.Samsung;
 namespace SelriZa.UI.Services.Samsung;
 
 /// <summary>
-/// Plans a flash with the heimdall command-line tool (Tools\Heimdall beside the program, or PATH):
+/// Plans a flash with the heimdall command-line tool the options name (the window gives Tools\Heimdall beside the program):
 /// detect the phone, read its PIT, map every entry of the selected firmware archives to a PIT
 /// partition by flash file name, and build the flash arguments. Staging takes the mapped images out
 /// of their archives and unpacks LZ4. Nothing is written to the phone here.
@@ -17,12 +17,6 @@ public class HeimdallCliEngineAdapter : IHeimdallCliEngineAdapter
 {
     private static readonly Regex PitBlockRegex = new(@"Identifier:\s*(?<id>\d+).*?Partition Name:\s*(?<name>\S+).*?Flash Filename:\s*(?<file>[^\r\n]*)", RegexOptions.Singleline | RegexOptions.Compiled);
     private static readonly string[] BlockedPartitions = ["USERDATA", "PIT", "EFS", "SEC_EFS"];
-
-    public static string ResolveHeimdallPath()
-    {
-        var local = Path.Combine(AppContext.BaseDirectory, "Tools", "Heimdall", "heimdall.exe");
-        return File.Exists(local) ? local : "heimdall";
-    }
 
     public async Task<HeimdallCliPlanResult> BuildPlanPreviewAsync(HeimdallCliEngineOptions options, SamsungFlashPlan plan, CancellationToken cancellationToken)
     {
@@ -140,7 +134,7 @@ public class HeimdallCliEngineAdapter : IHeimdallCliEngineAdapter
     {
         try
         {
-            using var process = Process.Start(new ProcessStartInfo(string.IsNullOrWhiteSpace(options.ExecutablePath) ? ResolveHeimdallPath() : options.ExecutablePath, arguments) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true })!;
+            using var process = Process.Start(new ProcessStartInfo(options.ExecutablePath, arguments) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true })!;
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             timeout.CancelAfter(TimeSpan.FromSeconds(options.TimeoutSeconds));
             var output = process.StandardOutput.ReadToEndAsync(timeout.Token);

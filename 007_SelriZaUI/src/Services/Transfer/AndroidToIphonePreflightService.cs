@@ -274,7 +274,7 @@ public sealed class AndroidToIphonePreflightService
             .Count(line => line.StartsWith("package:", StringComparison.OrdinalIgnoreCase));
     }
 
-    private static IReadOnlyList<string> BuildSelectedSizePaths(TransferSelectionOptions selection)
+    internal static IReadOnlyList<string> BuildSelectedSizePaths(TransferSelectionOptions selection)
     {
         var paths = new List<string>();
         if (selection.Photos) { paths.Add("/sdcard/DCIM"); paths.Add("/sdcard/Pictures"); }

@@ -51,7 +51,7 @@ public partial class AndroidToIphonePreparationService
         Directory.CreateDirectory(backupFolder);
         var result = new AndroidTransferResult { BackupFolder = backupFolder };
 
-        foreach (var remoteFolder in SelectedFolders(preflight.Selection))
+        foreach (var remoteFolder in AndroidToIphonePreflightService.BuildSelectedSizePaths(preflight.Selection))
         {
             var files = _adb.Run($"-s {serial} shell \"find {remoteFolder} -type f 2>/dev/null\"")
                 .Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries)
@@ -168,15 +168,5 @@ public partial class AndroidToIphonePreparationService
             $"Sonuc: {(contactsVisible && mediaVisible ? "Dogrulandi" : "Eksik kontrol var")}"
         ], cancellationToken);
         return path;
-    }
-
-    private static IEnumerable<string> SelectedFolders(TransferSelectionOptions selection)
-    {
-        if (selection.Photos) { yield return "/sdcard/DCIM"; yield return "/sdcard/Pictures"; }
-        if (selection.Videos) yield return "/sdcard/Movies";
-        if (selection.WhatsAppMedia) { yield return "/sdcard/Android/media/com.whatsapp/WhatsApp/Media"; yield return "/sdcard/WhatsApp/Media"; }
-        if (selection.Downloads) yield return "/sdcard/Download";
-        if (selection.Documents) yield return "/sdcard/Documents";
-        if (selection.Music) yield return "/sdcard/Music";
     }
 }

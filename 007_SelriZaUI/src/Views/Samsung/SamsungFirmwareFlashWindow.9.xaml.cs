@@ -292,9 +292,7 @@ public partial class SamsungFirmwareFlashWindow
     /// </summary>
     private static void ReadEngineLine(JsonElement line, SamsungEngineDeviceCheckResult result)
     {
-        string Text(string name) => line.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() ?? string.Empty : string.Empty;
-        long Number(string name) => line.TryGetProperty(name, out var value) && value.TryGetInt64(out var number) ? number : 0;
-        bool Flag(string name) => line.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.True;
+        string Text(string name) => ReadJsonString(line, name);
         var type = Text("type");
         switch (type.Length > 0 ? type : Text("stage"))
         {
@@ -320,23 +318,23 @@ public partial class SamsungFirmwareFlashWindow
                 {
                     Slot = Text("slot"),
                     FilePath = Text("filePath"),
-                    FileSize = Number("fileSize"),
-                    ArchiveEntryCount = (int)Number("archiveEntryCount"),
-                    EstimatedTransferBytes = Number("estimatedTransferBytes"),
-                    StageOrder = (int)Number("stageOrder"),
-                    IsRisky = Flag("isRisky"),
-                    IsWritableInCurrentBuild = Flag("isWritableInCurrentBuild")
+                    FileSize = ReadJsonLong(line, "fileSize"),
+                    ArchiveEntryCount = ReadJsonInt(line, "archiveEntryCount"),
+                    EstimatedTransferBytes = ReadJsonLong(line, "estimatedTransferBytes"),
+                    StageOrder = ReadJsonInt(line, "stageOrder"),
+                    IsRisky = ReadJsonBool(line, "isRisky"),
+                    IsWritableInCurrentBuild = ReadJsonBool(line, "isWritableInCurrentBuild")
                 };
                 result.TransferPlan.Items.Add(item);
                 result.TransferPlan.TotalArchiveEntryCount += item.ArchiveEntryCount;
                 break;
             case "transfer-plan":
-                result.TransferPlan.TotalEstimatedTransferBytes = Number("estimatedTransferBytes");
-                result.TransferPlan.IsWritableInCurrentBuild = Flag("writableInCurrentBuild");
-                result.TransferPlan.EngineWriteEnabled = Flag("engineWriteEnabled");
+                result.TransferPlan.TotalEstimatedTransferBytes = ReadJsonLong(line, "estimatedTransferBytes");
+                result.TransferPlan.IsWritableInCurrentBuild = ReadJsonBool(line, "writableInCurrentBuild");
+                result.TransferPlan.EngineWriteEnabled = ReadJsonBool(line, "engineWriteEnabled");
                 break;
             case "result":
-                result.Success = Flag("success");
+                result.Success = ReadJsonBool(line, "success");
                 result.Code = result.LastEngineCode = Text("code");
                 result.LastEngineMessage = Text("message");
                 break;
