@@ -46,6 +46,7 @@ public static class MtkSupportMatrixService
     public static MtkSupportMatchResult Match(MtkDeviceInfo device, IReadOnlyList<MtkSupportProfile>? profiles = null)
     {
         static bool Same(string a, string b) => !string.IsNullOrWhiteSpace(a) && a.Equals(b, StringComparison.OrdinalIgnoreCase);
+        var matrix = profiles ?? LoadProfiles();
         foreach (var (type, test) in new (MtkSupportMatchType, Func<MtkSupportProfile, bool>)[]
         {
             (MtkSupportMatchType.Product, p => Same(p.Product, device.Product)),
@@ -55,7 +56,7 @@ public static class MtkSupportMatrixService
             (MtkSupportMatchType.Chipset, p => Same(p.Chipset, device.Chipset)),
         })
         {
-            var profile = (profiles ?? LoadProfiles()).FirstOrDefault(test);
+            var profile = matrix.FirstOrDefault(test);
             if (profile is null)
                 continue;
             var canStart = profile.SupportStatus == MtkSupportStatus.Supported;
