@@ -545,6 +545,18 @@ namespace SelriZa.UI
             moduleWindow.Closed += EmbeddedModuleWindow_Closed;
 
             txtEmbeddedModuleTitle.Text = title;
+            // The module window is never shown, so its own Loaded work runs when its content loads
+            // in the host, once per embedding.
+            if (moduleContent is FrameworkElement contentElement)
+            {
+                RoutedEventHandler? raiseWindowLoaded = null;
+                raiseWindowLoaded = (_, _) =>
+                {
+                    contentElement.Loaded -= raiseWindowLoaded;
+                    moduleWindow.RaiseEvent(new RoutedEventArgs(FrameworkElement.LoadedEvent, moduleWindow));
+                };
+                contentElement.Loaded += raiseWindowLoaded;
+            }
             embeddedModuleHost.Content = moduleContent;
 
             _statusPanelVisibilityBeforeEmbedded = statusPanel.Visibility;

@@ -236,6 +236,7 @@ public partial class MainWindow : Window
                 btnAndroidToIphoneTransfer = CreateButton(BtnAndroidToIphoneTransfer_Click),
                 btnBackupPhotos = CreateButton(BtnBackupPhotos_Click),
                 btnBackupVideos = CreateButton(BtnBackupVideos_Click),
+                CreateButton(BtnBackupWhatsApp_Click),
                 btnBackupContacts = CreateButton(BtnBackupContacts_Click),
                 btnRestoreBackup = CreateButton(BtnRestoreBackup_Click),
                 btnDeviceHardwareTest = CreateButton(BtnDeviceHardwareTest_Click),
@@ -341,6 +342,7 @@ public partial class MainWindow : Window
 
         virusScanActionBanner = new Border
         {
+            Visibility = Visibility.Collapsed,
             Child = Stack(
                 txtVirusScanActionTitle = new TextBlock(),
                 txtVirusScanActionDetail = new TextBlock())
@@ -355,7 +357,7 @@ public partial class MainWindow : Window
                 CreateButton(BtnAndroidFaultAnalysis_Click),
                 Layer(
                     btnDashboardVirusScan = CreateButton(BtnVirusScan_Click),
-                    dashboardVirusScanOverlay = new Border()),
+                    dashboardVirusScanOverlay = new Border { Visibility = Visibility.Collapsed }),
                 CreateButton(BtnApplePanicAnalyzer_Click),
                 CreateButton(BtnAndroidToIphoneTransfer_Click),
                 CreateButton(BtnKnowledgeCenter_Click),
@@ -380,6 +382,7 @@ public partial class MainWindow : Window
 
         virusResultsPanel = new Border
         {
+            Visibility = Visibility.Collapsed,
             Child = Stack(
                 txtVirusResultsSummary = new TextBlock(),
                 CreateButton(BtnCloseVirusResults_Click),
@@ -415,6 +418,7 @@ public partial class MainWindow : Window
 
         embeddedModulePanel = new Border
         {
+            Visibility = Visibility.Collapsed,
             Child = Stack(
                 btnCloseEmbeddedModule = CreateButton(BtnCloseEmbeddedModule_Click),
                 txtEmbeddedModuleTitle = new TextBlock(),
@@ -426,6 +430,7 @@ public partial class MainWindow : Window
 
         settingsOverlay = new Border
         {
+            Visibility = Visibility.Collapsed,
             Child = Stack(
                 CreateButton(BtnCloseSettings_Click),
                 btnThemeBlack = CreateButton(BtnThemeBlack_Click),
@@ -449,6 +454,7 @@ public partial class MainWindow : Window
 
         infoOverlay = new Border
         {
+            Visibility = Visibility.Collapsed,
             Child = Stack(
                 CreateButton(BtnCloseInfo_Click),
                 txtInfoLicenseStatus = new TextBlock(),
@@ -461,6 +467,7 @@ public partial class MainWindow : Window
 
         wifiAdbOverlay = new Border
         {
+            Visibility = Visibility.Collapsed,
             Child = Stack(
                 btnCloseWifiAdb = CreateButton(BtnCloseWifiAdb_Click),
                 txtWifiAdbIpAddress = new TextBox(),

@@ -193,7 +193,7 @@ public partial class MainWindow
                 var appleResult = _restoreService.RestoreFiles(
                     selectedDevice,
                     selectedFolder,
-                    UpdateRestoreProgress,
+                    progress => Dispatcher.Invoke(() => UpdateRestoreProgress(progress)),
                     cancellationToken);
 
                 // Both the token and the result are checked, because a service can end early and
@@ -225,7 +225,7 @@ public partial class MainWindow
 
                 while (true)
                 {
-                    var result = _restoreService!.RestoreFiles(selectedDevice, selectedFolder, UpdateRestoreProgress, cancellationToken);
+                    var result = _restoreService!.RestoreFiles(selectedDevice, selectedFolder, progress => Dispatcher.Invoke(() => UpdateRestoreProgress(progress)), cancellationToken);
 
                     if (cancellationToken.IsCancellationRequested || result.Cancelled)
                     {

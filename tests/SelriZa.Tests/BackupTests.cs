@@ -53,4 +53,18 @@ public sealed class BackupTests
         Assert.True(restore.RestoreFiles(device, folder, null, new CancellationToken(true)).Cancelled);
         Assert.Throws<Exception>(() => restore.RestoreBackup(device, Path.Combine(folder, "missing")));
     }
+
+    [Fact]
+    public void Restore_ToIphone_ReportsTheHandOffToAppleDevices()
+    {
+        var folder = Directory.CreateTempSubdirectory("selriza-restore-apple-").FullName;
+        var log = new List<string>();
+        var device = new DeviceInfo { DeviceName = "iPhone 12", Platform = DevicePlatform.Apple };
+
+        var result = new RestoreService(log.Add).RestoreFiles(device, folder, null, CancellationToken.None);
+
+        Assert.Contains("Apple Devices", result.Message);
+        Assert.DoesNotContain("tamamlandi", result.Message);
+        Assert.Contains(result.Message, log);
+    }
 }

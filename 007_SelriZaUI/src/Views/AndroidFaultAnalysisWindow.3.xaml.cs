@@ -408,10 +408,13 @@ public partial class AndroidFaultAnalysisWindow : Window
 
         var analysisSummary = $"{_lastFeedbackSnapshot.DeviceModel} / {_lastFeedbackSnapshot.Chipset} / {_lastFeedbackSnapshot.Symptom}";
         var possibleAreasText = string.Join(Environment.NewLine, _lastFeedbackSnapshot.PossibleAreas);
-        var dialog = new AndroidFaultFeedbackWindow(analysisSummary, possibleAreasText)
+        var dialog = new AndroidFaultFeedbackWindow(analysisSummary, possibleAreasText);
+        // The window is embedded in the main window and never shown, so it can't own a dialog.
+        var owner = IsVisible ? this : Application.Current?.MainWindow;
+        if (owner?.IsVisible == true)
         {
-            Owner = this
-        };
+            dialog.Owner = owner;
+        }
 
         // ShowDialog returns bool?, so both false and null count as a cancel and nothing is sent.
         if (dialog.ShowDialog() != true)

@@ -436,6 +436,7 @@ public partial class AndroidToIphoneTransferView : UserControl
             txtTransferStatus.Text = message;
             AddTransferLog("Islem", message, TransferCheckState.Ready);
         });
+        bool transferCompleted = false;
 
         try
         {
@@ -519,6 +520,7 @@ public partial class AndroidToIphoneTransferView : UserControl
                     result.FailedApps > 0 ? TransferCheckState.Warning : TransferCheckState.Ready);
             }
             if (result.Success) _lastBackupFolder = result.BackupFolder;
+            transferCompleted = result.Success;
         }
         catch (OperationCanceledException)
         {
@@ -533,6 +535,8 @@ public partial class AndroidToIphoneTransferView : UserControl
         finally
         {
             SetOperationState(false);
+            // Verification follows a completed transfer, whose folder it reports on.
+            btnVerifyTransfer.IsEnabled = transferCompleted;
         }
     }
 

@@ -252,8 +252,9 @@ public partial class HardwareTestReportAnalysisWindow : Window
     private void ReportHistoryFilter_Changed(object sender, RoutedEventArgs e)
     {
         // TextChanged and SelectionChanged (from SelectedIndex="0" in XAML) fire during
-        // InitializeComponent. Searching then would run before the window is ready.
-        if (!IsLoaded)
+        // InitializeComponent. Searching then would run before the window is ready. The window
+        // itself is only embedded, never shown, so the loaded state is the filter control's.
+        if (sender is FrameworkElement { IsLoaded: false })
             return;
 
         RefreshReportHistory();

@@ -21,20 +21,24 @@ public class AppleMediaRestoreService
         _log = log;
     }
 
-    public void RestoreMedia(DeviceInfo device, string sourceFolder)
+    /// <summary>Returns the hand-off message it logged: what the user is asked to do next.</summary>
+    public string RestoreMedia(DeviceInfo device, string sourceFolder)
     {
         var folder = Path.GetFullPath(sourceFolder);
         if (!IsAppleDevicesInstalled())
         {
-            _log("Apple Devices kurulu degil. Microsoft Store sayfasi aciliyor.");
+            const string missing = "Apple Devices kurulu degil. Microsoft Store sayfasi aciliyor.";
+            _log(missing);
             if (!TryOpenStore(out var storeError))
                 _log("Store sayfasi acilamadi: " + storeError + " Baglanti: " + StoreLink);
-            return;
+            return missing;
         }
 
-        _log($"{device.DeviceName}: Apple Devices > Fotograflar bolumunde su klasoru secip esitleyin: {folder}");
+        var handOff = $"{device.DeviceName}: Apple Devices > Fotograflar bolumunde su klasoru secip esitleyin: {folder}";
+        _log(handOff);
         if (!TryStart("explorer.exe", folder, out var error))
             _log("Klasor acilamadi: " + error);
+        return handOff;
     }
 
     /// <summary>True when the Apple Devices package is registered for the current Windows user.</summary>

@@ -69,7 +69,8 @@ namespace SelriZa.Backup.Services
                 _log("Apple cihazda dogrudan otomatik medya yazma yapilmiyor.");
                 _log("Apple Devices ile devam edin.");
                 _log("Kaynak klasor: " + Path.GetFullPath(sourceFolder));
-                _appleMediaRestoreService.RestoreMedia(device, sourceFolder);
+                var handOff = _appleMediaRestoreService.RestoreMedia(device, sourceFolder);
+                progress?.Invoke(new RestoreProgressInfo { Message = handOff });
                 return;
             }
 
