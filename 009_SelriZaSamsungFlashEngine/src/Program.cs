@@ -383,8 +383,9 @@ internal static class Program
     private static int OdinProbe(EngineCommandLineOptions options)
     {
         // An explicit port wins; the device argument is used as the port name only when no port is
-        // given.
-        var port = string.IsNullOrWhiteSpace(options.Port) ? options.Device : options.Port;
+        // given, and its default "auto" names no port.
+        var port = !string.IsNullOrWhiteSpace(options.Port) ? options.Port
+            : string.Equals(options.Device, "auto", StringComparison.OrdinalIgnoreCase) ? string.Empty : options.Device;
         EngineJsonLineWriter.WriteStage("COM_OPEN", "opening COM port for read-only probe");
         EngineJsonLineWriter.WriteObject(new { type = "probe-config", comPort = port, writeDisabled = true, readOnly = true });
         EngineJsonLineWriter.WriteStage("PROBE_START", "starting read-only COM probe; no bytes will be written");

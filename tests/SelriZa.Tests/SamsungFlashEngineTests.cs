@@ -86,4 +86,11 @@ public sealed class SamsungFlashEngineTests : IDisposable
         Assert.Equal(30, exitCode);
         Assert.Contains("DEVICE_NOT_FOUND", output);
     }
+
+    [Fact]
+    public void OdinProbe_WithoutAPort_AsksForOne()
+    {
+        var probe = EngineProcess.Run(Engine, "odin-probe", "--json");
+        Assert.Contains("--port is required.", probe.Output);
+    }
 }

@@ -89,4 +89,40 @@ public sealed class SamsungFlashTests
         Assert.Equal("WRITE_DISABLED", flash.LastEngineCode);
         Assert.Empty(flash.StdoutRaw);
     }
+
+    [Fact]
+    public async Task EngineValidate_ReachesThePreflight_AndABadMd5LeavesTheChecklistOpen()
+    {
+        var folder = Directory.CreateTempSubdirectory("selriza-samsung-").FullName;
+        var ap = MakeTarMd5(folder, "AP_A525FXXU4CVJB_CL1", "boot.img.lz4");
+        var csc = MakeTarMd5(folder, "HOME_CSC_OXM_A525FOXM4CVJB_CL1", "cache.img.lz4");
+        var package = new SamsungFirmwareAnalyzerService().AnalyzeFolder(folder).Package;
+        var plan = new SamsungFlashPlanService().BuildPlan(package, new SamsungAdvancedFlashOptions());
+        var device = new SamsungDetectedDevice { IsLikelyDownloadMode = true };
+        var checklists = new SamsungFlashSafetyChecklistService();
+        async Task<SamsungExternalPreflightResult> Preflight(bool engineValidateOk)
+        {
+            plan.ArchiveAnalyses.Clear();
+            foreach (var file in package.Files.Values)
+                plan.ArchiveAnalyses.Add(await new SamsungFirmwareArchiveAnalyzerService().AnalyzeAsync(file, CancellationToken.None));
+            var snapshot = checklists.BuildSnapshot(device, plan, checklists.BuildChecklist(device, plan, true), "SM-A525F");
+            var options = new SamsungExternalEngineOptions { ExecutablePath = Path.Combine(AppContext.BaseDirectory, "SelriZa.SamsungFlashEngine"), EngineValidateOk = engineValidateOk };
+            return new SamsungExternalPreflightService().Validate(options, plan, [], snapshot);
+        }
+
+        // The window's validate: the engine's own command on the selected files, as plan-write takes them.
+        var validate = EngineProcess.Run("SelriZa.SamsungFlashEngine", "validate", "--json", "--bl", "", "--ap", ap, "--cp", "", "--csc", csc,
+            "--mode", "home-csc", "--no-pit", "--no-repartition", "--no-nand-erase", "--no-reboot");
+        Assert.Contains("\"code\":\"VALIDATION_OK\"", validate.Output);
+        Assert.True((await Preflight(engineValidateOk: validate.ExitCode == 0)).CrossCheckResult!.IsConsistent);
+        Assert.False((await Preflight(engineValidateOk: false)).CrossCheckResult!.IsConsistent);
+
+        var bytes = File.ReadAllBytes(ap);
+        bytes[600] ^= 0xFF;
+        File.WriteAllBytes(ap, bytes);
+        var damaged = await Preflight(engineValidateOk: true);
+        Assert.False(damaged.CrossCheckResult!.IsConsistent);
+        Assert.Contains("Safety checklist eksik.", damaged.BlockedReasons);
+        Directory.Delete(folder, true);
+    }
 }

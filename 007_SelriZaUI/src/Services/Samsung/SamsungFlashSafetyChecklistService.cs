@@ -20,7 +20,7 @@ public class SamsungFlashSafetyChecklistService : ISamsungFlashSafetyChecklistSe
             OfficialStockFirmwareSelected = acknowledged && plan.Package.Files.Values.All(x => !x.IsSuspiciousName),
             ApFilePresent = plan.Package.GetFile(SamsungFirmwareSlot.AP) is not null,
             WritableSlotPresent = plan.Package.Files.Keys.Any(x => x is SamsungFirmwareSlot.BL or SamsungFirmwareSlot.AP or SamsungFirmwareSlot.CP) || csc?.IsHomeCsc == true,
-            Md5ArchiveResultAccepted = plan.ArchiveAnalyses.All(x => x.IsReadable),
+            Md5ArchiveResultAccepted = plan.ArchiveAnalyses.All(x => x.IsReadable && (!x.Md5.WasChecked || x.Md5.IsValid)),
             CscModeAcknowledged = acknowledged && (csc is null || csc.IsHomeCsc),
             ModelCompatibilityConfirmed = acknowledged,
             NandEraseDisabled = !plan.Options.NandErase,

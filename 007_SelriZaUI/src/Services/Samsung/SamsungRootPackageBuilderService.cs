@@ -7,8 +7,9 @@ namespace SelriZa.UI.Services.Samsung;
 
 /// <summary>
 /// Builds a rooted AP package: takes init_boot (else boot) out of the AP tar, unpacks LZ4, has the
-/// root patch engine (SelriZa.SamsungRootPatchEngine beside the program) patch it on the phone, and
-/// packs the patched image into a new tar for Odin. The original AP is not changed.
+/// root patch engine (SelriZa.SamsungRootPatchEngine under Tools\SamsungRootPatchEngine with the
+/// patch tool's APK beside it, else beside the program) patch it on the phone, and packs the
+/// patched image into a new tar for Odin. The original AP is not changed.
 /// </summary>
 public class SamsungRootPackageBuilderService : ISamsungRootPackageBuilderService
 {
@@ -21,7 +22,8 @@ public class SamsungRootPackageBuilderService : ISamsungRootPackageBuilderServic
         var parts = name.Split('_');
         result.BuildCode = parts.Length > 1 ? parts[1] : string.Empty;
         result.ModelCode = result.BuildCode.Length >= 5 ? result.BuildCode[..5] : string.Empty;
-        result.PatchEnginePath = new[] { "SelriZa.SamsungRootPatchEngine.exe", "SelriZa.SamsungRootPatchEngine" }.Select(x => Path.Combine(AppContext.BaseDirectory, x)).FirstOrDefault(File.Exists) ?? string.Empty;
+        result.PatchEnginePath = new[] { Path.Combine(AppContext.BaseDirectory, "Tools", "SamsungRootPatchEngine"), AppContext.BaseDirectory }
+            .SelectMany(folder => new[] { "SelriZa.SamsungRootPatchEngine.exe", "SelriZa.SamsungRootPatchEngine" }.Select(x => Path.Combine(folder, x))).FirstOrDefault(File.Exists) ?? string.Empty;
         if (!File.Exists(apPath))
             return Fail(result, "AP dosyasi bulunamadi.");
         if (result.PatchEnginePath.Length == 0)

@@ -582,6 +582,8 @@ namespace SelriZa.UI.Views.Samsung
             // overridden slots. This check cannot be cancelled.
             ApplyManualSlotOverrides(result);
             await AnalyzeFirmwareContentAsync(result.Package, CancellationToken.None);
+            foreach (var failed in _lastArchiveAnalyses.Where(x => x.Md5.WasChecked && !x.Md5.IsValid))
+                result.BlockingErrors.Add($"{failed.Slot} MD5 dogrulamasi basarisiz.");
             WriteValidationResult(result, "Firmware kontrolu tamamlandi.");
         }
 

@@ -161,6 +161,8 @@ namespace SelriZa.UI.Views.Samsung
             AddButton(actionButtons, "Dry-run başlat", BtnStartDryRun_Click);
             AddButton(actionButtons, "Root paketi oluştur", BtnCreateSamsungRootPackage_Click);
             AddButton(actionButtons, "Kontrollü flash başlat", BtnStartControlledFlash_Click);
+            AddButton(actionButtons, "İptal", BtnCancelExecution_Click);
+            AddButton(actionButtons, "Sıfırla", BtnReset_Click);
             AddButton(actionButtons, "Logu temizle", BtnClearSamsungLog_Click);
             AddButton(actionButtons, "Kapat", BtnClose_Click);
 

@@ -472,6 +472,17 @@ public partial class SamsungFirmwareFlashWindow
     private async void BtnPreviewExternalCommand_Click(object sender, RoutedEventArgs e)
     {
         var plan = await BuildAndRenderPlanAsync(isStartDryRun: false);
+        if (plan is not null)
+        {
+            // The engine's own validate of the selected files feeds the cross-check and the
+            // readiness checks; the options read below carry it over for the same engine path.
+            BeginCancellableOperation();
+            var validate = await RunEngineDeviceCommandAsync("validate", plan, _executionCancellation!.Token);
+            _lastExternalEngineOptions!.EngineValidateOk = validate.Success;
+            _lastExternalEngineOptions.EngineValidateMessage = FirstVisible(validate.LastEngineMessage, validate.Code);
+            (_lastExternalEngineOptions.EngineValidateStdout, _lastExternalEngineOptions.EngineValidateStderr, _lastExternalEngineOptions.EngineValidateExitCode) = (validate.Stdout, validate.Stderr, validate.ExitCode);
+        }
+
         var options = ReadAndRememberExternalEngineOptions();
         _lastExternalCommandPreview = _externalCommandBuilder.BuildPreview(options, plan, _lastCommands, _lastSnapshot);
         RenderExternalCommandPreview(_lastExternalCommandPreview);
