@@ -47,16 +47,31 @@ public sealed class KnowledgeTests
         var found = Assert.Single(await client.SearchSolutionsAsync(new KnowledgeSolutionSearchRequest { Brand = "xiaomi", Keyword = "soket" }, Token));
         var rated = await client.SubmitSolutionFeedbackAsync(found.Id, new KnowledgeSolutionFeedbackRequest { Result = (int)KnowledgeFeedbackResult.Solved }, Token);
         Assert.Equal(1, rated.SolvedFeedbackCount);
+        Assert.Equal(100, rated.SuccessRate);
 
-        var created = await client.CreateSolutionAsync(new CreateKnowledgeSolutionRequest { Brand = "Samsung", Model = "A52", IssueTitle = "Görüntü yok", SolutionDescription = "Flex" }, Token);
+        // The form's choices as its options carry them; the window shows 1 as "Kısmen Çözüldü" and 2 as "Yüksek".
+        var created = await client.CreateSolutionAsync(new CreateKnowledgeSolutionRequest { Brand = "Samsung", Model = "A52", IssueTitle = "Görüntü yok", SolutionDescription = "Flex",
+            ResultStatus = (int)KnowledgeSolutionResultStatus.PartiallySolved, RiskLevel = (int)KnowledgeIssueRiskLevel.High }, Token);
         Assert.Equal(0, created.ApprovalStatus);
+        var readBack = (await client.GetSolutionByIdAsync(created.Id, Token))!;
+        Assert.Equal((1, 2), (readBack.ResultStatus, readBack.RiskLevel));
         var image = Path.Combine(Path.GetTempPath(), "selriza-board.jpg");
         File.WriteAllBytes(image, [0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3]);
+        Assert.False((await client.CheckSolutionImagesAsync("Samsung", "A52", [image], Token)).IsDuplicate);
         var withImage = await client.UploadSolutionImagesAsync(created.Id, [image], Token);
-        Assert.Single(withImage.Images);
+        using (var http = new HttpClient())
+        using (var get = new HttpRequestMessage(HttpMethod.Get, Assert.Single(withImage.Images).ContentUrl))
+        {
+            get.Headers.Authorization = new("Bearer", Token);
+            Assert.Equal(File.ReadAllBytes(image), await (await http.SendAsync(get)).Content.ReadAsByteArrayAsync());
+        }
+        var duplicate = await client.CheckSolutionImagesAsync("Samsung", "A52", [image], Token);
+        Assert.True(duplicate.IsDuplicate);
+        Assert.Contains("selriza-board.jpg", duplicate.Message);
         var edited = await client.UpdateSolutionAsync(created.Id, new UpdateKnowledgeSolutionRequest { Brand = "Samsung", Model = "A52", IssueTitle = "Görüntü yok", SolutionDescription = "LCD flex soketi" }, Token);
         Assert.Equal("LCD flex soketi", edited.SolutionDescription);
         Assert.Contains(await client.GetMySolutionsAsync(Token), s => s.Id == created.Id);
+        Assert.Empty(await client.GetMySolutionsAsync("another-technician"));
 
         await Assert.ThrowsAsync<KnowledgeApiException>(() => client.CreateSolutionAsync(new CreateKnowledgeSolutionRequest { Brand = "Samsung", Model = "A52" }, Token));
         var unauthorized = await Assert.ThrowsAsync<KnowledgeApiException>(() => client.GetMySolutionsAsync(""));
@@ -73,6 +88,7 @@ public sealed class KnowledgeTests
         Assert.Equal("Model alanını doldurun.", ArchiveLinkEntryValidator.Validate(new ArchiveLinkEntry { Description = "x", Url = "https://files.example/a" }));
         var saved = await archive.CreateArchiveLinkAsync(ArchiveLinkKind.EngRom, new ArchiveLinkEntry { Brand = "Xiaomi", Model = "Redmi 9", Description = "eng", Url = "https://files.example/eng.zip" }, Token);
         Assert.Equal(ArchiveLinkApprovalStatus.Pending, saved.ApprovalStatus);
+        Assert.Equal("İncelemede", saved.SharingStatus);
         var (entries, warning) = await archive.LoadAsync(ArchiveLinkKind.EngRom, Token);
         Assert.Null(warning);
         Assert.Equal(saved.Id, Assert.Single(entries).Id);
@@ -86,10 +102,16 @@ public sealed class KnowledgeTests
         var config = Path.Combine(folder, "ufs.cfg");
         File.WriteAllText(config, "UFS 3.1 KM8V");
         var uploaded = await client.UploadConfigAsync("UFS", "Samsung", "A52", null, "3.1", "UFS Tool", null, config, Token);
-        Assert.Single(await client.SearchConfigsAsync("UFS", "samsung", null, null, null, null, Token));
+        var listed = Assert.Single(await client.SearchConfigsAsync("UFS", "samsung", null, null, null, null, Token));
+        Assert.Equal(("UFS", "A52", "UFS Tool"), (listed.StorageType, listed.Model, listed.SourceTool));
+        Assert.Single(await client.SearchConfigsAsync(null, null, null, null, null, "ufs tool", Token));
+        Assert.Empty(await client.SearchConfigsAsync(null, null, null, null, null, "emmc", Token));
         await client.DownloadConfigAsync(uploaded.Id, Path.Combine(folder, "back.cfg"), Token);
         Assert.Equal("UFS 3.1 KM8V", File.ReadAllText(Path.Combine(folder, "back.cfg")));
 
+        await Assert.ThrowsAsync<KnowledgeApiException>(() => client.SubmitPanicAnalysisFeedbackAsync(new CreatePanicAnalysisFeedbackRequest(), Token));
+        await client.SubmitPanicAnalysisFeedbackAsync(new CreatePanicAnalysisFeedbackRequest { Summary = "Sensor panic", FeedbackResult = "Correct" }, Token);
+        Assert.False(await client.SubmitPanicArchiveAsync(new PanicArchivePayload(), Token, CancellationToken.None));
         var outbox = new PanicArchiveOutbox(Path.Combine(folder, "queue"));
         await outbox.EnqueueAsync(new PanicArchivePayload { ReportText = "panic report", Category = "Sensor" }, Token);
         Assert.Equal(1, await outbox.FlushAsync(Token, (item, ct) => client.SubmitPanicArchiveAsync(item, Token, ct)));

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 
@@ -241,7 +242,7 @@ namespace SelriZa.UI.Views
             btnFeedbackSolved = CreateLayoutButton(BtnFeedbackSolved_Click);
             btnFeedbackPartiallySolved = CreateLayoutButton(BtnFeedbackPartiallySolved_Click);
             btnFeedbackNotSolved = CreateLayoutButton(BtnFeedbackNotSolved_Click);
-            listDetailImages = new ItemsControl();
+            listDetailImages = new ItemsControl { ItemTemplate = CreateLayoutImageTemplate(null, BtnOpenSolutionImage_Click) };
 
             detailOverlay = CreateLayoutOverlay(
                 txtDetailHeaderSummary, btnCloseDetail,
@@ -263,8 +264,8 @@ namespace SelriZa.UI.Views
             txtFormSoftwareVersion = new TextBox();
             txtFormOsVersion = new TextBox();
             txtFormIssueCategory = new TextBox();
-            cmbFormResultStatus = new ComboBox();
-            cmbFormRiskLevel = new ComboBox();
+            cmbFormResultStatus = new ComboBox { DisplayMemberPath = "Text", SelectedValuePath = "Value" };
+            cmbFormRiskLevel = new ComboBox { DisplayMemberPath = "Text", SelectedValuePath = "Value" };
             txtFormIssueTitle = new TextBox();
             txtFormIssueDescription = new TextBox();
             txtFormSolutionDescription = new TextBox();
@@ -273,9 +274,9 @@ namespace SelriZa.UI.Views
             txtFormExtraNote = new TextBox();
             btnAddSolutionImage = CreateLayoutButton(BtnAddSolutionImage_Click);
             btnClearSolutionImages = CreateLayoutButton(BtnClearSolutionImages_Click);
-            listFormImages = new ListBox();
+            listFormImages = new ListBox { ItemTemplate = CreateLayoutImageTemplate("DisplayName", BtnAnnotateSolutionImage_Click) };
             txtExistingImagesTitle = new TextBlock();
-            listExistingFormImages = new ListBox();
+            listExistingFormImages = new ListBox { ItemTemplate = CreateLayoutImageTemplate("FileName", BtnDeleteExistingImage_Click) };
             txtFormStatus = new TextBlock();
             btnSaveForm = CreateLayoutButton(BtnSaveForm_Click);
 
@@ -434,6 +435,36 @@ namespace SelriZa.UI.Views
             var button = new Button();
             button.Click += click;
             return button;
+        }
+
+        /// <summary>
+        /// One row per image: its text, or with no text path its thumbnail, then a button. The
+        /// thumbnail and the button carry the item as Tag and DataContext, which is what the image
+        /// handlers read from their sender.
+        /// </summary>
+        private DataTemplate CreateLayoutImageTemplate(string? textPath, RoutedEventHandler click)
+        {
+            var row = new FrameworkElementFactory(typeof(StackPanel));
+            row.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+            var content = new FrameworkElementFactory(textPath is null ? typeof(Image) : typeof(TextBlock));
+            if (textPath is null)
+            {
+                content.SetValue(FrameworkElement.WidthProperty, 120.0);
+                content.SetBinding(FrameworkElement.TagProperty, new Binding());
+                content.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(SolutionThumbnail_Loaded));
+                content.AddHandler(UIElement.MouseLeftButtonUpEvent, new MouseButtonEventHandler(SolutionThumbnail_MouseLeftButtonUp));
+            }
+            else
+            {
+                content.SetBinding(TextBlock.TextProperty, new Binding(textPath));
+            }
+
+            row.AppendChild(content);
+            var button = new FrameworkElementFactory(typeof(Button));
+            button.SetBinding(FrameworkElement.TagProperty, new Binding());
+            button.AddHandler(Button.ClickEvent, click);
+            row.AppendChild(button);
+            return new DataTemplate { VisualTree = row };
         }
 
         private static TextBox CreateLayoutFilterBox(KeyEventHandler keyDown)

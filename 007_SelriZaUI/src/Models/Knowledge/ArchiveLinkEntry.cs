@@ -17,7 +17,16 @@ public class ArchiveLinkEntry
     public string ModerationNote { get; set; } = string.Empty;
     public DateTime? ReviewedAtUtc { get; set; }
     public string ReviewedByAdminName { get; set; } = string.Empty;
-    public string SharingStatus { get; set; } = string.Empty;
+    /// <summary>The approval state as the archive lists and status lines show it.</summary>
+    public string SharingStatus => ApprovalStatus switch
+    {
+        ArchiveLinkApprovalStatus.Pending => "İncelemede",
+        ArchiveLinkApprovalStatus.Approved => "Onaylandı",
+        ArchiveLinkApprovalStatus.Rejected => "Reddedildi",
+        ArchiveLinkApprovalStatus.NeedsCorrection => "Eksik / Hatalı Bilgi",
+        ArchiveLinkApprovalStatus.Passive => "Pasif",
+        _ => "Bilinmiyor"
+    };
     public ArchiveLinkStatus Status { get; set; }
     public string SubmittedByName { get; set; } = string.Empty;
     public string SubmittedByUserId { get; set; } = string.Empty;

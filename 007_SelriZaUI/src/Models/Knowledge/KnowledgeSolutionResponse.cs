@@ -24,7 +24,7 @@ public class KnowledgeSolutionResponse
     public string SoftwareVersion { get; set; } = string.Empty;
     public string SolutionDescription { get; set; } = string.Empty;
     public int SolvedFeedbackCount { get; set; }
-    public bool SuccessRate { get; set; }
+    public double SuccessRate { get; set; }
     public DateTime UpdatedAt { get; set; }
     public string UsedTool { get; set; } = string.Empty;
 }
