@@ -65,27 +65,42 @@ public sealed class MtkTests
         Assert.Equal("Cihaz destek matrisinde yok.", reason);
         Assert.False(gate.CanStart(MtkOperationType.RelockBootloader, device, support, MtkEngineStatus.ExternalReady, checks, out reason));
         Assert.Equal("Relock icin bootloader Unlocked okunmali.", reason);
+        // Every required confirmation opens the gate's safety step; one left unticked names what is missing.
+        checks.Checks.ForEach(check => check.Confirmed = true);
+        Assert.True(gate.CanStart(MtkOperationType.UnlockBootloader, device, support, MtkEngineStatus.ExternalReady, checks, out reason), reason);
+        checks.Checks[1].Confirmed = false;
+        Assert.False(gate.CanStart(MtkOperationType.UnlockBootloader, device, support, MtkEngineStatus.ExternalReady, checks, out reason));
+        Assert.Contains(checks.Checks[1].Text, reason);
+        Assert.Contains(checks.Checks[1].Id, checks.Message);
         var dryRun = await adapter.ExecuteAsync(plan, device, engine, CancellationToken.None);
         Assert.True(dryRun.IsDryRun && dryRun.Success);
         Assert.Equal(plan.Commands.Count, dryRun.Logs.Count);
 
         var lab = new MtkLabVerificationService();
         var session = lab.CreateSession("teknisyen", device, support, engine, engineStatus, checks);
-        var eligibility = new MtkOperationEligibilityService().Evaluate(MtkOperationType.UnlockBootloader, device, support, engineStatus, engine, checks, new MtkCertificationResult());
-        session.Steps.AddRange(lab.RunReadOnlyTests(session, device, support, engine, engineStatus, checks, validation, eligibility).Steps);
+        // The loader match as the window runs it, from the stored loader profiles and settings.
+        var loaderProfiles = new MtkDaLoaderProfileService();
+        loaderProfiles.SaveProfiles([loader]);
+        var loaderMatch = new MtkDaLoaderMatchService().Match(device, support, engine, MtkOperationType.UnlockBootloader);
+        File.Delete(loaderProfiles.ProfilesPath);
+        Assert.Equal("da-6762", loaderMatch.Profile?.ProfileId);
+        var eligibility = new MtkOperationEligibilityService().Evaluate(MtkOperationType.UnlockBootloader, device, support, engineStatus, engine, checks, new MtkCertificationResult(), loaderMatch);
+        Assert.DoesNotContain("Bu cihaz icin DA/Loader profili eksik.", eligibility.DisabledReasons);
+        Assert.Contains("Bu cihaz icin DA/Loader profili eksik.", new MtkOperationEligibilityService().Evaluate(MtkOperationType.UnlockBootloader, device, support, engineStatus, engine, checks, new MtkCertificationResult()).Summary);
+        lab.RunReadOnlyTests(session, device, support, engine, engineStatus, checks, validation, eligibility);
         var simulation = lab.RunDryRunSimulation(session, plan, plan, eligibility, eligibility, dryRun);
-        session.Steps.AddRange(simulation.Steps);
         session.FinalStatus = simulation.Status;
+        Assert.Equal(session.Steps.Count, session.Steps.Select(step => step.StepName).Distinct().Count());
         // A passed dry run with a named engine profile, but no certification, is recommended for the profile-ready tier.
         Assert.Equal(MtkLabRecommendation.PromoteToTier4_ProfileReady, new MtkLabRecommendationService().BuildRecommendation(session, out _));
         var noDevice = lab.CreateSession("teknisyen", new MtkDeviceInfo(), unknown, engine, engineStatus, checks);
-        noDevice.Steps.AddRange(lab.RunReadOnlyTests(noDevice, new MtkDeviceInfo(), unknown, engine, engineStatus, checks, validation, eligibility).Steps);
+        lab.RunReadOnlyTests(noDevice, new MtkDeviceInfo(), unknown, engine, engineStatus, checks, validation, eligibility);
         // Without a device the read-only run is blocked, and every operation stays closed.
         Assert.Equal(MtkLabRecommendation.BlockAllOperations, new MtkLabRecommendationService().BuildRecommendation(noDevice, out _));
         var reports = new MtkLabReportService();
         var report = await reports.SaveAsync(session, CancellationToken.None);
         Assert.True(File.Exists(report));
-        Assert.Contains(reports.LoadHistory(), item => item.ReportPath == report);
+        Assert.Equal(0, Assert.Single(reports.LoadHistory(), item => item.ReportPath == report).BlockingCount);
 
         var source = Path.Combine(folder, "matrix.json");
         File.WriteAllText(source, JsonSerializer.Serialize(matrix, new JsonSerializerOptions { Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() } }));

@@ -75,4 +75,17 @@ public sealed class XiaomiFastbootTests
         Assert.NotEqual(XiaomiFastbootFailureCode.None, failed.FailureCode);
         Assert.False(string.IsNullOrWhiteSpace(new XiaomiFastbootRecoveryGuideService().BuildGuide(failed.FailureCode)));
     }
+
+    [Fact]
+    public async Task UfsCheck_ReadsTheStorageTypeFromGetvarAll()
+    {
+        var phone = MakePhone();
+        File.AppendAllText(Path.Combine(phone, "vars"), "storage-type: ufs\n");
+        await Attach(phone);
+
+        var check = await new SelriZa.UI.Services.FastbootUfsChipCheckService().CheckAsync(CancellationToken.None);
+
+        Assert.True(check.DeviceFound, check.Message);
+        Assert.Equal("UFS", check.StorageType);
+    }
 }

@@ -130,6 +130,7 @@ public sealed class MtkOperationEligibilityService : IMtkOperationEligibilitySer
         foreach (var issue in support.Profile?.KnownIssues.Where(x => x.BlocksOperation && x.Operation == operationType) ?? Enumerable.Empty<MtkKnownIssue>()) result.DisabledReasons.Add("Known issue blokluyor: " + issue.IssueCode);
         foreach (var issue in support.Profile?.KnownIssues.Where(x => !x.BlocksOperation && x.Operation == operationType) ?? Enumerable.Empty<MtkKnownIssue>()) result.Warnings.Add(issue.UserMessage);
         result.CanRun = result.DisabledReasons.Count == 0;
+        result.Summary = result.CanRun ? "Calistirilabilir." : "Engel: " + string.Join(" | ", result.DisabledReasons);
         return result;
     }
 }

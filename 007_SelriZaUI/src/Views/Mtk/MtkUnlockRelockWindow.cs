@@ -10,7 +10,8 @@ namespace SelriZa.UI.Views.Mtk;
 /// MTK bootloader unlock/relock, built in code: read the phone in fastboot mode, match it against
 /// the support matrix, confirm the safety checks, review the plan and run it through the engine
 /// adapter (a dry run in this build). Each run is saved as a report and recorded as a lab
-/// verification with its recommendation.
+/// verification with its recommendation and the DA/loader match of the matched profile. The
+/// support matrix is imported and exported through file dialogs, and saved lab reports are listed.
 /// </summary>
 public class MtkUnlockRelockWindow : Window
 {
@@ -35,13 +36,19 @@ public class MtkUnlockRelockWindow : Window
         _engine.LogReceived += (_, entry) => Dispatcher.Invoke(() => Log($"[{entry.Level}] {entry.Step}: {entry.Message}"));
         var read = new Button { Content = "Cihazi Oku", Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 0, 6, 0) };
         read.Click += async (_, _) => await ReadAsync();
+        var import = new Button { Content = "Matrisi Ice Aktar", Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(6, 0, 6, 0) };
+        import.Click += async (_, _) => await ImportMatrixAsync();
+        var export = new Button { Content = "Matrisi Disa Aktar", Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 0, 6, 0) };
+        export.Click += async (_, _) => await ExportMatrixAsync();
+        var history = new Button { Content = "Lab Gecmisi", Padding = new Thickness(10, 4, 10, 4) };
+        history.Click += (_, _) => ShowLabHistory();
         _operation.SelectionChanged += (_, _) => BuildChecks();
         _run.Click += async (_, _) => await RunAsync();
         var top = new StackPanel
         {
             Children =
             {
-                new StackPanel { Orientation = Orientation.Horizontal, Children = { read, _operation } },
+                new StackPanel { Orientation = Orientation.Horizontal, Children = { read, _operation, import, export, history } },
                 new TextBlock { Text = "Guvenlik onaylari", Margin = new Thickness(0, 10, 0, 4), FontWeight = FontWeights.SemiBold },
                 _checks,
                 _run
@@ -77,6 +84,32 @@ public class MtkUnlockRelockWindow : Window
         Log($"Cihaz: {(_device.DeviceFound ? _device.Product + " / " + _device.Serial : "bulunamadi")} · Bootloader: {_device.BootloaderState}");
         Log($"Destek: {_support.MatchType} / {_support.Status} {_support.UnlockDisabledReason}".Trim());
         BuildChecks();
+    }
+
+    private async Task ImportMatrixAsync()
+    {
+        var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "Destek matrisi (*.json)|*.json" };
+        if (dialog.ShowDialog() != true)
+            return;
+        var result = await new MtkSupportMatrixImportExportService().ImportSupportMatrixAsync(dialog.FileName, overwrite: true, CancellationToken.None);
+        Log(result.Message);
+        if (result.Success && _device.DeviceFound)
+            await ReadAsync();
+    }
+
+    private async Task ExportMatrixAsync()
+    {
+        var dialog = new Microsoft.Win32.SaveFileDialog { Filter = "Destek matrisi (*.json)|*.json", FileName = "MtkSupportMatrix.json" };
+        if (dialog.ShowDialog() == true)
+            Log((await new MtkSupportMatrixImportExportService().ExportSupportMatrixAsync(dialog.FileName, CancellationToken.None)).Message);
+    }
+
+    private void ShowLabHistory()
+    {
+        var history = new MtkLabReportService().LoadHistory();
+        Log($"Lab gecmisi: {history.Count} rapor");
+        foreach (var item in history)
+            Log($"{item.CreatedAt:dd.MM.yyyy HH:mm} · {item.Device} / {item.Product} / {item.Chipset} · {item.MatchType} · {item.FinalStatus} · {item.FinalRecommendation} · Engel: {item.BlockingCount} · {item.ReportPath}");
     }
 
     private void BuildChecks()
@@ -124,11 +157,13 @@ public class MtkUnlockRelockWindow : Window
     {
         var lab = new MtkLabVerificationService();
         var session = lab.CreateSession(Environment.UserName, _device, _support, profile, status, _safety!);
-        var eligibility = new MtkOperationEligibilityService().Evaluate(Operation, _device, _support, status, profile, _safety!, new MtkCertificationResult());
-        session.Steps.AddRange(lab.RunReadOnlyTests(session, _device, _support, profile, status, _safety!, new MtkSupportMatrixValidationService().ValidateProfiles(MtkSupportMatrixService.LoadProfiles()), eligibility).Steps);
+        var loader = new MtkDaLoaderMatchService().Match(_device, _support, profile, Operation);
+        Log($"Loader: {loader.SelectionStatus} · {loader.Profile?.DisplayName} {loader.Message}".Trim());
+        var eligibility = new MtkOperationEligibilityService().Evaluate(Operation, _device, _support, status, profile, _safety!, new MtkCertificationResult(), loader);
+        Log("Uygunluk: " + eligibility.Summary);
+        // Both runs merge their steps and evidence into the session themselves.
+        lab.RunReadOnlyTests(session, _device, _support, profile, status, _safety!, new MtkSupportMatrixValidationService().ValidateProfiles(MtkSupportMatrixService.LoadProfiles()), eligibility);
         var simulation = lab.RunDryRunSimulation(session, plan, plan, eligibility, eligibility, dryRun);
-        session.Steps.AddRange(simulation.Steps);
-        session.Evidence.AddRange(simulation.Evidence);
         session.FinalStatus = simulation.Status;
         session.FinalRecommendation = new MtkLabRecommendationService().BuildRecommendation(session, out var message);
         session.FinalRecommendationMessage = message;
