@@ -8,7 +8,7 @@ public sealed class ApplePanicTests
     private static readonly string IphoneData = Path.Combine(AdbStub.RepoRoot, "tests", "data", "iphone");
     private static string SensorPanicIps => File.ReadAllText(Directory.GetFiles(Path.Combine(IphoneData, "crashes"))[0]);
 
-    private const string WatchdogText = """
+    internal const string WatchdogText = """
         Incident Identifier: 11111111-2222-3333-4444-555555555555
         Date/Time: 2026-11-20 08:00:00 +0300
         Hardware Model: iPhone12,1
@@ -41,6 +41,12 @@ public sealed class ApplePanicTests
         Assert.Equal("iPhone12,1", result.ProductModel);
         Assert.Equal("Watchdog", result.Analysis!.Category);
         Assert.Empty(result.Analysis.ResetCodeDecodes);
+
+        // The same text saved as .ips is not JSON, and is still diagnosed rather than reported as unread.
+        var asIps = new ApplePanicAnalyzerService().AnalyzeText("watchdog.ips", WatchdogText);
+        Assert.Equal("Watchdog", asIps.Analysis!.Category);
+        Assert.False(asIps.HasInputError);
+        Assert.DoesNotContain("OCR", new ApplePanicReportService().BuildTextExport(asIps));
 
         var empty = new ApplePanicAnalyzerService().AnalyzeText("notes.txt", "telefon kendi kendine kapaniyor");
         Assert.Equal("Unknown", empty.Analysis!.Category);
@@ -96,6 +102,37 @@ public sealed class AppleDeviceTests
             Assert.True(pulled.Success, pulled.Message);
             var triage = await new ApplePanicTriageService().AnalyzeLogsAsync(pulled.Logs);
             Assert.Equal("SMC / Sensor / I2C Bus Panic", Assert.Single(triage.Items).Category);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("IPHONE_STUB_DEVICE", null);
+        }
+    }
+
+    [Fact]
+    public async Task PulledPanics_AreTriagedNewestFirst_UnderTheIphonesName()
+    {
+        var phone = Directory.CreateTempSubdirectory("selriza-iphone-").FullName;
+        foreach (var file in Directory.EnumerateFiles(IphoneData, "*", SearchOption.AllDirectories))
+        {
+            var copy = Path.Combine(phone, Path.GetRelativePath(IphoneData, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+            File.Copy(file, copy);
+        }
+
+        File.SetLastWriteTime(Path.Combine(phone, "crashes", "panic-full-2026-12-01-101500.000.ips"), new DateTime(2026, 12, 1, 10, 15, 0));
+        var watchdog = Path.Combine(phone, "crashes", "watchdog-panic-2026-11-20.ips");
+        File.WriteAllText(watchdog, ApplePanicTests.WatchdogText);
+        File.SetLastWriteTime(watchdog, new DateTime(2026, 11, 20, 8, 0, 0));
+        AdbStub.Use(null);
+        Environment.SetEnvironmentVariable("IPHONE_STUB_DEVICE", phone);
+        try
+        {
+            var pulled = await new ApplePanicDeviceReadService().ReadAvailableLogsAsync();
+            Assert.True(pulled.Success, pulled.Message);
+            Assert.Equal("Servis iPhone", pulled.DeviceName);
+            var triage = await new ApplePanicTriageService().AnalyzeLogsAsync(pulled.Logs);
+            Assert.Equal(["SMC / Sensor / I2C Bus Panic", "Watchdog"], triage.Items.Select(x => x.Category));
         }
         finally
         {

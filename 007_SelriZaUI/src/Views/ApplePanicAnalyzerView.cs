@@ -13,6 +13,7 @@ namespace SelriZa.UI.Views;
 /// .panic, .txt) or a screenshot, read the report, and save it as text or JSON. Each report also
 /// goes to the panel's panic archive queue, which delivers it when a licence session exists. The
 /// first part candidate's picture is looked up, and the technician's verdict can be sent as feedback.
+/// The connected iPhone's panic logs can also be pulled and triaged together.
 /// </summary>
 public class ApplePanicAnalyzerView : UserControl
 {
@@ -29,9 +30,11 @@ public class ApplePanicAnalyzerView : UserControl
     {
         var open = new Button { Content = "Panic Log / Görsel Seç", Padding = new Thickness(12, 4, 12, 4) };
         open.Click += async (_, _) => await OpenAsync();
+        var device = new Button { Content = "iPhone Panic Loglarını Oku", Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(12, 4, 12, 4) };
+        device.Click += async (_, _) => await TriageDeviceLogsAsync();
         _save.Click += (_, _) => Save();
         _feedback.Click += async (_, _) => await SendFeedbackAsync();
-        var buttons = new StackPanel { Orientation = Orientation.Horizontal, Children = { open, _save, _feedback } };
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal, Children = { open, device, _save, _feedback } };
         var layout = new DockPanel { Margin = new Thickness(12) };
         DockPanel.SetDock(buttons, Dock.Top);
         DockPanel.SetDock(_status, Dock.Top);
@@ -68,6 +71,24 @@ public class ApplePanicAnalyzerView : UserControl
             _partImage.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(picture.ImagePath));
             _status.Text += Environment.NewLine + "Parça görseli: " + picture.Caption;
         }
+    }
+
+    /// <summary>Pulls every panic log the connected iPhone holds and shows their triage, newest first.</summary>
+    private async Task TriageDeviceLogsAsync()
+    {
+        _status.Text = "iPhone panic logları okunuyor...";
+        var read = await new ApplePanicDeviceReadService().ReadAvailableLogsAsync();
+        if (!read.Success)
+        {
+            _status.Text = read.Message;
+            return;
+        }
+
+        var triage = await new ApplePanicTriageService().AnalyzeLogsAsync(read.Logs);
+        _status.Text = $"{read.DeviceName}: {triage.AnalyzedLogCount}/{triage.TotalLogCount} log incelendi, {triage.FailedLogCount} okunamadı.";
+        var summaries = new[] { triage.LatestLogSummary, triage.HighestConfidenceSummary, triage.CategoryDistributionSummary, triage.RepeatedCategorySummary, triage.RepeatedPatternSummary };
+        _report.Text = string.Join(Environment.NewLine, summaries.Where(x => !string.IsNullOrWhiteSpace(x))) + Environment.NewLine + Environment.NewLine +
+                       string.Join(Environment.NewLine, triage.Items.Select(x => $"{x.TimestampText} · {x.ShortFileName} · {x.Category} ({x.ConfidenceScore}) · {x.AnalysisStatus} · {x.SummaryPreview}"));
     }
 
     private void Save()

@@ -39,8 +39,7 @@ public class AppleIpsParser : IApplePanicParser
         var bugType = Find(documents, "bug_type");
         result.PanicType = bugType is null ? null : "bug_type " + bugType;
         result.Timestamp = ParseTimestamp(Find(documents, "timestamp", "date"));
-        if (documents.Count == 0)
-            result.InputError = "IPS JSON okunamadi; metin olarak incelendi.";
+        // A report that is not JSON is still a panic text: it is read as text, not as an input error.
         return result;
     }
 
