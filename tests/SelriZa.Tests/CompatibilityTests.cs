@@ -29,10 +29,26 @@ public sealed class CompatibilityTests
         Assert.Throws<InvalidOperationException>(() => store.Merge(preview.Entries, preview.BaseRevision));
         Assert.Equal(2, CatalogImport.Preview(table, CatalogImport.AutoMap(table), new Dictionary<string, string>(), catalog).Unchanged);
 
-        // The window's lookup: the shipped catalog holds nothing yet, the imported one answers by model.
+        // The window's lookup: the shipped catalog has no A52 entry, the imported one answers by model.
         Assert.Empty(CatalogCodec.Search(CatalogCodec.Bundled().Entries, PartKind.Glass, "a52"));
         Assert.Equal("A52 kırılmaz cam", Assert.Single(CatalogCodec.Search(catalog.Entries, PartKind.Glass, "galaxy a52s")).Title);
         Assert.Null(CatalogUpdate.UpdateUrl(Path.Combine(AdbStub.RepoRoot, "007_SelriZaUI", "Config", "CompatibilitySettings.json")));
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public void Store_OpensAsTheWindowOpensIt_AndLooksUpAModel()
+    {
+        var dir = Directory.CreateTempSubdirectory("selriza-catalog-").FullName;
+        var store = new CatalogStore(Path.Combine(dir, "catalog-v1.db"));
+
+        // As the window opens: the built-in catalog, then the shipped local copy of the same revision.
+        Assert.True(store.ApplyPackage(CatalogCodec.Bundled()));
+        Assert.False(store.ApplyPackage(CatalogUpdate.ReadFile(Path.Combine(AppContext.BaseDirectory, "Data", "compatibility-catalog.json"))));
+        var catalog = store.Read();
+
+        Assert.Equal(["iPhone 12", "iPhone 12 Pro"], Assert.Single(CatalogCodec.Search(catalog.Entries, PartKind.Glass, "iphone 12 pro")).Models);
+        Assert.Empty(CatalogCodec.Search(catalog.Entries, PartKind.Lcd, "iphone 12"));
         Directory.Delete(dir, true);
     }
 }

@@ -79,6 +79,24 @@ public sealed class DeviceTests
     }
 
     [Fact]
+    public async Task StorageIdentity_ReadsAnEmmcThroughSysfs_WithItsWearFigures()
+    {
+        var phone = AdbStub.CopyPhone("normal");
+        var chip = Path.Combine(phone, "fs", "sys", "block", "mmcblk0", "device");
+        Directory.CreateDirectory(chip);
+        foreach (var (name, value) in new[] { ("type", "MMC"), ("name", "TESTCHIP"), ("oemid", "0x0100"), ("manfid", "0x000015"), ("life_time", "0x02 0x01"), ("pre_eol_info", "0x01") })
+            File.WriteAllText(Path.Combine(chip, name), value + "\n");
+        AdbStub.Use(phone);
+
+        var result = await new StorageIdentityService().ReadAsync("R58M12345AB");
+
+        Assert.Equal(StorageIdentityType.Emmc, result.StorageType);
+        Assert.Equal(("0x0100", "TESTCHIP"), (result.Vendor, result.ProductName));
+        Assert.Equal(("0x02", "0x01"), (result.LifeTimeA, result.LifeTimeB));
+        Assert.Contains("0x02", result.HealthStatus);
+    }
+
+    [Fact]
     public void StorageRisk_RanksReadOnlyThenWearThenMissingIdentity()
     {
         var analyzer = new StorageIdentityRiskAnalyzer();

@@ -76,9 +76,10 @@ public partial class StorageIdentityService : IStorageIdentityReader
         {
             cancellationToken.ThrowIfCancellationRequested();
 
-            // The script runs through su -c, so it needs root on the device. Each probe is allowed
-            // 14 seconds.
-            var command = $"-s {EscapeCliArgument(resolvedDeviceId)} shell su -c \"{probe.ShellScript}\" 2>&1";
+            // The script runs through su -c, so it needs root on the device. adb joins its shell
+            // arguments unquoted, so the whole device command goes as one argument and the script
+            // reaches su -c single-quoted. Each probe is allowed 14 seconds.
+            var command = $"-s {EscapeCliArgument(resolvedDeviceId)} shell \"su -c '{probe.ShellScript.Replace("\"", "\\\"")}' 2>&1\"";
             // The blocking process wait runs on the thread pool; the token only keeps it from
             // starting.
             var execution = await Task.Run(() => ExecuteCommandWithTimeout(adb, command, TimeSpan.FromSeconds(14)), cancellationToken);
@@ -117,6 +118,7 @@ public partial class StorageIdentityService : IStorageIdentityReader
                     ParseCidFromMmcTool(effectiveOutput.Trim(), result);
                     break;
                 case "CID_RAW" when IsUsefulCommandOutput(effectiveOutput):
+                case "MMC_SYSFS" when IsUsefulCommandOutput(effectiveOutput):
                     ApplyParsedMap(ParseLabelValueOutput(effectiveOutput.Trim()), result);
                     break;
                 case "EXT_CSD_READ" when IsUsefulCommandOutput(effectiveOutput):

@@ -54,7 +54,7 @@ namespace SelriZa.UI.Views
                 checks.Add("Firmware uyumluluğu, boot partition, UFS/eMMC sağlık durumu ve PMIC voltajları kontrol edilmeli.");
             }
 
-            if (current.Contains("1A", StringComparison.OrdinalIgnoreCase))
+            if (current.StartsWith("1A", StringComparison.OrdinalIgnoreCase))
             {
                 areas.Add("Kısa devre, yüksek yük, UFS/eMMC veya işlemci tarafı yüklenme");
                 checks.Add("Termal kamera/alkol yöntemiyle ısınan bölge bulunmalı, ana besleme ve alt hat kısa devreleri ölçülmeli.");
@@ -520,7 +520,7 @@ namespace SelriZa.UI.Views
             if (value >= 0.030 && value <= 0.070) return SelectComboByContains(cmbCurrent, "0.03A");
             if (value >= 0.100 && value <= 0.220) return SelectComboByContains(cmbCurrent, "0.10A");
             if (value >= 0.300 && value <= 0.700) return SelectComboByContains(cmbCurrent, "0.30A");
-            if (value >= 1.000) return SelectComboByContains(cmbCurrent, "1A");
+            if (value >= 1.000) return SelectComboByContains(cmbCurrent, "1A ve");
             return 0;
         }
 

@@ -25,16 +25,17 @@ public partial class AndroidFaultAnalysisWindow
 
         txtModel = new TextBox();
         AddField(root, "Marka / Model", txtModel, txtModelRequired = Required());
-        cmbChipset = Combo("Bilinmiyor", "Qualcomm Snapdragon", "MTK (MediaTek)", "Samsung Exynos", "Unisoc (Spreadtrum)");
+        cmbChipset = Combo("Bilinmiyor", "Qualcomm Snapdragon", "MTK", "Samsung Exynos", "Unisoc (Spreadtrum)");
         AddField(root, "Islemci", cmbChipset, txtChipsetRequired = Required());
         cmbSymptom = Combo("Bilinmiyor", "Hiç açılmıyor", "Logo / Bootloop", "Şarj almıyor", "Görüntü yok", "Isınıyor", "Kamera açılmıyor",
             "Mikrofon / ses yok", "Dokunmatik çalışmıyor", "Şebeke / SIM / IMEI / Wi-Fi / Bluetooth", "Sensör / parmak izi", "Fastboot'ta kalıyor", "PC görüyor, açılmıyor");
         AddField(root, "Belirti", cmbSymptom, txtSymptomRequired = Required());
         cmbMeasurement = Combo("Bilinmiyor", "USB akım ölçer ile", "DC power supply ile", "Ölçüm yapılmadı");
         AddField(root, "Olcum Tipi", cmbMeasurement, txtMeasurementRequired = Required());
-        cmbCurrent = Combo("Bilinmiyor", "0.00A (hiç akım yok)", "0.01A", "0.03A", "0.06A", "0.10A", "0.30A", "1A ve üzeri", "Dalgalı / kararsız");
+        cmbCurrent = Combo("Bilinmiyor", "0.00A", "0.01A", "0.03A", "0.06A", "0.10A", "0.30A", "1A ve üzeri", "Dalgalı / kararsız",
+            "Cihaz açık — normal akım", "Cihaz açık — normal USB akımı", "USB normal — açılış belirsiz");
         AddField(root, "Akim", cmbCurrent, txtCurrentRequired = Required());
-        cmbPcMode = Combo("Bilinmiyor", "Hiç görmüyor", "Qualcomm 9008 (EDL)", "MTK BROM", "MTK Preloader", "Fastboot", "ADB", "Samsung Download");
+        cmbPcMode = Combo("Bilinmiyor", "Hiç görmüyor", "Qualcomm 9008 (EDL)", "MTK BROM", "MTK Preloader", "Fastboot", "ADB", "Samsung Download", "Android açık — ADB / MTP");
         AddField(root, "PC modu", cmbPcMode, txtPcModeRequired = Required());
         cmbHeat = Combo("Bilinmiyor", "Isınma yok", "CPU bölgesi", "PMIC bölgesi", "Şarj entegresi", "UFS / eMMC", "Baseband / RF");
         AddField(root, "Isinan bolge", cmbHeat, txtHeatRequired = Required());
