@@ -193,7 +193,7 @@ public partial class MainWindow
                 var appleResult = _restoreService.RestoreFiles(
                     selectedDevice,
                     selectedFolder,
-                    progress => Dispatcher.Invoke(() => UpdateRestoreProgress(progress)),
+                    UpdateRestoreProgress,
                     cancellationToken);
 
                 // Both the token and the result are checked, because a service can end early and
@@ -225,7 +225,7 @@ public partial class MainWindow
 
                 while (true)
                 {
-                    var result = _restoreService!.RestoreFiles(selectedDevice, selectedFolder, progress => Dispatcher.Invoke(() => UpdateRestoreProgress(progress)), cancellationToken);
+                    var result = _restoreService!.RestoreFiles(selectedDevice, selectedFolder, UpdateRestoreProgress, cancellationToken);
 
                     if (cancellationToken.IsCancellationRequested || result.Cancelled)
                     {
@@ -369,6 +369,14 @@ public partial class MainWindow
 
     private void UpdateRestoreProgress(RestoreProgressInfo progress)
     {
+        // Restore reports from its worker thread, as backup and scan do. Invoke, not BeginInvoke,
+        // keeps every report ahead of the final status that the worker sets after it.
+        if (!Dispatcher.CheckAccess())
+        {
+            Dispatcher.Invoke(() => UpdateRestoreProgress(progress));
+            return;
+        }
+
         progressMain.IsIndeterminate = false;
         progressMain.Value = progress.Percent;
 

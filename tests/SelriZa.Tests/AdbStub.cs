@@ -26,10 +26,12 @@ internal static class AdbStub
     }
 
     /// <summary>A fresh copy of a phone folder, so shell commands can write into it.</summary>
-    public static string CopyPhone(string name)
+    public static string CopyPhone(string name) => CopyFolder(PhoneData(name));
+
+    /// <summary>A fresh copy of a test device folder under the temp folder.</summary>
+    public static string CopyFolder(string source)
     {
         var target = Path.Combine(Path.GetTempPath(), "selriza-phone-" + Guid.NewGuid().ToString("N"));
-        var source = PhoneData(name);
         foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
         {
             var copy = Path.Combine(target, Path.GetRelativePath(source, file));

@@ -112,14 +112,7 @@ public sealed class AppleDeviceTests
     [Fact]
     public async Task PulledPanics_AreTriagedNewestFirst_UnderTheIphonesName()
     {
-        var phone = Directory.CreateTempSubdirectory("selriza-iphone-").FullName;
-        foreach (var file in Directory.EnumerateFiles(IphoneData, "*", SearchOption.AllDirectories))
-        {
-            var copy = Path.Combine(phone, Path.GetRelativePath(IphoneData, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
-            File.Copy(file, copy);
-        }
-
+        var phone = AdbStub.CopyFolder(IphoneData);
         File.SetLastWriteTime(Path.Combine(phone, "crashes", "panic-full-2026-12-01-101500.000.ips"), new DateTime(2026, 12, 1, 10, 15, 0));
         var watchdog = Path.Combine(phone, "crashes", "watchdog-panic-2026-11-20.ips");
         File.WriteAllText(watchdog, ApplePanicTests.WatchdogText);
