@@ -35,6 +35,34 @@ public sealed class DeviceTests
     }
 
     [Fact]
+    public void Arm64Phone_NamesItsSoc_DecodesTheImeiParcel_AndKeepsItsEmmc()
+    {
+        var phone = AdbStub.CopyPhone("normal");
+        // An ARM64 kernel lists only per-core lines; the chip name then comes from the properties.
+        File.WriteAllText(Path.Combine(phone, "fs", "proc", "cpuinfo"), "processor\t: 0\nprocessor\t: 1\n");
+        // Without a dumpsys answer the IMEI is decoded from the service call's parcel dump.
+        File.Delete(Path.Combine(phone, "commands", "dumpsys_iphonesubinfo"));
+        File.WriteAllText(Path.Combine(phone, "commands", "service_call_iphonesubinfo_1"),
+            "Result: Parcel(\n  0x00000000: 00000000 0000000f 00350033 00370036 '........3.5.6.7.'\n" +
+            "  0x00000010: 00390038 00300031 00350034 00330036 '8.9.1.0.4.5.6.3.'\n" +
+            "  0x00000020: 00310032 00000038                   '2.1.8...        ')\n");
+        // An eMMC phone whose kernel has SCSI support prints only the header there.
+        var props = Path.Combine(phone, "props");
+        File.WriteAllText(props, File.ReadAllText(props).Replace("1d84000.ufshc", "7824900.sdhci"));
+        Directory.CreateDirectory(Path.Combine(phone, "fs", "proc", "scsi"));
+        File.WriteAllText(Path.Combine(phone, "fs", "proc", "scsi", "scsi"), "Attached devices:\n");
+        Directory.CreateDirectory(Path.Combine(phone, "fs", "sys", "class", "block", "mmcblk0", "device"));
+        File.WriteAllText(Path.Combine(phone, "fs", "sys", "class", "block", "mmcblk0", "device", "type"), "MMC\n");
+        AdbStub.Use(phone);
+
+        var info = new AdbReadInfoService().Read("R58M12345AB");
+
+        Assert.Equal("SM7125", info.CpuModel);
+        Assert.Equal(("356789104563218", "service call iphonesubinfo"), (info.Imei1, info.ImeiSource));
+        Assert.Equal("eMMC", info.StorageType);
+    }
+
+    [Fact]
     public void PhoneWithMissingProperties_ReadsDashes_AndStillReports()
     {
         AdbStub.Use(AdbStub.PhoneData("sparse"));

@@ -365,14 +365,14 @@ public class AdbReadInfoService
             blockByName
         }).ToLowerInvariant();
 
-        // UFS is decided before eMMC. Any text in /proc/scsi/scsi, or any usable scsi_device
+        // UFS is decided before eMMC. A model in /proc/scsi/scsi, or any usable scsi_device
         // entry, counts as a UFS signal, so a device showing both signals is reported as UFS.
         var hasUfsSignal = combined.Contains("ufs", StringComparison.OrdinalIgnoreCase)
                            || IsUsable(ufsModel)
                            || IsUsable(ufsModelByBlock)
                            || IsUsable(ufsVendor)
                            || IsUsable(ufsVendorByBlock)
-                           || IsUsable(procScsiDump)
+                           || IsUsable(scsiModel)
                            || HasScsiDevice(scsiDevices);
         var hasMmcSignal = combined.Contains("mmcblk", StringComparison.OrdinalIgnoreCase)
                            || string.Equals(mmcType.Trim(), "MMC", StringComparison.OrdinalIgnoreCase)
@@ -662,7 +662,7 @@ public class AdbReadInfoService
 
         // The first non-empty match wins. In multiline mode "$" stops before "\n" but not "\r",
         // and Normalize removes the leftover "\r".
-        foreach (Match match in Regex.Matches(dump, $@"(?im)^{Regex.Escape(key)}\s*:\s*(.+)$"))
+        foreach (Match match in Regex.Matches(dump, $@"(?m)^{Regex.Escape(key)}\s*:\s*(.+)$"))
         {
             var value = Normalize(match.Groups[1].Value);
             if (IsUsable(value))
@@ -1346,11 +1346,11 @@ public class AdbReadInfoService
     {
         try
         {
-            // Only tokens beginning with "0x" are decoded, two hex characters per byte. A trailing
-            // odd character is dropped, and non-hex text throws, giving an empty result.
-            var hex = raw.Split(' ', StringSplitOptions.RemoveEmptyEntries)
-                .Where(x => x.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
-                .Select(x => x.Replace("0x", string.Empty))
+            // Only 8-digit hex data words are decoded, two hex characters per byte. Each word's
+            // 16-bit halves are swapped so that its low character comes first.
+            var hex = raw.Split(new[] { ' ', '\n', '\t' }, StringSplitOptions.RemoveEmptyEntries)
+                .Where(x => Regex.IsMatch(x, "^[0-9a-f]{8}$", RegexOptions.IgnoreCase))
+                .Select(x => x.Substring(4, 4) + x.Substring(0, 4))
                 .ToList();
 
             var bytes = hex.SelectMany(h =>
