@@ -108,9 +108,11 @@ public class MtpDeviceService : IMtpDeviceService
 
     private static List<DeviceInfo> MergeRetryResults(List<DeviceInfo> initialDevices, List<DeviceInfo> retryDevices)
     {
-        // Retry keys must be unique, compared case-insensitively, because ToDictionary throws on a
-        // duplicate key.
-        var retryByKey = retryDevices.ToDictionary(GetDeviceKey, StringComparer.OrdinalIgnoreCase);
+        // Retry entries sharing a key, compared case-insensitively, are reduced to the
+        // highest-scoring one before lookup.
+        var retryByKey = retryDevices
+            .GroupBy(GetDeviceKey, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.OrderByDescending(GetClassificationScore).First(), StringComparer.OrdinalIgnoreCase);
         var merged = new List<DeviceInfo>();
 
         foreach (var initial in initialDevices)
