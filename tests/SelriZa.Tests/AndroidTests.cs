@@ -133,6 +133,22 @@ public sealed class AndroidAdbTests
         Assert.False(test.Success);
         Assert.Contains("SelriZaHelper.apk", test.Message);
     }
+
+    [Fact]
+    public void HardwareTestLog_IsPulledFromThePhone_WithItsTimeoutLines()
+    {
+        var phone = AdbStub.CopyPhone("normal");
+        var folder = Path.Combine(phone, "fs", "sdcard", "Android", "data", "com.evvara.backup", "files", "SelriZa");
+        Directory.CreateDirectory(folder);
+        // A test line that reports a timeout is log content, not an adb error.
+        File.WriteAllText(Path.Combine(folder, "hardware_test_log_s1.txt"), "# DeviceModel=SM-A525F\n[10:00:01] GPS/GNSS: TIMEOUT | fix timeout\n");
+        File.WriteAllText(Path.Combine(folder, "hardware_test_status_s1.txt"), "DONE\n");
+        AdbStub.Use(phone);
+
+        var result = new HardwareTestManualLogCollectorService().CollectLatest();
+
+        Assert.Contains("fix timeout", result.MergedContent);
+    }
 }
 
 public sealed class HardwareTestReportTests

@@ -370,10 +370,11 @@ namespace SelriZa.Android.Services
                 return HardwareTestAdbReadState.FileNotFound;
             }
 
-            // Matching is by substring over the whole output, and the first rule in this order
-            // decides. "No such file" is checked before everything else, so it stays a soft miss.
+            // Matching is by substring over the first line of the output, where adb and cat report
+            // errors, and the first rule in this order decides. "No such file" is checked before
+            // everything else, so it stays a soft miss.
             // Output that matches no rule counts as Success and is returned as file content.
-            var text = output.Trim();
+            var text = output.Trim().Split('\n')[0].Trim();
             if (text.Contains("No such file or directory", StringComparison.OrdinalIgnoreCase))
             {
                 return HardwareTestAdbReadState.FileNotFound;
