@@ -192,6 +192,9 @@ public sealed class HardwareTestReportTests
         Assert.Empty(empty.Entries);
         Assert.False(string.IsNullOrWhiteSpace(failing.TechnicianReportText));
         Assert.False(string.IsNullOrWhiteSpace(empty.CustomerReportText));
+        // A passing GPS line that counts its satellites is no environment limit.
+        var gps = builder.Build(GoodLog + "\n[10:00:06] GPS/GNSS: PASS | 9 uydu", "gps.txt");
+        Assert.DoesNotContain(gps.Findings, f => f.Status == HardwareTestStatus.EnvironmentRequired);
     }
 
     [Fact]

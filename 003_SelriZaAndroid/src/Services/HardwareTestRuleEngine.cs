@@ -152,6 +152,7 @@ public class HardwareTestRuleEngine
         // whatever the entry says.
         var gps = entries.FirstOrDefault(x =>
             (Contains(x.Message, "GPS/GNSS") || Contains(x.Message, "GPS:") || x.Category == HardwareTestCategory.GpsGnss)
+            && x.Status != HardwareTestStatus.Pass
             && (x.Status == HardwareTestStatus.Skipped || x.Status == HardwareTestStatus.EnvironmentRequired || x.Status == HardwareTestStatus.Timeout || Contains(x.Message, "fix tamamlanmadi") || Contains(x.Message, "no fix") || Contains(x.Message, "uydu")));
         if (gps is null) return;
 
@@ -212,7 +213,7 @@ public class HardwareTestRuleEngine
 
     private static void AddEnvironmentRequired(IEnumerable<HardwareTestLogEntry> entries, List<HardwareTestFinding> findings)
     {
-        foreach (var entry in entries.Where(x => x.Status == HardwareTestStatus.EnvironmentRequired || IsEnvironmentBlocked(x)))
+        foreach (var entry in entries.Where(x => x.Status == HardwareTestStatus.EnvironmentRequired || (x.Status != HardwareTestStatus.Pass && IsEnvironmentBlocked(x))))
         {
             if (findings.Any(x => string.Equals(x.Evidence, entry.RawLine, StringComparison.OrdinalIgnoreCase)))
                 continue;
