@@ -49,8 +49,10 @@ public class AdbManagerService
         // code -1.
         using var process = Process.Start(psi);
 
+        // stderr is drained in the background so neither pipe can fill and block the child.
+        var errorTask = process?.StandardError.ReadToEndAsync();
         string output = process?.StandardOutput.ReadToEnd() ?? string.Empty;
-        string error = process?.StandardError.ReadToEnd() ?? string.Empty;
+        string error = errorTask?.GetAwaiter().GetResult() ?? string.Empty;
 
         process?.WaitForExit();
 
