@@ -61,6 +61,7 @@ namespace SelriZa.UI
                     "EVVARA Backup",
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
+                Shutdown();
             }
         }
 
