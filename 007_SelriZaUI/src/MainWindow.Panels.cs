@@ -241,10 +241,12 @@ public partial class MainWindow
 
     private void SetDeviceOverviewImage(string? imagePath)
     {
-        // If the path is missing, nothing changes, so the panel keeps whatever image or icon it
-        // already shows.
+        // If the path is missing, the photo is hidden and the icon is shown again.
         if (string.IsNullOrWhiteSpace(imagePath) || !File.Exists(imagePath))
         {
+            imgDeviceOverviewPhoto.Source = null;
+            imgDeviceOverviewPhoto.Visibility = System.Windows.Visibility.Collapsed;
+            txtDeviceOverviewIcon.Visibility = System.Windows.Visibility.Visible;
             return;
         }
 
