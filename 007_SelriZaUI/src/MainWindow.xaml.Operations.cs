@@ -255,10 +255,6 @@ public partial class MainWindow
                     break;
                 }
             }, cancellationToken);
-
-            progressMain.IsIndeterminate = false;
-            progressMain.Value = 100;
-            txtProgressStatus.Text = "Geri yükleme tamamlandı.";
         }
         catch (OperationCanceledException)
         {
