@@ -29,6 +29,7 @@ public class SamsungFlashSafetyChecklist
         BatteryWarningRead &&
         UsbCableWarningRead &&
         OfficialStockFirmwareSelected &&
+        ApFilePresent &&
         WritableSlotPresent &&
         Md5ArchiveResultAccepted &&
         CscModeAcknowledged &&
