@@ -107,7 +107,7 @@ internal sealed class ApplePartImageLookupService
                 }
             }
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { throw; }
         catch { }
         return null;
     }
@@ -138,7 +138,7 @@ internal sealed class ApplePartImageLookupService
                 if (result is not null) return result;
             }
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { throw; }
         catch { }
         return null;
     }
@@ -190,7 +190,7 @@ internal sealed class ApplePartImageLookupService
             await File.WriteAllBytesAsync(cachePath, bytes, cancellationToken);
             return new ApplePartImageLookupResult { ImagePath = cachePath, Caption = marketingModel + " / " + candidate.Component, SourceUrl = productUrl };
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { throw; }
         catch { return null; }
     }
 
@@ -199,7 +199,7 @@ internal sealed class ApplePartImageLookupService
     /// </summary>
     private static bool IsVerifiedTitle(string title, string marketingModel, string component)
     {
-        if (string.IsNullOrWhiteSpace(title) || !title.Contains(marketingModel, StringComparison.OrdinalIgnoreCase)) return false;
+        if (string.IsNullOrWhiteSpace(title) || !Regex.IsMatch(title, Regex.Escape(marketingModel) + @"(?![A-Za-z0-9]|\s+(?:Pro|Max|Plus|mini)\b)", RegexOptions.IgnoreCase)) return false;
         return GetVerificationTerms(component).Any(term => title.Contains(term, StringComparison.OrdinalIgnoreCase));
     }
 
