@@ -205,7 +205,22 @@ public sealed class FastbootUfsChipCheckService
             // the child while we wait on it.
             var stdoutTask = process.StandardOutput.ReadToEndAsync(cancellationToken);
             var stderrTask = process.StandardError.ReadToEndAsync(cancellationToken);
-            await process.WaitForExitAsync(cancellationToken);
+            try
+            {
+                await process.WaitForExitAsync(cancellationToken);
+            }
+            catch (OperationCanceledException)
+            {
+                // The child is stopped so it does not keep running after the wait is abandoned.
+                try
+                {
+                    process.Kill(entireProcessTree: true);
+                }
+                catch (Exception killEx) when (killEx is Win32Exception or InvalidOperationException)
+                {
+                }
+                throw;
+            }
             return new FastbootCommandResult(process.ExitCode, await stdoutTask, await stderrTask);
         }
         catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
