@@ -82,7 +82,15 @@ public class XiaomiFirmwareSourceProvider : IFirmwareSourceProvider
 
         try
         {
-            var primaryResults = await SearchMiFirmPrimaryAsync(brand, query, cancellationToken);
+            IReadOnlyList<FirmwareSearchResult> primaryResults;
+            try
+            {
+                primaryResults = await SearchMiFirmPrimaryAsync(brand, query, cancellationToken);
+            }
+            catch (Exception) when (!cancellationToken.IsCancellationRequested)
+            {
+                primaryResults = [];
+            }
             return primaryResults.Count > 0
                 ? primaryResults
                 : await SearchMiuiRomFallbackAsync(brand, query, cancellationToken);
