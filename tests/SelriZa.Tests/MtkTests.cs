@@ -88,8 +88,7 @@ public sealed class MtkTests
         Assert.DoesNotContain("Bu cihaz icin DA/Loader profili eksik.", eligibility.DisabledReasons);
         Assert.Contains("Bu cihaz icin DA/Loader profili eksik.", new MtkOperationEligibilityService().Evaluate(MtkOperationType.UnlockBootloader, device, support, engineStatus, engine, checks, new MtkCertificationResult()).Summary);
         lab.RunReadOnlyTests(session, device, support, engine, engineStatus, checks, validation, eligibility);
-        var simulation = lab.RunDryRunSimulation(session, plan, plan, eligibility, eligibility, dryRun);
-        session.FinalStatus = simulation.Status;
+        lab.RunDryRunSimulation(session, plan, plan, eligibility, eligibility, dryRun);
         Assert.Equal(session.Steps.Count, session.Steps.Select(step => step.StepName).Distinct().Count());
         // A passed dry run with a named engine profile, but no certification, is recommended for the profile-ready tier.
         Assert.Equal(MtkLabRecommendation.PromoteToTier4_ProfileReady, new MtkLabRecommendationService().BuildRecommendation(session, out _));

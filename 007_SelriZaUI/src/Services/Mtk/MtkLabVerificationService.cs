@@ -90,9 +90,9 @@ public sealed class MtkLabVerificationService : IMtkLabVerificationService
     private static void Merge(MtkLabVerificationSession session, MtkLabVerificationResult result)
     {
         session.UpdatedAt = DateTime.Now;
-        // FinalStatus takes the status of the latest run. Steps from earlier runs stay in the
-        // list, including any blocking failures.
-        session.Steps.AddRange(result.Steps); session.Evidence.AddRange(result.Evidence); session.FinalStatus = result.Status;
+        // FinalStatus takes the status of the latest run unless an earlier run already failed.
+        // Steps from earlier runs stay in the list, including any blocking failures.
+        session.Steps.AddRange(result.Steps); session.Evidence.AddRange(result.Evidence); session.FinalStatus = session.FinalStatus == MtkLabVerificationStatus.Failed ? session.FinalStatus : result.Status;
     }
 
     /// <summary>

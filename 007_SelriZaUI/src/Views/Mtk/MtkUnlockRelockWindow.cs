@@ -163,8 +163,7 @@ public class MtkUnlockRelockWindow : Window
         Log("Uygunluk: " + eligibility.Summary);
         // Both runs merge their steps and evidence into the session themselves.
         lab.RunReadOnlyTests(session, _device, _support, profile, status, _safety!, new MtkSupportMatrixValidationService().ValidateProfiles(MtkSupportMatrixService.LoadProfiles()), eligibility);
-        var simulation = lab.RunDryRunSimulation(session, plan, plan, eligibility, eligibility, dryRun);
-        session.FinalStatus = simulation.Status;
+        lab.RunDryRunSimulation(session, plan, plan, eligibility, eligibility, dryRun);
         session.FinalRecommendation = new MtkLabRecommendationService().BuildRecommendation(session, out var message);
         session.FinalRecommendationMessage = message;
         Log($"Lab: {session.FinalRecommendation} · {message}");
