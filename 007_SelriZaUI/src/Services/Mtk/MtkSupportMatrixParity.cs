@@ -177,8 +177,10 @@ public sealed class MtkSupportMatrixImportExportService : IMtkSupportMatrixImpor
         // one folder.
         var folder = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), "SelriZa", "MtkBootloaderLogs", "ConfigBackups", System.DateTime.Now.ToString("yyyyMMdd-HHmmss"));
         Directory.CreateDirectory(folder);
-        await CopyConfigAsync("MtkSupportMatrix.json", Path.Combine(folder, "MtkSupportMatrix.json"), "Support matrix yedeklendi.", cancellationToken);
-        await CopyConfigAsync("MtkEngineProfiles.json", Path.Combine(folder, "MtkEngineProfiles.json"), "Engine profiles yedeklendi.", cancellationToken);
+        var matrixResult = await CopyConfigAsync("MtkSupportMatrix.json", Path.Combine(folder, "MtkSupportMatrix.json"), "Support matrix yedeklendi.", cancellationToken);
+        if (!matrixResult.Success) return matrixResult;
+        var engineResult = await CopyConfigAsync("MtkEngineProfiles.json", Path.Combine(folder, "MtkEngineProfiles.json"), "Engine profiles yedeklendi.", cancellationToken);
+        if (!engineResult.Success) return engineResult;
         return new MtkImportExportResult { Success = true, Message = "Yedek alindi.", BackupPath = folder };
     }
 
