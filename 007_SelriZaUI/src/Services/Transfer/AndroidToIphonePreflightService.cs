@@ -88,7 +88,7 @@ public sealed class AndroidToIphonePreflightService
         await Task.Run(() => ReadAndroid(result), cancellationToken);
         if (isAndroidTarget)
         {
-            ReadTargetAndroid(result);
+            await Task.Run(() => ReadTargetAndroid(result), cancellationToken);
         }
         else
         {
