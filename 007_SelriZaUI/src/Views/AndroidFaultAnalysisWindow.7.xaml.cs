@@ -345,7 +345,7 @@ namespace SelriZa.UI.Views
                 checks.Add("Ses kanitinda tek kanal mi, tum sesler mi, kayit/arama farki mi ayrilmali; bu ayrim codec, sub-board ve CPU hattini degistirir.");
             }
 
-            if (HasAny(normalized, new[] { "sebeke", "servis yok", "baseband", "imei", "sim", "wifi", "bluetooth", "rf" }))
+            if (HasAny(normalized, new[] { "sebeke", "servis yok", "baseband", "imei", "sim", "wifi", "bluetooth" }) || Regex.IsMatch(normalized, @"\brf\b"))
             {
                 areas.Add("Medya/not baglanti tarafini destekliyor: SIM/RF/Wi-Fi karari icin baseband/IMEI, RF beslemeleri, anten switch ve ilgili data hatlari ayrilmali.");
                 checks.Add("RF/baseband kanitinda yazilim-sertifika ayrimi yapilmadan PA/anten karari verilmemeli; IMEI/baseband ve saha testi birlikte okunmali.");

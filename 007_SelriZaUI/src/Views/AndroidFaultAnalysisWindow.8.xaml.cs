@@ -28,7 +28,7 @@ public partial class AndroidFaultAnalysisWindow : Window
             return SelectComboByContains(cmbHeat, "PMIC");
         if (HasAny(normalized, "sarj entegresi", "charging ic"))
             return SelectComboByContains(cmbHeat, "Sarj");
-        if (HasAny(normalized, "baseband", "rf"))
+        if (HasAny(normalized, "baseband") || Regex.IsMatch(normalized, @"\brf\b"))
             return SelectComboByContains(cmbHeat, "Baseband");
         if (HasAny(normalized, "isinma yok", "heat yok"))
             return SelectComboByContains(cmbHeat, "Isinma yok");
@@ -245,8 +245,9 @@ public partial class AndroidFaultAnalysisWindow : Window
         var cleaned = text
             .Replace('\r', '\n')
             .Replace("\\n", "\n", StringComparison.Ordinal)
-            .Replace("O.O", "0.0", StringComparison.OrdinalIgnoreCase)
-            .Replace("O,", "0,", StringComparison.OrdinalIgnoreCase);
+            .Replace("O.O", "0.0", StringComparison.OrdinalIgnoreCase);
+
+        cleaned = Regex.Replace(cleaned, @"(?<![A-Za-z])O,(?=\d)", "0,", RegexOptions.IgnoreCase);
 
         cleaned = Regex.Replace(cleaned, @"[ \t]{2,}", " ");
         cleaned = Regex.Replace(cleaned, @"\n{3,}", "\n\n");
