@@ -259,13 +259,14 @@ public partial class AndroidToIphoneTransferView : UserControl
 
     /// <summary>
     /// Forgets the stored preflight, so the backup button, which requires it, stays off. Start
-    /// stays available because BtnStartTransfer_Click runs its own preflight before transferring.
+    /// stays available outside a running operation because BtnStartTransfer_Click runs its own
+    /// preflight before transferring.
     /// </summary>
     private void InvalidatePreflight(string message)
     {
         _lastPreflight = null;
         btnPrepareBackup.IsEnabled = false;
-        btnStartTransfer.IsEnabled = true;
+        btnStartTransfer.IsEnabled = btnCancelOperation.Visibility != Visibility.Visible;
         btnVerifyTransfer.IsEnabled = false;
         txtTransferStatus.Text = message;
     }
@@ -436,7 +437,6 @@ public partial class AndroidToIphoneTransferView : UserControl
             txtTransferStatus.Text = message;
             AddTransferLog("Islem", message, TransferCheckState.Ready);
         });
-        bool transferCompleted = false;
 
         try
         {
@@ -520,7 +520,6 @@ public partial class AndroidToIphoneTransferView : UserControl
                     result.FailedApps > 0 ? TransferCheckState.Warning : TransferCheckState.Ready);
             }
             if (result.Success) _lastBackupFolder = result.BackupFolder;
-            transferCompleted = result.Success;
         }
         catch (OperationCanceledException)
         {
@@ -535,8 +534,6 @@ public partial class AndroidToIphoneTransferView : UserControl
         finally
         {
             SetOperationState(false);
-            // Verification follows a completed transfer, whose folder it reports on.
-            btnVerifyTransfer.IsEnabled = transferCompleted;
         }
     }
 
@@ -569,15 +566,16 @@ public partial class AndroidToIphoneTransferView : UserControl
     }
 
     /// <summary>
-    /// Backup and verify are always disabled here, both when starting and when finishing. Stop is
-    /// visible only while running. Detection restarts only while the view is loaded.
+    /// Backup is always disabled here, both when starting and when finishing. Verify is enabled on
+    /// finishing when a backup folder is recorded. Stop is visible only while running. Detection
+    /// restarts only while the view is loaded.
     /// </summary>
     private void SetOperationState(bool running)
     {
         btnRunPreflight.IsEnabled = !running;
         btnPrepareBackup.IsEnabled = false;
         btnStartTransfer.IsEnabled = !running;
-        btnVerifyTransfer.IsEnabled = false;
+        btnVerifyTransfer.IsEnabled = !running && !string.IsNullOrWhiteSpace(_lastBackupFolder);
         btnCancelOperation.Visibility = running ? Visibility.Visible : Visibility.Collapsed;
         if (running) _deviceTimer.Stop();
         else if (IsLoaded) _deviceTimer.Start();
