@@ -151,7 +151,9 @@ public partial class DiagnosticThermalMonitorWindow : Window
         var readings = new List<ThermalReading>();
         readings.AddRange(ParseThermalService(thermalOut.Output));
         readings.AddRange(ParseSysfs(sysfsOut.Output));
-        readings.AddRange(ParseSysfs(directOut.Output));
+        readings.AddRange(ParseSysfs(directOut.Output).Where(r =>
+            !r.Name.EndsWith("/utilization", StringComparison.OrdinalIgnoreCase) &&
+            !r.Name.Contains("hotplug_", StringComparison.OrdinalIgnoreCase)));
         readings.AddRange(ParseBattery(batteryOut.Output));
 
         return new ThermalSnapshot(
