@@ -37,10 +37,11 @@ public partial class FirmwareDownloadCenterWindow : Window
         LoadHistory();
         btnDownloadFirmware.IsEnabled = false;
         btnOpenInBrowser.IsEnabled = false;
-        // Both buttons follow the selection: enabled only while a search result row is selected.
+        // Both buttons follow the selection: enabled only while a search result row is selected,
+        // and Download additionally stays disabled while a download is running.
         gridResults.SelectionChanged += (_, _) =>
         {
-            btnDownloadFirmware.IsEnabled = gridResults.SelectedItem is FirmwareSearchResult;
+            btnDownloadFirmware.IsEnabled = gridResults.SelectedItem is FirmwareSearchResult && _downloadCancellationTokenSource is null;
         };
         gridResults.SelectionChanged += (_, _) =>
         {
@@ -101,7 +102,7 @@ public partial class FirmwareDownloadCenterWindow : Window
             btnSearchFirmware.IsEnabled = true;
             // Re-evaluated from the current selection, since rebinding the grid may have cleared
             // it.
-            btnDownloadFirmware.IsEnabled = gridResults.SelectedItem is FirmwareSearchResult;
+            btnDownloadFirmware.IsEnabled = gridResults.SelectedItem is FirmwareSearchResult && _downloadCancellationTokenSource is null;
             btnOpenInBrowser.IsEnabled = gridResults.SelectedItem is FirmwareSearchResult;
         }
     }
