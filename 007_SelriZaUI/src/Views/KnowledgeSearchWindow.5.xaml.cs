@@ -407,7 +407,7 @@ namespace SelriZa.UI.Views
             var btnCloseRsaImage = CreateLayoutButton(BtnCloseRsaImage_Click);
             rsaImageScaleTransform = new ScaleTransform();
             imgRsaLarge = new Image { LayoutTransform = rsaImageScaleTransform };
-            rsaImageScrollViewer = new ScrollViewer { Content = imgRsaLarge };
+            rsaImageScrollViewer = new ScrollViewer { Content = imgRsaLarge, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto };
             rsaImageScrollViewer.PreviewMouseWheel += ImgRsaLarge_MouseWheel;
             rsaImageScrollViewer.PreviewMouseRightButtonDown += RsaImageScrollViewer_PreviewMouseRightButtonDown;
             rsaImageScrollViewer.PreviewMouseMove += RsaImageScrollViewer_PreviewMouseMove;
