@@ -377,13 +377,13 @@ namespace SelriZa.UI.Views.Samsung
         {
             // A missing, non-numeric or out-of-range value reads as 0, so 0 cannot be told apart
             // from a real zero.
-            return root.TryGetProperty(name, out var value) && value.TryGetInt32(out var result) ? result : 0;
+            return root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var result) ? result : 0;
         }
 
         private static long ReadJsonLong(JsonElement root, string name)
         {
             // Same rule as ReadJsonInt, with the 64-bit range.
-            return root.TryGetProperty(name, out var value) && value.TryGetInt64(out var result) ? result : 0;
+            return root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var result) ? result : 0;
         }
 
         private static void TryKillProcess(Process process)
