@@ -275,25 +275,38 @@ public partial class SamsungFirmwareFlashWindow
             ExternalCommandPreview = _lastExternalCommandPreview
         };
 
-        // The adapter run and the hybrid smoke test run one after the other on the same token, so
-        // one cancel stops whichever is still running.
-        var result = await _externalEngineAdapter.ExecuteAsync(request, _executionCancellation!.Token);
-        var hybridResult = await _hybridCliEngineAdapter.RunSmokeTestAsync(options, _executionCancellation.Token);
-        // The hybrid fields are copied onto the same options instance before
-        // BuildExternalEngineStatus reads them. Moving the status line above this block would show
-        // the previous values.
-        options.HybridCliContractStatus = hybridResult.ContractStatus;
-        options.HybridCliJsonLinesOk = hybridResult.JsonLinesOk;
-        options.HybridCliLastResultCode = hybridResult.LastResultCode;
-        options.HybridCliLastExitCode = hybridResult.LastExitCode;
-        options.HybridCliSmokeTestResult = hybridResult.SmokeTestSummary;
-        options.LowLevelWriteProvider = hybridResult.LowLevelWriteProvider;
-        options.CapabilityMessage = hybridResult.Message;
-        _lastExecutionResult = result;
-        txtExternalEngineStatus.Text = BuildExternalEngineStatus(options, result.Message);
-        AppendLog(options.CapabilityMessage);
-        AppendLog("Hybrid CLI smoke: " + options.HybridCliSmokeTestResult);
-        await SaveOperationLogAsync(result, SamsungFlashEngineType.ExternalEngine);
+        try
+        {
+            // The adapter run and the hybrid smoke test run one after the other on the same token, so
+            // one cancel stops whichever is still running.
+            var result = await _externalEngineAdapter.ExecuteAsync(request, _executionCancellation!.Token);
+            var hybridResult = await _hybridCliEngineAdapter.RunSmokeTestAsync(options, _executionCancellation.Token);
+            // The hybrid fields are copied onto the same options instance before
+            // BuildExternalEngineStatus reads them. Moving the status line above this block would show
+            // the previous values.
+            options.HybridCliContractStatus = hybridResult.ContractStatus;
+            options.HybridCliJsonLinesOk = hybridResult.JsonLinesOk;
+            options.HybridCliLastResultCode = hybridResult.LastResultCode;
+            options.HybridCliLastExitCode = hybridResult.LastExitCode;
+            options.HybridCliSmokeTestResult = hybridResult.SmokeTestSummary;
+            options.LowLevelWriteProvider = hybridResult.LowLevelWriteProvider;
+            options.CapabilityMessage = hybridResult.Message;
+            _lastExecutionResult = result;
+            txtExternalEngineStatus.Text = BuildExternalEngineStatus(options, result.Message);
+            AppendLog(options.CapabilityMessage);
+            AppendLog("Hybrid CLI smoke: " + options.HybridCliSmokeTestResult);
+            await SaveOperationLogAsync(result, SamsungFlashEngineType.ExternalEngine);
+        }
+        catch (OperationCanceledException)
+        {
+            txtExternalEngineStatus.Text = "External engine smoke test kullanici tarafindan iptal edildi.";
+            AppendLog(txtExternalEngineStatus.Text);
+        }
+        catch (Exception ex)
+        {
+            txtExternalEngineStatus.Text = "External engine smoke test tamamlanamadi: " + ex.Message;
+            AppendLog(txtExternalEngineStatus.Text);
+        }
     }
 
     /// <summary>
