@@ -54,6 +54,16 @@ public sealed class ApplePanicTests
     }
 
     [Fact]
+    public void Connectivity_TakesTheImeiFromDiagnostics_WhenDeviceInfoLacksIt()
+    {
+        var result = new AppleConnectivityAnalysisService().Analyze(new AppleDeviceInfoResult(),
+            new AppleDiagnosticsRawResult { IdeviceInfoRaw = "InternationalMobileEquipmentIdentity: 356789101234567\nBasebandVersion: 3.02.01" });
+
+        Assert.Equal(("356789101234567", "Normal"), (result.Imei, result.ImeiStatus));
+        Assert.Equal("3.02.01", result.BasebandVersion);
+    }
+
+    [Fact]
     public async Task Folder_OfPanics_IsTriagedNewestFirst()
     {
         var folder = Directory.CreateTempSubdirectory("selriza-panics-").FullName;

@@ -37,13 +37,13 @@ public class AppleConnectivityAnalysisService
             }
         }
 
-        result.Imei = FirstNonEmpty(result.Imei, Find(parsed, "InternationalMobileEquipmentIdentity", "IMEI"), "Unknown");
-        result.Meid = FirstNonEmpty(result.Meid, Find(parsed, "MEID", "MobileEquipmentIdentifier"), "Unknown");
-        result.BasebandVersion = FirstNonEmpty(result.BasebandVersion, Find(parsed, "BasebandVersion", "BasebandFirmwareVersion"), "Unknown");
-        result.ActivationState = FirstNonEmpty(result.ActivationState, Find(parsed, "ActivationState", "ActivationStatus"), "Unknown");
-        result.RegionInfo = FirstNonEmpty(result.RegionInfo, Find(parsed, "RegionInfo"), "Unknown");
-        result.WifiAddress = FirstNonEmpty(result.WifiAddress, Find(parsed, "WiFiAddress", "WifiAddress", "wifi-address"), "Unknown");
-        result.BluetoothAddress = FirstNonEmpty(result.BluetoothAddress, Find(parsed, "BluetoothAddress", "bluetooth-address"), "Unknown");
+        result.Imei = FirstNonEmpty(IsUnknown(result.Imei) ? string.Empty : result.Imei, Find(parsed, "InternationalMobileEquipmentIdentity", "IMEI"), "Unknown");
+        result.Meid = FirstNonEmpty(IsUnknown(result.Meid) ? string.Empty : result.Meid, Find(parsed, "MEID", "MobileEquipmentIdentifier"), "Unknown");
+        result.BasebandVersion = FirstNonEmpty(IsUnknown(result.BasebandVersion) ? string.Empty : result.BasebandVersion, Find(parsed, "BasebandVersion", "BasebandFirmwareVersion"), "Unknown");
+        result.ActivationState = FirstNonEmpty(IsUnknown(result.ActivationState) ? string.Empty : result.ActivationState, Find(parsed, "ActivationState", "ActivationStatus"), "Unknown");
+        result.RegionInfo = FirstNonEmpty(IsUnknown(result.RegionInfo) ? string.Empty : result.RegionInfo, Find(parsed, "RegionInfo"), "Unknown");
+        result.WifiAddress = FirstNonEmpty(IsUnknown(result.WifiAddress) ? string.Empty : result.WifiAddress, Find(parsed, "WiFiAddress", "WifiAddress", "wifi-address"), "Unknown");
+        result.BluetoothAddress = FirstNonEmpty(IsUnknown(result.BluetoothAddress) ? string.Empty : result.BluetoothAddress, Find(parsed, "BluetoothAddress", "bluetooth-address"), "Unknown");
         // Carrier is read only from the parsed text. "CarrierName" is tried before the broader
         // "CarrierBundleInfo" and "Carrier" keys.
         result.CarrierInfo = SanitizeCarrierInfo(FirstNonEmpty(Find(parsed, "CarrierName", "CarrierBundleInfo.CarrierName", "CarrierBundleInfo", "Carrier"), "Unknown"));
