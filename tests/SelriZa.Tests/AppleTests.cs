@@ -64,6 +64,18 @@ public sealed class ApplePanicTests
     }
 
     [Fact]
+    public void PassiveFaceId_KeepsASuspectedFault_BesideANormalTrueDepth()
+    {
+        var report = new AppleHardwareAnalysisReport();
+        report.PreAnalysis.BiometricCamera = new AppleBiometricCameraAnalysisResult { FaceIdStatus = "Sorun Suphesi", TrueDepthStatus = "Normal" };
+
+        var result = new AppleFaceIdLiveTestService().AnalyzePassiveSignals(report);
+
+        Assert.Equal("Sorun Suphesi", result.FaceIdStatus);
+        Assert.NotEqual("Normal", result.Status);
+    }
+
+    [Fact]
     public async Task Folder_OfPanics_IsTriagedNewestFirst()
     {
         var folder = Directory.CreateTempSubdirectory("selriza-panics-").FullName;

@@ -86,10 +86,12 @@ public class AppleFaceIdLiveTestService
                 line.Contains("Stockholm", StringComparison.OrdinalIgnoreCase));
 
             // One Normal status or one matching evidence line confirms all three TrueDepth parts
-            // together.
-            var faceConfirmed = string.Equals(faceStatus, "Normal", StringComparison.OrdinalIgnoreCase) ||
-                                string.Equals(trueDepthStatus, "Normal", StringComparison.OrdinalIgnoreCase) ||
-                                passiveTrueDepthConfirmed;
+            // together, unless either status is Sorun Suphesi.
+            var faceConfirmed = !string.Equals(faceStatus, "Sorun Suphesi", StringComparison.OrdinalIgnoreCase) &&
+                                !string.Equals(trueDepthStatus, "Sorun Suphesi", StringComparison.OrdinalIgnoreCase) &&
+                                (string.Equals(faceStatus, "Normal", StringComparison.OrdinalIgnoreCase) ||
+                                 string.Equals(trueDepthStatus, "Normal", StringComparison.OrdinalIgnoreCase) ||
+                                 passiveTrueDepthConfirmed);
 
             result.FaceIdStatus = faceConfirmed ? "Normal" : faceStatus;
             result.InfraredCameraStatus = faceConfirmed ? "Normal" : trueDepthStatus;
@@ -343,10 +345,10 @@ public class AppleFaceIdLiveTestService
             if (errors.Count > 0 && result.EvidenceLines.Count == 0)
                 result.Warnings.AddRange(errors.Take(5));
 
+            PopulateStatuses(result);
+
             if (lines.Count > 0 && result.EvidenceLines.Count == 0)
                 AddUnique(result.EvidenceLines, "Syslog baglantisi kuruldu ancak Face ID / TrueDepth icin anlamli iz yakalanamadi.");
-
-            PopulateStatuses(result);
         }
         catch (OperationCanceledException)
         {
@@ -443,7 +445,7 @@ public class AppleFaceIdLiveTestService
             return "Sorun Suphesi";
 
         var good = matches.Any(line =>
-            line.IndexOf("ok", StringComparison.OrdinalIgnoreCase) >= 0 ||
+            Regex.IsMatch(line, @"\bok\b", RegexOptions.IgnoreCase) ||
             line.IndexOf("success", StringComparison.OrdinalIgnoreCase) >= 0 ||
             Regex.IsMatch(line, @"serial\s*[:=]", RegexOptions.IgnoreCase) ||
             line.IndexOf("capability", StringComparison.OrdinalIgnoreCase) >= 0 ||
