@@ -87,7 +87,7 @@ public class AppleHardwareReportService
             StorageSection = BuildStorageSection(preAnalysis.Storage, report.NandDetails),
             ConnectivitySection = BuildConnectivitySection(preAnalysis.Connectivity),
             CrashPanicSection = BuildCrashPanicSection(preAnalysis.CrashPanicCollection, preAnalysis.PanicHardwareLink),
-            BiometricCameraSection = BuildBiometricCameraSection(preAnalysis.BiometricCamera, report.FaceIdLiveTest),
+            BiometricCameraSection = BuildBiometricCameraSection(preAnalysis.BiometricCamera, report.FaceIdLiveTest ?? new AppleFaceIdLiveTestResult()),
             RawJsonPath = rawJsonPath
         };
 
@@ -189,12 +189,12 @@ public class AppleHardwareReportService
         // This runs after every rule so that Count == 0 means no rule matched. The fallback is
         // added only for a device read without an error message. This and the next block never
         // both apply.
-        if (string.IsNullOrWhiteSpace(report.DeviceInfo.ErrorMessage) && recommendations.Count == 0)
+        if (string.IsNullOrWhiteSpace(report.DeviceInfo?.ErrorMessage) && recommendations.Count == 0)
         {
             AddUnique(recommendations, "Okunabilen verilerde belirgin bir hata izi gorunmese de cihaz fiziksel servis kontroluyle tamamlanmalidir.");
         }
 
-        if (!string.IsNullOrWhiteSpace(report.DeviceInfo.ErrorMessage))
+        if (!string.IsNullOrWhiteSpace(report.DeviceInfo?.ErrorMessage))
         {
             AddUnique(recommendations, "Cihaz bilgisi kisitli okunabildi; baglanti, trust ve arac durumu tekrar dogrulanmalidir.");
         }
@@ -204,7 +204,7 @@ public class AppleHardwareReportService
 
     private static string BuildCustomerSummary(AppleHardwareAnalysisReport report, string normalizedStatus)
     {
-        if (!string.IsNullOrWhiteSpace(report.DeviceInfo.ErrorMessage))
+        if (!string.IsNullOrWhiteSpace(report.DeviceInfo?.ErrorMessage))
         {
             // Keyword checks are case-insensitive and run in order, so a message that names both
             // missing tools and trust reports the missing tools. Any other error gets the generic
