@@ -23,6 +23,20 @@ internal sealed class SamsungOdinWriteCore
             return Fail(SamsungOdinProtocolError.SessionNotReady, "Transfer plani hazir degil.", request.TransferPlan);
         }
 
+        foreach (var planItem in request.TransferPlan.Items.OrderBy(planItem => planItem.StageOrder))
+        {
+            if (!IsAllowedSlot(planItem.Slot))
+            {
+                return Fail(SamsungOdinProtocolError.TransferNotAllowed, "Desteklenmeyen slot blocked: " + planItem.Slot, request.TransferPlan);
+            }
+
+            if (!File.Exists(planItem.FilePath) || planItem.FileSize <= 0)
+            {
+                return Fail(SamsungOdinProtocolError.FileNotReady, planItem.Slot + " dosyasi hazir degil.", request.TransferPlan);
+            }
+        }
+
+        var dataWritten = false;
         try
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -89,6 +103,7 @@ internal sealed class SamsungOdinWriteCore
                 EngineJsonLineWriter.WriteStage("NAND_ERASE", "NAND Erase komutu gonderiliyor");
                 // The erase is sent after the PIT download and before the first slot, so it
                 // happens once per session and never between slots.
+                dataWritten = true;
                 session.EnableNandEraseAll();
                 EngineJsonLineWriter.WriteObject(new { type = "nand-erase", sent = true, acknowledged = true, detail = "NAND Erase ACK alindi; partition transferleri baslayacak." });
             }
@@ -99,8 +114,8 @@ internal sealed class SamsungOdinWriteCore
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
-                // This check runs inside the loop. A rejected slot ends the session after earlier
-                // slots have already been sent.
+                // This check runs again inside the loop. The whole plan was already checked before
+                // the session opened.
                 if (!IsAllowedSlot(item.Slot))
                 {
                     return Fail(SamsungOdinProtocolError.TransferNotAllowed, "Desteklenmeyen slot blocked: " + item.Slot, request.TransferPlan);
@@ -126,10 +141,19 @@ internal sealed class SamsungOdinWriteCore
                     writable = item.IsWritableInCurrentBuild
                 });
 
+                var writtenBeforeSlot = dataWritten;
+                dataWritten = true;
                 var slotResult = TransferSlot(request, session, pitData, item, cancellationToken);
                 if (!slotResult.Success)
                 {
-                    return slotResult;
+                    return new SamsungOdinWriteResult
+                    {
+                        Success = slotResult.Success,
+                        Code = slotResult.Code,
+                        Message = slotResult.Message,
+                        NoDataWritten = !writtenBeforeSlot,
+                        TransferPlan = slotResult.TransferPlan
+                    };
                 }
             }
 
@@ -157,7 +181,7 @@ internal sealed class SamsungOdinWriteCore
                 Success = false,
                 Code = "USER_ABORT",
                 Message = "Write core kullanici tarafindan iptal edildi.",
-                NoDataWritten = true,
+                NoDataWritten = !dataWritten,
                 TransferPlan = request.TransferPlan
             };
         }
@@ -168,7 +192,7 @@ internal sealed class SamsungOdinWriteCore
                 Success = false,
                 Code = "PROTOCOL_TIMEOUT",
                 Message = ex.Message,
-                NoDataWritten = true,
+                NoDataWritten = !dataWritten,
                 TransferPlan = request.TransferPlan
             };
         }
@@ -179,7 +203,7 @@ internal sealed class SamsungOdinWriteCore
                 Success = false,
                 Code = "USB_DISCONNECTED",
                 Message = ex.Message,
-                NoDataWritten = true,
+                NoDataWritten = !dataWritten,
                 TransferPlan = request.TransferPlan
             };
         }
@@ -190,7 +214,7 @@ internal sealed class SamsungOdinWriteCore
                 Success = false,
                 Code = "UNKNOWN_ERROR",
                 Message = ex.Message,
-                NoDataWritten = true,
+                NoDataWritten = !dataWritten,
                 TransferPlan = request.TransferPlan
             };
         }
