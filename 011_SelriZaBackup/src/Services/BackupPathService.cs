@@ -1,9 +1,10 @@
 namespace SelriZa.Backup.Services
 {
     /// <summary>
-    /// Builds the per-device backup folder under rootPath. Spaces in the device name become
-    /// underscores, and a blank name falls back to a fixed folder name. CreateDirectory does
-    /// nothing if the folder exists, so repeat backups of one device share it.
+    /// Builds the per-device backup folder under rootPath. Spaces and characters not allowed in a
+    /// file name become underscores, and a blank name, or one of dots only, falls back to a fixed
+    /// folder name. CreateDirectory does nothing if the folder exists, so repeat backups of one
+    /// device share it.
     /// </summary>
     public class BackupPathService
     {
@@ -15,6 +16,12 @@ namespace SelriZa.Backup.Services
                 string.IsNullOrWhiteSpace(deviceInfo.DeviceName)
                 ? "BilinmeyenCihaz"
                 : deviceInfo.DeviceName.Replace(" ", "_");
+
+            foreach (char c in System.IO.Path.GetInvalidFileNameChars())
+                safeDeviceName = safeDeviceName.Replace(c, '_');
+
+            if (safeDeviceName.Trim('.').Length == 0)
+                safeDeviceName = "BilinmeyenCihaz";
 
             string newPath = System.IO.Path.Combine(rootPath, safeDeviceName);
             System.IO.Directory.CreateDirectory(newPath);
