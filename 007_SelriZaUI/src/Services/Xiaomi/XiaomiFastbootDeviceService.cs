@@ -163,8 +163,16 @@ public sealed class XiaomiFastbootDeviceService
             // block the child process and the wait would never end.
             var stdoutTask = process.StandardOutput.ReadToEndAsync(cancellationToken);
             var stderrTask = process.StandardError.ReadToEndAsync(cancellationToken);
-            // Cancellation throws here and is not caught below, so it reaches the caller.
-            await process.WaitForExitAsync(cancellationToken);
+            // Cancellation stops the child and is rethrown, so it reaches the caller.
+            try
+            {
+                await process.WaitForExitAsync(cancellationToken);
+            }
+            catch (OperationCanceledException)
+            {
+                try { process.Kill(true); } catch { }
+                throw;
+            }
             var exitCode = process.ExitCode;
             var stdout = await stdoutTask;
             var stderr = await stderrTask;
