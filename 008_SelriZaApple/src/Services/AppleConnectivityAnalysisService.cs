@@ -37,13 +37,13 @@ public class AppleConnectivityAnalysisService
             }
         }
 
-        result.Imei = FirstNonEmpty(IsUnknown(result.Imei) ? string.Empty : result.Imei, Find(parsed, "InternationalMobileEquipmentIdentity", "IMEI"), "Unknown");
-        result.Meid = FirstNonEmpty(IsUnknown(result.Meid) ? string.Empty : result.Meid, Find(parsed, "MEID", "MobileEquipmentIdentifier"), "Unknown");
-        result.BasebandVersion = FirstNonEmpty(IsUnknown(result.BasebandVersion) ? string.Empty : result.BasebandVersion, Find(parsed, "BasebandVersion", "BasebandFirmwareVersion"), "Unknown");
-        result.ActivationState = FirstNonEmpty(IsUnknown(result.ActivationState) ? string.Empty : result.ActivationState, Find(parsed, "ActivationState", "ActivationStatus"), "Unknown");
-        result.RegionInfo = FirstNonEmpty(IsUnknown(result.RegionInfo) ? string.Empty : result.RegionInfo, Find(parsed, "RegionInfo"), "Unknown");
-        result.WifiAddress = FirstNonEmpty(IsUnknown(result.WifiAddress) ? string.Empty : result.WifiAddress, Find(parsed, "WiFiAddress", "WifiAddress", "wifi-address"), "Unknown");
-        result.BluetoothAddress = FirstNonEmpty(IsUnknown(result.BluetoothAddress) ? string.Empty : result.BluetoothAddress, Find(parsed, "BluetoothAddress", "bluetooth-address"), "Unknown");
+        result.Imei = KnownOrFound(result.Imei, Find(parsed, "InternationalMobileEquipmentIdentity", "IMEI"));
+        result.Meid = KnownOrFound(result.Meid, Find(parsed, "MEID", "MobileEquipmentIdentifier"));
+        result.BasebandVersion = KnownOrFound(result.BasebandVersion, Find(parsed, "BasebandVersion", "BasebandFirmwareVersion"));
+        result.ActivationState = KnownOrFound(result.ActivationState, Find(parsed, "ActivationState", "ActivationStatus"));
+        result.RegionInfo = KnownOrFound(result.RegionInfo, Find(parsed, "RegionInfo"));
+        result.WifiAddress = KnownOrFound(result.WifiAddress, Find(parsed, "WiFiAddress", "WifiAddress", "wifi-address"));
+        result.BluetoothAddress = KnownOrFound(result.BluetoothAddress, Find(parsed, "BluetoothAddress", "bluetooth-address"));
         // Carrier is read only from the parsed text. "CarrierName" is tried before the broader
         // "CarrierBundleInfo" and "Carrier" keys.
         result.CarrierInfo = SanitizeCarrierInfo(FirstNonEmpty(Find(parsed, "CarrierName", "CarrierBundleInfo.CarrierName", "CarrierBundleInfo", "Carrier"), "Unknown"));
@@ -393,6 +393,13 @@ public class AppleConnectivityAnalysisService
 
         return string.Empty;
     }
+
+    /// <summary>
+    /// Keeps a value the device info gave; a missing one (normalized to "Unknown") gives way to
+    /// the parsed text's value, else "Unknown".
+    /// </summary>
+    private static string KnownOrFound(string current, string found) =>
+        FirstNonEmpty(IsUnknown(current) ? string.Empty : current, found, "Unknown");
 
     private static bool IsUnknown(string value) =>
         string.IsNullOrWhiteSpace(value) || string.Equals(value.Trim(), "Unknown", StringComparison.OrdinalIgnoreCase);
