@@ -25,14 +25,9 @@ internal sealed class SamsungOdinWriteCore
 
         foreach (var planItem in request.TransferPlan.Items.OrderBy(planItem => planItem.StageOrder))
         {
-            if (!IsAllowedSlot(planItem.Slot))
+            if (CheckPlanItem(planItem, request.TransferPlan) is { } planItemFailure)
             {
-                return Fail(SamsungOdinProtocolError.TransferNotAllowed, "Desteklenmeyen slot blocked: " + planItem.Slot, request.TransferPlan);
-            }
-
-            if (!File.Exists(planItem.FilePath) || planItem.FileSize <= 0)
-            {
-                return Fail(SamsungOdinProtocolError.FileNotReady, planItem.Slot + " dosyasi hazir degil.", request.TransferPlan);
+                return planItemFailure;
             }
         }
 
@@ -116,14 +111,9 @@ internal sealed class SamsungOdinWriteCore
 
                 // This check runs again inside the loop. The whole plan was already checked before
                 // the session opened.
-                if (!IsAllowedSlot(item.Slot))
+                if (CheckPlanItem(item, request.TransferPlan) is { } itemFailure)
                 {
-                    return Fail(SamsungOdinProtocolError.TransferNotAllowed, "Desteklenmeyen slot blocked: " + item.Slot, request.TransferPlan);
-                }
-
-                if (!File.Exists(item.FilePath) || item.FileSize <= 0)
-                {
-                    return Fail(SamsungOdinProtocolError.FileNotReady, item.Slot + " dosyasi hazir degil.", request.TransferPlan);
+                    return itemFailure;
                 }
 
                 // HOME_CSC becomes CSC, so HOME_CSC and CSC write the same PREPARE_/WRITE_ stage
@@ -287,6 +277,25 @@ internal sealed class SamsungOdinWriteCore
             NoDataWritten = false,
             TransferPlan = request.TransferPlan
         };
+    }
+
+    /// <summary>
+    /// A slot this build does not write, or a missing or empty file, fails the item; null means it
+    /// may be sent.
+    /// </summary>
+    private static SamsungOdinWriteResult? CheckPlanItem(SamsungOdinTransferItem item, SamsungOdinTransferPlan transferPlan)
+    {
+        if (!IsAllowedSlot(item.Slot))
+        {
+            return Fail(SamsungOdinProtocolError.TransferNotAllowed, "Desteklenmeyen slot blocked: " + item.Slot, transferPlan);
+        }
+
+        if (!File.Exists(item.FilePath) || item.FileSize <= 0)
+        {
+            return Fail(SamsungOdinProtocolError.FileNotReady, item.Slot + " dosyasi hazir degil.", transferPlan);
+        }
+
+        return null;
     }
 
     private static bool IsAllowedSlot(string slot)
