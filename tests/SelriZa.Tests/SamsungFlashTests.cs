@@ -88,6 +88,16 @@ public sealed class SamsungFlashTests
         Assert.False(flash.Success);
         Assert.Equal("WRITE_DISABLED", flash.LastEngineCode);
         Assert.Empty(flash.StdoutRaw);
+
+        // An engine that writes nothing and keeps running times out instead of holding the caller.
+        engine.ExecutablePath = Path.Combine(Directory.CreateTempSubdirectory("selriza-engine-").FullName, "silent-engine");
+        File.WriteAllText(engine.ExecutablePath, "#!/bin/sh\nexec sleep 20\n");
+        File.SetUnixFileMode(engine.ExecutablePath, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        engine.TimeoutSeconds = 1;
+        var silent = await Smoke("--version");
+        Assert.True(engine.LastSmokeTestTimedOut);
+        Assert.Equal(SamsungFlashAbortReason.ProcessTimeout, silent.AbortReason);
+        Directory.Delete(Path.GetDirectoryName(engine.ExecutablePath)!, true);
     }
 
     [Fact]

@@ -476,11 +476,11 @@ public class ExternalSamsungFlashEngineAdapter : ISamsungFlashEngineAdapter
     /// </summary>
     private async Task ReadStreamAsync(StreamReader reader, bool isStdErr, SamsungFlashExecutionResult result, CancellationToken cancellationToken)
     {
-        while (!reader.EndOfStream)
+        // The read itself is awaited, so a silent process never blocks the caller's thread.
+        string? line;
+        while ((line = await reader.ReadLineAsync(cancellationToken)) is not null)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            // A null at end of stream is recorded as an empty line.
-            var line = await reader.ReadLineAsync(cancellationToken) ?? string.Empty;
             if (isStdErr)
             {
                 result.StderrRaw += line + Environment.NewLine;
