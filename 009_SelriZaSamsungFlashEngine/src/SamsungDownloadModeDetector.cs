@@ -121,7 +121,7 @@ namespace SelriZa.SamsungFlashEngine
                    (combined.Contains("DOWNLOAD", StringComparison.Ordinal) ||
                     combined.Contains("GADGET SERIAL", StringComparison.Ordinal) ||
                     combined.Contains("MODEM", StringComparison.Ordinal) ||
-                    combined.Contains("04E8", StringComparison.Ordinal));
+                    combined.Contains("PID_685D", StringComparison.Ordinal));
         }
 
         private static string ReadString(RegistryKey key, string name)
@@ -148,7 +148,8 @@ namespace SelriZa.SamsungFlashEngine
                     // of them.
                     var combined = $"{name} {pnpDeviceId} {manufacturer} {service} {pnpClass}";
 
-                    if (!IsSamsungUsbKey(combined))
+                    // Only USB-enumerated entries count, the same scope as the registry fallback.
+                    if (!IsSamsungUsbKey(combined) || !pnpDeviceId.StartsWith(@"USB\", StringComparison.OrdinalIgnoreCase))
                     {
                         continue;
                     }
